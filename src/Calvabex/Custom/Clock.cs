@@ -1,0 +1,48 @@
+using System;
+using Calvabex.GemRushServer.Transmission;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Calvabex.Custom
+{
+    /// <summary>
+    /// A net game's time left for the current turn, counted every frame; once the turn allowance
+    /// is used up it shows the overrun.
+    /// </summary>
+    public class Clock : MonoBehaviour
+    {
+        public Text text;
+
+        private NetGame game;
+        public NetGame Game
+        {
+            get { return game; }
+            set
+            {
+                game = value;
+                Redraw();
+            }
+        }
+
+        void Update()
+        {
+            Redraw();
+        }
+
+        private void Redraw()
+        {
+            if (game == null || !game.IsInProgress())
+            {
+                text.text = "";
+                return;
+            }
+            int overrun = game.BankNeeded();
+            if (game.TimeExpired())
+                text.text = "Time expired";
+            else if (overrun <= 0)
+                text.text = "Turn time left " + TimeSpan.FromSeconds(-overrun);
+            else
+                text.text = "Over turn time by " + TimeSpan.FromSeconds(overrun);
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using Calvabex.GemRush;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Calvabex.Custom
+{
+    /// <summary>
+    /// Open while Prestidigitation waits at the start of the turn: yes is GameView's Confirm (draw a
+    /// card, then discard back to the old hand size), no is its Cancel.
+    /// </summary>
+    public class YesNoPanel : MonoBehaviour
+    {
+        public Text text;
+
+        public void UpdateFromGameView(GameView view)
+        {
+            var gs = view.gameState;
+            bool open = view.ClientHasControl && gs.subseq == null && gs.Phase == TurnPhase.Start
+                && gs.CurrentPlayer.HasSkill(Skill.Prestidigitation);
+            gameObject.SetActive(open);
+            if (open)
+                text.text = "Use Prestidigitation? Draw a card, then discard down to "
+                    + gs.CurrentPlayer.hand.Count + " cards. Yes or no";
+        }
+    }
+}
