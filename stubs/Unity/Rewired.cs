@@ -1,4 +1,71 @@
-// Stand-in for the Rewired input asset: only what the game's scripts call.
+// Stand-in for the Rewired input asset: players whose buttons the frame loop's driver presses; a pressed
+// button is down during the next frame only.
+using System.Collections.Generic;
+
 namespace Rewired
 {
+    public static class ReInput
+    {
+        public static readonly PlayerHelper players = new PlayerHelper();
+
+        public sealed class PlayerHelper
+        {
+            readonly Dictionary<int, Player> byId = new Dictionary<int, Player>();
+
+            public Player GetPlayer(int playerId)
+            {
+                if (!byId.TryGetValue(playerId, out Player player))
+                    byId[playerId] = player = new Player(playerId);
+                return player;
+            }
+
+            internal void BeginFrame()
+            {
+                foreach (Player p in byId.Values)
+                    p.BeginFrame();
+            }
+
+            internal void EndFrame()
+            {
+                foreach (Player p in byId.Values)
+                    p.EndFrame();
+            }
+
+            internal void Clear() { byId.Clear(); }
+        }
+    }
+
+    public class Player
+    {
+        readonly HashSet<string> pressed = new HashSet<string>(), pressedNegative = new HashSet<string>();
+        readonly HashSet<string> down = new HashSet<string>(), downNegative = new HashSet<string>();
+
+        public int id { get; private set; }
+
+        internal Player(int id) { this.id = id; }
+
+        /// <summary>For the driver: the action's button is down during the next frame.</summary>
+        public void Press(string actionName) { pressed.Add(actionName); }
+
+        /// <summary>For the driver: the action's negative button (axis pushed the other way) is down during the next frame.</summary>
+        public void PressNegative(string actionName) { pressedNegative.Add(actionName); }
+
+        public bool GetButtonDown(string actionName) { return down.Contains(actionName); }
+        public bool GetAnyButtonDown() { return down.Count > 0; }
+        public bool GetAnyNegativeButtonDown() { return downNegative.Count > 0; }
+
+        internal void BeginFrame()
+        {
+            down.UnionWith(pressed);
+            downNegative.UnionWith(pressedNegative);
+            pressed.Clear();
+            pressedNegative.Clear();
+        }
+
+        internal void EndFrame()
+        {
+            down.Clear();
+            downNegative.Clear();
+        }
+    }
 }
