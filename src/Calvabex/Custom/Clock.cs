@@ -9,9 +9,9 @@ namespace Calvabex.Custom
     /// A net game's time left for the current turn, counted every frame; once the turn allowance
     /// is used up it shows the overrun.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class Clock : MonoBehaviour
     {
-        public Text text;
 
         private NetGame game;
         public NetGame Game
@@ -33,16 +33,16 @@ namespace Calvabex.Custom
         {
             if (game == null || !game.IsInProgress())
             {
-                text.text = "";
+                GetComponent<Text>().text = "";
                 return;
             }
             int overrun = game.BankNeeded();
             if (game.TimeExpired())
-                text.text = "Time expired";
+                GetComponent<Text>().text = "Time expired";
             else if (overrun <= 0)
-                text.text = "Turn time left " + TimeSpan.FromSeconds(-overrun);
+                GetComponent<Text>().text = "Turn time left " + TimeSpan.FromSeconds(-overrun);
             else
-                text.text = "Over turn time by " + TimeSpan.FromSeconds(overrun);
+                GetComponent<Text>().text = "Over turn time by " + TimeSpan.FromSeconds(overrun);
         }
     }
 }

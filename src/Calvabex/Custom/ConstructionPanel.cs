@@ -10,9 +10,9 @@ namespace Calvabex.Custom
     /// pay it, with or without forcing the use of Warpstone. Pay and cancel are GameView's
     /// ConfirmHandSelection and Cancel.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class ConstructionPanel : MonoBehaviour
     {
-        public Text text;
         public Toggle forceUseWarpstone;
 
         public bool Open { get; private set; }
@@ -29,7 +29,7 @@ namespace Calvabex.Custom
             bool useWarpstone = forceUseWarpstone != null && forceUseWarpstone.isOn;
             var payment = new Order(useWarpstone ? OrderType.ConstructWithWarpstone : OrderType.ChooseCard,
                 selected.Select(card => card.id));
-            text.text = string.Format("Door {0} of {1}: cost {2}, {3} points\nSelected: {4}\n{5}{6}",
+            GetComponent<Text>().text = string.Format("Door {0} of {1}: cost {2}, {3} points\nSelected: {4}\n{5}{6}",
                 gs.buildDirection, gs.tentativeMove, door.cost, door.points,
                 selected.Count == 0 ? "nothing" : string.Join(" ", selected),
                 gs.CanDoOrder(payment) == OrderLegality.Legal ? "These cards pay for it" : "These cards don't pay for it",

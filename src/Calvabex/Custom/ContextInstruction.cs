@@ -7,13 +7,13 @@ namespace Calvabex.Custom
     /// <summary>
     /// One line telling the player on this device what to do now, or whom play is waiting for.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class ContextInstruction : MonoBehaviour
     {
-        public Text text;
 
         public void UpdateFromGameView(GameView view)
         {
-            text.text = Instruction(view);
+            GetComponent<Text>().text = Instruction(view);
         }
 
         private static string Instruction(GameView view)

@@ -8,19 +8,19 @@ namespace Calvabex.Custom
     /// <summary>
     /// The discard pile card by card, latest first, and how many cards have been burned.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class DiscardView : HideActive
     {
-        public Text text;
 
         public void RedrawFromGameView(GameView view)
         {
             var gs = view.gameState;
             if (gs == null)
             {
-                text.text = "No game";
+                GetComponent<Text>().text = "No game";
                 return;
             }
-            text.text = "Discard pile (" + gs.gemDiscard.Count + "): "
+            GetComponent<Text>().text = "Discard pile (" + gs.gemDiscard.Count + "): "
                 + string.Join(" ", gs.gemDiscard.AsEnumerable().Reverse().Select(card => "#" + card.id + " " + card))
                 + "\nBurned: " + gs.gemBurned.Count;
         }

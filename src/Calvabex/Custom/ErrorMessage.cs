@@ -6,18 +6,18 @@ namespace Calvabex.Custom
     /// <summary>
     /// Shows why the last action failed, until dismissed.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class ErrorMessage : MonoBehaviour
     {
-        public Text text;
 
         public void ShowMessage(string message)
         {
-            text.text = message;
+            GetComponent<Text>().text = message;
         }
 
         public void Dismiss()
         {
-            text.text = "";
+            GetComponent<Text>().text = "";
         }
     }
 }

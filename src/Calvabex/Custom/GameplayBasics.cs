@@ -6,9 +6,9 @@ namespace Calvabex.Custom
     /// <summary>
     /// The rules in brief, shown on demand.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class GameplayBasics : HideActive
     {
-        public Text text;
         public string basics = "Each turn, move up to 3 rooms through built doors.\n"
             + "Build a door leading to an empty square by paying its gems with cards from your hand; a new room is drawn there and you score the door's points.\n"
             + "Instead, use the ability of the room you stand in, or take the default action and draw a card.\n"
@@ -18,7 +18,7 @@ namespace Calvabex.Custom
 
         protected override void _Show(float time, LeanTweenType ease)
         {
-            text.text = basics;
+            GetComponent<Text>().text = basics;
             base._Show(time, ease);
         }
     }

@@ -9,17 +9,17 @@ namespace Calvabex.Custom
     /// Open while gems are to be named: how many, and the ones named so far. Each pick is sent as a
     /// ConsiderNames preview, so every device sees it; confirming sends NameGems.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class NameGemsPanel : MonoBehaviour
     {
-        public Text text;
 
         public void SyncGems(GameView view)
         {
             var gs = view.gameState;
             var named = gs == null || gs.namedGems == null ? new Gem[0] : gs.namedGems;
-            text.text = "Named: " + (named.Length == 0 ? "none" : string.Join(", ", named.Select(gem => gem.Name())));
+            GetComponent<Text>().text = "Named: " + (named.Length == 0 ? "none" : string.Join(", ", named.Select(gem => gem.Name())));
             if (gs != null && gs.subseq != null)
-                text.text = "Name " + gs.subseq.gemsToName + " gem(s)\n" + text.text;
+                GetComponent<Text>().text = "Name " + gs.subseq.gemsToName + " gem(s)\n" + GetComponent<Text>().text;
         }
 
         public void UpdateFromGameView(GameView view)

@@ -10,9 +10,9 @@ namespace Calvabex.Custom
     /// Open while cards are revealed by a room: the cards, and while a choice is asked, the ones
     /// picked to keep.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class RevealedCardsPanel : MonoBehaviour
     {
-        public Text text;
 
         private List<int> chosen = new List<int>();
 
@@ -33,9 +33,9 @@ namespace Calvabex.Custom
                 return;
             }
             chosen.RemoveAll(id => !gs.gemFound.Any(card => card.id == id));
-            text.text = "Revealed: " + string.Join(" ", gs.gemFound.Select(card => (chosen.Contains(card.id) ? "*#" : "#") + card.id + " " + card));
+            GetComponent<Text>().text = "Revealed: " + string.Join(" ", gs.gemFound.Select(card => (chosen.Contains(card.id) ? "*#" : "#") + card.id + " " + card));
             if (Choosing(gs))
-                text.text += "\nChoose " + gs.subseq.selectAmount + " to keep";
+                GetComponent<Text>().text += "\nChoose " + gs.subseq.selectAmount + " to keep";
         }
 
         private static bool Choosing(GameState gs)

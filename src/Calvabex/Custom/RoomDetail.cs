@@ -8,13 +8,13 @@ namespace Calvabex.Custom
     /// <summary>
     /// A room tile's name, text, ability cost and doors as printed (unrotated).
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class RoomDetail : HideActive
     {
-        public Text text;
 
         public void Set(RoomTile tile)
         {
-            text.text = tile.name
+            GetComponent<Text>().text = tile.name
                 + (string.IsNullOrEmpty(tile.description) ? "" : "\n" + tile.description)
                 + (tile.tunnel != Tunnel.None ? "\nTunnel (" + tile.tunnel + ")" : "")
                 + (tile.ability != null ? "\nAbility costs: " + tile.abilityCost : "\nNo ability")

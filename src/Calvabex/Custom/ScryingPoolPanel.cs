@@ -11,9 +11,9 @@ namespace Calvabex.Custom
     /// order picked so far (first picked is drawn next). Confirming with none picked keeps the
     /// drawn order.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class ScryingPoolPanel : MonoBehaviour
     {
-        public Text text;
 
         private List<int> order = new List<int>();
 
@@ -28,7 +28,7 @@ namespace Calvabex.Custom
                 order.Clear();
                 return;
             }
-            text.text = "Revealed tiles: " + string.Join(", ", gs.tilesFound.Select(tile => tile.id + " " + tile.name))
+            GetComponent<Text>().text = "Revealed tiles: " + string.Join(", ", gs.tilesFound.Select(tile => tile.id + " " + tile.name))
                 + "\nNew order: " + (order.Count == 0 ? "as drawn" : string.Join(", ", order));
         }
 

@@ -7,13 +7,13 @@ namespace Calvabex.Custom
     /// <summary>
     /// A skill's name and what it does.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class SkillDetail : HideActive
     {
-        public Text text;
 
         public void Set(Skill skill)
         {
-            text.text = skill + ": " + Description(skill);
+            GetComponent<Text>().text = skill + ": " + Description(skill);
         }
 
         private static string Description(Skill skill)

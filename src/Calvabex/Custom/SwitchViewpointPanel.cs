@@ -8,9 +8,9 @@ namespace Calvabex.Custom
     /// Rush hotseat hand-over: the switch button opens it, which hides the last player's hand; the
     /// next player presses ready to see theirs.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class SwitchViewpointPanel : MonoBehaviour
     {
-        public Text text;
 
         public bool Open { get; private set; }
 
@@ -18,7 +18,7 @@ namespace Calvabex.Custom
         {
             gameObject.SetActive(Open);
             if (Open && view.gameState != null && view.DesiredViewpoint >= 0)
-                text.text = "Pass the device to the "
+                GetComponent<Text>().text = "Pass the device to the "
                     + view.gameState.players[view.DesiredViewpoint].colorGem.Name() + " dwarf, then press ready";
         }
 

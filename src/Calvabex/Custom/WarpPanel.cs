@@ -8,9 +8,9 @@ namespace Calvabex.Custom
     /// Open while a Warpstone card is selected to warp to the chosen room without paying for the
     /// walk: GameView's ConfirmWarp and CancelWarp answer it.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class WarpPanel : MonoBehaviour
     {
-        public Text text;
 
         public bool Open { get; private set; }
 
@@ -22,7 +22,7 @@ namespace Calvabex.Custom
                 && view.WarpPossible();
             gameObject.SetActive(Open);
             if (Open)
-                text.text = "Warp to " + gs.tentativeMove + " (" + gs.TentativeRoom.Name + ") by spending "
+                GetComponent<Text>().text = "Warp to " + gs.tentativeMove + " (" + gs.TentativeRoom.Name + ") by spending "
                     + view.selectedHandCards[0].card + "? Confirm or cancel";
         }
     }

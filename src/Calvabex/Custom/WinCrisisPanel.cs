@@ -9,9 +9,9 @@ namespace Calvabex.Custom
     /// Open at the end of a Crisis game: whether the team's total reached the target, and what each
     /// dwarf scored.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class WinCrisisPanel : MonoBehaviour
     {
-        public Text text;
 
         public void UpdateFromGameView(GameView view)
         {
@@ -21,7 +21,7 @@ namespace Calvabex.Custom
             if (!open)
                 return;
             int teamScore = gs.players.Sum(player => player.score);
-            text.text = (gs.TargetScoreReached ? "The team averted the crisis: " : "The team fell short: ")
+            GetComponent<Text>().text = (gs.TargetScoreReached ? "The team averted the crisis: " : "The team fell short: ")
                 + teamScore + " of " + gs.targetScore + " points\n"
                 + string.Join("\n", gs.players.Select(player => player.colorGem.Name() + ": " + player.score));
         }

@@ -9,9 +9,9 @@ namespace Calvabex.Custom
     /// Open at the end of a Rush game: the winner, or the players tied for the lead, and every
     /// final score from the highest.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class WinRushPanel : MonoBehaviour
     {
-        public Text text;
 
         public void UpdateFromGameView(GameView view)
         {
@@ -22,7 +22,7 @@ namespace Calvabex.Custom
                 return;
             var ranking = gs.players.OrderByDescending(player => player.score).ToList();
             var leaders = ranking.Where(player => player.score == ranking[0].score).ToList();
-            text.text = (leaders.Count == 1
+            GetComponent<Text>().text = (leaders.Count == 1
                     ? "The " + leaders[0].colorGem.Name() + " dwarf wins!"
                     : "Tie between " + string.Join(" and ", leaders.Select(player => player.colorGem.Name())) + "!")
                 + "\n" + string.Join("\n", ranking.Select(player => player.colorGem.Name() + ": " + player.score));

@@ -8,9 +8,9 @@ namespace Calvabex.Custom
     /// Open while Prestidigitation waits at the start of the turn: yes is GameView's Confirm (draw a
     /// card, then discard back to the old hand size), no is its Cancel.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class YesNoPanel : MonoBehaviour
     {
-        public Text text;
 
         public void UpdateFromGameView(GameView view)
         {
@@ -19,7 +19,7 @@ namespace Calvabex.Custom
                 && gs.CurrentPlayer.HasSkill(Skill.Prestidigitation);
             gameObject.SetActive(open);
             if (open)
-                text.text = "Use Prestidigitation? Draw a card, then discard down to "
+                GetComponent<Text>().text = "Use Prestidigitation? Draw a card, then discard down to "
                     + gs.CurrentPlayer.hand.Count + " cards. Yes or no";
         }
     }

@@ -10,6 +10,7 @@ namespace Calvabex.GemRush.Graphics
     /// The draw, discard and burn piles, and the card moves between piles and hands. Each move
     /// plays for cardMoveTime seconds after the ones before it.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class CardAreaManager : MonoBehaviour
     {
         public static CardAreaManager one;
@@ -25,10 +26,25 @@ namespace Calvabex.GemRush.Graphics
         public CardStack drawPile;
         public CardStack discard;
         public CardStack burnPile;
-        public Text text;
         public float cardMoveTime = 0.5f;
 
         public float AnimationFinishTime { get; private set; }
+
+        void Awake()
+        {
+            drawPile = NewStack("drawPile", "Draw pile");
+            discard = NewStack("discardPile", "Discard pile");
+            burnPile = NewStack("burnPile", "Burned");
+        }
+
+        private CardStack NewStack(string name, string title)
+        {
+            var stackObject = new GameObject(name);
+            stackObject.transform.SetParent(transform);
+            var stack = stackObject.AddComponent<CardStack>();
+            stack.title = title;
+            return stack;
+        }
 
         public void SyncPileSizes(GameState gs)
         {
@@ -44,7 +60,7 @@ namespace Calvabex.GemRush.Graphics
 
         public void MoveCards(IEnumerable<int> cardIDs, CardLocation from, CardLocation to, GameState gs)
         {
-            text.text = string.Format("{0} card(s) moved from {1} to {2}",
+            GetComponent<Text>().text = string.Format("{0} card(s) moved from {1} to {2}",
                 cardIDs.Count(), PlaceName(from, gs), PlaceName(to, gs));
             SyncPileSizes(gs);
             SyncTopDiscard(gs);

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Calvabex.GemRush.Graphics
 {
@@ -49,7 +48,6 @@ namespace Calvabex.GemRush.Graphics
                     var cardObject = new GameObject("Card " + card.id);
                     cardObject.transform.SetParent(transform);
                     var view = cardObject.AddComponent<CardView>();
-                    view.text = cardObject.AddComponent<Text>();
                     view.Set(card, false);
                     views.Add(view);
                 }
@@ -98,16 +96,6 @@ namespace Calvabex.GemRush.Graphics
                 Debug.LogWarning("No card " + cardId + " in " + name);
             else
                 spread.Click(view.gameObject);
-        }
-
-        /// <summary>
-        /// What holding the card with this id does: its detail view.
-        /// </summary>
-        public void ShowDetail(int cardId)
-        {
-            var view = FindID(cardId);
-            if (view != null)
-                GameView.one.ShowCardDetail(view.card);
         }
 
         public IEnumerator<CardView> GetEnumerator()

@@ -7,9 +7,9 @@ namespace Calvabex.GemRush.Graphics
     /// One dwarf's score, skill and hand size, with its hand of cards when they may be seen. A
     /// skill that was just used shines until the next turn.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class DwarfStatus : MonoBehaviour
     {
-        public Text text;
         public CardSpread hand;
         public int playerNum = -1;
 
@@ -19,14 +19,13 @@ namespace Calvabex.GemRush.Graphics
         private int shineTurn;
 
         /// <summary>
-        /// A status display as the scene holds it: its text and, as a child, its hand.
+        /// A status display with its hand as a child.
         /// </summary>
         public static DwarfStatus Create(Transform parent, string name)
         {
             var statusObject = new GameObject(name);
             statusObject.transform.SetParent(parent);
             var status = statusObject.AddComponent<DwarfStatus>();
-            status.text = statusObject.AddComponent<Text>();
             var handObject = new GameObject(name + " hand");
             handObject.transform.SetParent(statusObject.transform);
             status.hand = handObject.AddComponent<CardSpread>();
@@ -58,11 +57,11 @@ namespace Calvabex.GemRush.Graphics
         {
             if (player == null)
             {
-                text.text = "";
+                GetComponent<Text>().text = "";
                 return;
             }
             bool shining = shiningSkill != Skill.None && shineTurn == gameState.turnNum;
-            text.text = string.Format("{0} dwarf{1}: {2} points, skill {3}{4}, {5} cards{6}",
+            GetComponent<Text>().text = string.Format("{0} dwarf{1}: {2} points, skill {3}{4}, {5} cards{6}",
                 player.colorGem.Name(),
                 player.playerNum == gameState.currentPlayerNum && !gameState.gameIsOver ? " (to play)" : "",
                 player.score,

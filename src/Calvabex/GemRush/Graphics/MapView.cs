@@ -11,9 +11,9 @@ namespace Calvabex.GemRush.Graphics
     /// view is centred, the current route and the room under construction with the rotations it
     /// may take. Panning moves the map so the chosen square is in the middle.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class MapView : MonoBehaviour
     {
-        public Text text;
         public float cellSize = 100f;
         public float panTime = 0.5f;
 
@@ -172,17 +172,6 @@ namespace Calvabex.GemRush.Graphics
         }
 
         /// <summary>
-        /// What holding a room does: its detail view.
-        /// </summary>
-        public void ShowRoomDetail(Loc loc)
-        {
-            if (gameState != null && gameState.map[loc] != null)
-            {
-                GameView.one.ShowRoomDetail(gameState.map[loc].Tile);
-            }
-        }
-
-        /// <summary>
         /// Follows cameFrom back from the chosen square to the current player's room.
         /// </summary>
         public void CreateRoute(GameState gs)
@@ -285,7 +274,7 @@ namespace Calvabex.GemRush.Graphics
 
         private void Redraw()
         {
-            text.text = "Map centred on " + centre
+            GetComponent<Text>().text = "Map centred on " + centre
                 + (route.Length > 0 ? "\n" + route : "")
                 + (construction.Length > 0 ? "\n" + construction : "");
         }

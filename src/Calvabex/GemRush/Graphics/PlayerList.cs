@@ -9,9 +9,13 @@ namespace Calvabex.GemRush.Graphics
     /// and one status per player. Other players' cards are shown only in Crisis, where the team
     /// burns from every hand.
     /// </summary>
+    [RequireComponent(typeof(Text))]
     public class PlayerList : MonoBehaviour
     {
-        public Text text;
+        /// <summary>
+        /// Where the per-player displays go: the part of the list that can be expanded.
+        /// </summary>
+        public Transform expanded;
         public DwarfStatus viewpointPlayer;
         public DwarfStatus currentPlayer;
         public List<DwarfStatus> dwarfDisplays = new List<DwarfStatus>();
@@ -21,9 +25,11 @@ namespace Calvabex.GemRush.Graphics
         void Awake()
         {
             // GameView.Start hooks every display's hand, so all of them exist before any game.
+            viewpointPlayer = DwarfStatus.Create(transform, "viewpointPlayer");
+            currentPlayer = DwarfStatus.Create(transform, "currentPlayer");
             for (int p = 0; p < GameState.maxPlayers; p++)
             {
-                dwarfDisplays.Add(DwarfStatus.Create(transform, "Dwarf " + p));
+                dwarfDisplays.Add(DwarfStatus.Create(expanded, "dwarf" + p));
             }
         }
 
@@ -39,7 +45,7 @@ namespace Calvabex.GemRush.Graphics
             {
                 teamScore += player.score;
             }
-            text.text = string.Format("{0}: turn {1}, round {2}, target {3}{4}",
+            GetComponent<Text>().text = string.Format("{0}: turn {1}, round {2}, target {3}{4}",
                 mode, gs.turnNum, gs.RoundNum, gs.targetScore,
                 mode == GameMode.Crisis ? ", team score " + teamScore : ""
                 );
@@ -57,7 +63,7 @@ namespace Calvabex.GemRush.Graphics
         {
             if (gs == null)
             {
-                text.text = "No game";
+                GetComponent<Text>().text = "No game";
                 viewpointPlayer.Set(null, null, false);
                 currentPlayer.Set(null, null, false);
                 foreach (var display in dwarfDisplays)
