@@ -17,6 +17,18 @@ namespace Calvabex.Custom
 
         public bool Open { get; private set; }
 
+        void Awake()
+        {
+            // The toggle is a child of the panel; a scene that wires its own keeps it.
+            if (forceUseWarpstone == null)
+            {
+                var toggleObject = new GameObject("forceUseWarpstone");
+                toggleObject.transform.SetParent(transform);
+                forceUseWarpstone = toggleObject.AddComponent<Toggle>();
+            }
+            forceUseWarpstone.onValueChanged.AddListener((bool on) => UpdateFromGameView(GameView.one));
+        }
+
         public void UpdateFromGameView(GameView view)
         {
             var gs = view.gameState;
@@ -35,18 +47,6 @@ namespace Calvabex.Custom
                 gs.CanDoOrder(payment) == OrderLegality.Legal ? "These cards pay for it" : "These cards don't pay for it",
                 useWarpstone ? " (using Warpstone)" : ""
                 );
-        }
-
-        /// <summary>
-        /// What a click on the Warpstone toggle does.
-        /// </summary>
-        public void ToggleWarpstone()
-        {
-            if (forceUseWarpstone != null)
-            {
-                forceUseWarpstone.isOn = !forceUseWarpstone.isOn;
-                UpdateFromGameView(GameView.one);
-            }
         }
     }
 }

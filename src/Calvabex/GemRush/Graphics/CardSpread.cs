@@ -45,9 +45,11 @@ namespace Calvabex.GemRush.Graphics
             {
                 if (FindID(card.id) == null)
                 {
-                    var cardObject = new GameObject("Card " + card.id);
+                    // Named so a typed line can reach it, e.g. "card12 Click".
+                    var cardObject = new GameObject("card" + card.id);
                     cardObject.transform.SetParent(transform);
                     var view = cardObject.AddComponent<CardView>();
+                    view.cardSpread = this;
                     view.Set(card, false);
                     views.Add(view);
                 }
@@ -84,18 +86,6 @@ namespace Calvabex.GemRush.Graphics
         public CardView FindID(int cardId)
         {
             return views.Find(view => view.card.id == cardId);
-        }
-
-        /// <summary>
-        /// What a click on the card with this id does.
-        /// </summary>
-        public void Click(int cardId)
-        {
-            var view = FindID(cardId);
-            if (view == null)
-                Debug.LogWarning("No card " + cardId + " in " + name);
-            else
-                spread.Click(view.gameObject);
         }
 
         public IEnumerator<CardView> GetEnumerator()

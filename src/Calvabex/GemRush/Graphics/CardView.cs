@@ -10,13 +10,22 @@ namespace Calvabex.GemRush.Graphics
     public class CardView : MonoBehaviour
     {
         public Card card;
+        public CardSpread cardSpread;
         public bool marked;
 
         public void Set(Card card, bool marked)
         {
             this.card = card;
             this.marked = marked;
-            GetComponent<Text>().text = (marked ? "* #" : "#") + card.id + " " + card;
+            GetComponent<Text>().text = (marked ? "* " : "") + card;
+        }
+
+        /// <summary>
+        /// What a click on the card does.
+        /// </summary>
+        public void Click()
+        {
+            cardSpread.spread.Click(gameObject);
         }
     }
 }

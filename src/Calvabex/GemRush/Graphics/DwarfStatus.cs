@@ -26,7 +26,7 @@ namespace Calvabex.GemRush.Graphics
             var statusObject = new GameObject(name);
             statusObject.transform.SetParent(parent);
             var status = statusObject.AddComponent<DwarfStatus>();
-            var handObject = new GameObject(name + " hand");
+            var handObject = new GameObject(name + "Hand");
             handObject.transform.SetParent(statusObject.transform);
             status.hand = handObject.AddComponent<CardSpread>();
             return status;

@@ -57,7 +57,7 @@ namespace Calvabex.GemRush.Graphics
             }
             if (!rooms.TryGetValue(loc, out roomText))
             {
-                roomText = NewChild("Room " + loc, loc);
+                roomText = NewChild("room" + loc, loc);
                 rooms[loc] = roomText;
             }
             roomText.text = RoomLine(loc, room);
@@ -75,7 +75,7 @@ namespace Calvabex.GemRush.Graphics
         private string RoomLine(Loc loc, IRoom room)
         {
             var line = new StringBuilder();
-            line.Append(loc).Append(' ').Append(room.Name);
+            line.Append(room.Name);
             if (room.Tile.ability != null)
                 line.Append(" [").Append(room.Tile.abilityCost).Append(" ability]");
             foreach (Direction dir in EnumUtil.GetValues<Direction>())
@@ -113,7 +113,7 @@ namespace Calvabex.GemRush.Graphics
             gameState = view.gameState;
             foreach (var player in gameState.players)
             {
-                pawns[player.colorGem] = NewChild(player.colorGem + " dwarf", player.Loc);
+                pawns[player.colorGem] = NewChild("pawn" + player.playerNum, player.Loc);
             }
             UpdateAllPawnPositions(gameState);
         }
@@ -143,8 +143,8 @@ namespace Calvabex.GemRush.Graphics
             if (player == null || !pawns.TryGetValue(colour, out pawn))
                 return;
             ((RectTransform)pawn.transform).anchoredPosition = new Vector2(loc.x * cellSize, loc.y * cellSize);
-            pawn.text = string.Format("{0} dwarf (player {1}) at {2}{3}{4}",
-                colour.Name(), player.playerNum, player.Loc,
+            pawn.text = string.Format("{0} dwarf at {1}{2}{3}",
+                colour.Name(), player.Loc,
                 loc != player.Loc ? ", heading to " + loc : "",
                 pawnsClickable && player.playerNum != gs.currentPlayerNum ? " [click to swap]" : ""
                 );
