@@ -171,6 +171,12 @@ public static class IEnumerableExt
     // Reservoir-like sampling is more efficient when the number sampled is much smaller than the number of probable results.
     public static T[] SelectRandom<T>(this IEnumerable<T> collection, Random random, int count = 1)
     { return collection.SelectRandom<T>((SysIRand)random, count); }
+
+    /// <summary>
+    /// Without a generator the game's shared one (Unity's) is used.
+    /// </summary>
+    public static T[] SelectRandom<T>(this IEnumerable<T> collection, int count)
+    { return collection.SelectRandom<T>(UnityIRand.Instance, count); }
     
     /// <summary>
     /// Yields every combination of the given length in source order; the collection is enumerated

@@ -8,5 +8,12 @@ namespace Calvabex.Custom
     /// </summary>
     public class PauseMenu : HideActive
     {
+        /// <summary>
+        /// The menu starts hidden.
+        /// </summary>
+        public PauseMenu()
+        {
+            hideOnStart = true;
+        }
     }
 }
