@@ -17,7 +17,8 @@ namespace Calvabex.GemRush.Graphics
         {
             this.card = card;
             this.marked = marked;
-            GetComponent<Text>().text = (marked ? "* " : "") + card;
+            // The spread's name says whose hand it is.
+            GetComponent<Text>().text = (marked ? "* " : "") + card + " in " + cardSpread.name;
         }
 
         /// <summary>
