@@ -24,11 +24,15 @@ namespace Calvabex.Custom
 
         public void UpdateFromGameView(GameView view)
         {
-            var gs = view.gameState;
-            bool open = gs != null && gs.subseq != null && gs.subseqPhase == SubseqPhase.Name;
+            bool open = Naming(view.gameState);
             gameObject.SetActive(open);
             if (open)
                 SyncGems(view);
+        }
+
+        private static bool Naming(GameState gs)
+        {
+            return gs != null && gs.subseq != null && gs.subseqPhase == SubseqPhase.Name;
         }
 
         /// <summary>
@@ -37,7 +41,7 @@ namespace Calvabex.Custom
         public void Select(Gem gem)
         {
             var view = GameView.one;
-            if (view.ClientHasControl)
+            if (view.ClientHasControl && Naming(view.gameState))
             {
                 var named = view.gameState.namedGems.ToList();
                 if (!named.Remove(gem))
@@ -52,7 +56,7 @@ namespace Calvabex.Custom
         public void Confirm()
         {
             var view = GameView.one;
-            if (view.ClientHasControl)
+            if (view.ClientHasControl && Naming(view.gameState))
             {
                 view.TryOrder(new Order(OrderType.NameGems, view.gameState.namedGems.Cast<int>()));
             }
