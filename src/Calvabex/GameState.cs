@@ -502,7 +502,7 @@ public class GameState {
 			}
 			// The starting room must be a surface tile. Tunnel tiles make the start move along the
 			// initial connection and draw another tile.
-			if (startingRoom.Tile.tunnel != TunnelState.Surface) {
+			if (startingRoom.Tile.tunnel != Tunnel.None) {
 				var newLoc = map.GoFrom (initialConnectionRoot, initialConnectionDir, true);
 				if (newLoc != null) {
 					startingLocation = (Loc)newLoc;
@@ -942,7 +942,7 @@ public class GameState {
 		var room = map[destination];
 		// Tunnel rooms cannot be chosen as a destination. Empty locations are allowed so the
 		// player can aim at spots to build toward.
-		if (room != null && room.Tile.tunnel != TunnelState.Surface) {
+		if (room != null && room.Tile.tunnel != Tunnel.None) {
 			return OrderLegality.Tunnel;
 		}
 		if (!onlyCheckLegality) {
