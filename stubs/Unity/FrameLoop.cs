@@ -16,6 +16,9 @@ namespace UnityEngine
         /// <summary>Set by Application.Quit(); whoever drives the loop stops stepping.</summary>
         public static bool QuitRequested;
 
+        /// <summary>True while Step runs: a coroutine yielding then resumes next frame, between frames in the next one.</summary>
+        internal static bool inStep;
+
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>
@@ -24,40 +27,48 @@ namespace UnityEngine
         /// </summary>
         public static void Step()
         {
-            Time.deltaTime = timeStep;
-            Rewired.ReInput.players.BeginFrame();
+            inStep = true;
+            try
+            {
+                Time.deltaTime = timeStep;
+                Rewired.ReInput.players.BeginFrame();
 
-            MonoBehaviour[] pending;
-            while ((pending = Behaviours().Where(b => !b.awoken && b.gameObject.activeInHierarchy).ToArray()).Length > 0)
-                foreach (MonoBehaviour b in pending)
-                {
-                    if (b.awoken || !b.gameObject.activeInHierarchy)
-                        continue;
-                    b.awoken = true;
-                    Send(b, "Awake");
-                    if (b.isActiveAndEnabled)
-                        Send(b, "OnEnable");
-                }
+                MonoBehaviour[] pending;
+                while ((pending = Behaviours().Where(b => !b.awoken && b.gameObject.activeInHierarchy).ToArray()).Length > 0)
+                    foreach (MonoBehaviour b in pending)
+                    {
+                        if (b.awoken || !b.gameObject.activeInHierarchy)
+                            continue;
+                        b.awoken = true;
+                        Send(b, "Awake");
+                        if (b.isActiveAndEnabled)
+                            Send(b, "OnEnable");
+                    }
 
-            foreach (MonoBehaviour b in Behaviours())
-                if (b.awoken && !b.started && b.isActiveAndEnabled)
-                {
-                    b.started = true;
-                    Send(b, "Start");
-                }
+                foreach (MonoBehaviour b in Behaviours())
+                    if (b.awoken && !b.started && b.isActiveAndEnabled)
+                    {
+                        b.started = true;
+                        Send(b, "Start");
+                    }
 
-            foreach (MonoBehaviour b in Behaviours())
-                if (b.started && b.isActiveAndEnabled)
-                    Send(b, "Update");
+                foreach (MonoBehaviour b in Behaviours())
+                    if (b.started && b.isActiveAndEnabled)
+                        Send(b, "Update");
 
-            foreach (MonoBehaviour b in Behaviours())
-                if (b.gameObject.activeInHierarchy)
-                    b.RunCoroutines();
+                foreach (MonoBehaviour b in Behaviours())
+                    if (b.gameObject.activeInHierarchy)
+                        b.RunCoroutines();
 
-            LeanTween.Advance(timeStep);
+                LeanTween.Advance(timeStep);
 
-            Rewired.ReInput.players.EndFrame();
-            Time.Advance(timeStep);
+                Rewired.ReInput.players.EndFrame();
+                Time.Advance(timeStep);
+            }
+            finally
+            {
+                inStep = false;
+            }
         }
 
         public static void Run(int frames)

@@ -352,7 +352,7 @@ namespace UnityEngine
                 return;
             }
             object current = routine.Current;
-            resumeFrame = Time.frameCount + 1;
+            resumeFrame = Time.frameCount + (FrameLoop.inStep ? 1 : 0);
             resumeTime = 0;
             waitingFor = null;
             if (current is WaitForSeconds wait)
