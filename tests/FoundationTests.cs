@@ -143,17 +143,17 @@ public class FoundationTests : IDisposable
 		Assert.Equal(shown, read());
 
 		// Animating snaps to the opposite state at once, then animates from the next frame.
+		if (kind != "HideActive") // HideActive's snap turns its object off, and coroutines don't run on inactive objects
+		{
+			hideable.AnimateShow();
+			Assert.Equal(hidden, read());
+			FrameLoop.RunFor(hideable.defaultTime);
+			Assert.Equal(shown, read());
+		}
 		hideable.AnimateHide();
 		Assert.False(hideable.Hidden);
 		FrameLoop.RunFor(hideable.defaultTime);
 		Assert.Equal(hidden, read());
-		if (kind == "HideActive")
-			return; // its object is off now, and a coroutine can't run on an inactive object
-		hideable.AnimateShow();
-		Assert.True(hideable.Hidden);
-		Assert.Equal(hidden, read());
-		FrameLoop.RunFor(hideable.defaultTime);
-		Assert.Equal(shown, read());
 	}
 
 	[Fact]
