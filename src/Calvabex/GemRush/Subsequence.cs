@@ -65,7 +65,44 @@ public class Subsequence {
 		case SubseqType.Choose:
 		case SubseqType.DigChoose:
 		case SubseqType.Rule:
+		case SubseqType.ChooseName:
+		case SubseqType.ReorderTiles:
 			EnterDraw (gs);
+			break;
+		case SubseqType.NameRule:
+		case SubseqType.NameDig:
+			// Gems are named before any card is seen.
+			gs.subseqPhase = SubseqPhase.Name;
+			break;
+		case SubseqType.FromDiscard:
+			if (FromDiscardCount (gs) > 0) {
+				gs.subseqPhase = SubseqPhase.ConfirmDraw;
+			} else {
+				Finish (gs, null);
+			}
+			break;
+		case SubseqType.CopyAbility:
+		case SubseqType.DestroyRoom:
+			gs.subseqPhase = SubseqPhase.Choose;
+			break;
+		case SubseqType.Portal:
+		case SubseqType.MineCart:
+			gs.subseqPhase = SubseqPhase.Warp;
+			break;
+		case SubseqType.SwapPlaces:
+			gs.subseqPhase = SubseqPhase.Swap;
+			break;
+		case SubseqType.MysticElevator:
+			gs.subseqPhase = SubseqPhase.MysticElevator;
+			break;
+		case SubseqType.RefillMovement:
+			gs.movesRemaining = Math.Max (gs.movesRemaining, drawAmount);
+			Finish (gs, null);
+			break;
+		case SubseqType.PatienceVein:
+			// The hand limit is lifted until the next discard check.
+			gs.CurrentPlayer.patience = true;
+			Finish (gs, null);
 			break;
 		default:
 			throw new NotImplementedException ("Unrecognized subsequence type: " + drawType);
@@ -100,6 +137,16 @@ public class Subsequence {
 				return Discard (gs, order.args, onlyCheckLegality);
 			}
 			break;
+		case SubseqPhase.Name:
+			if (order.type == OrderType.NameGems || order.type == OrderType.ConsiderNames) {
+				return NameGems (gs, order.args, order.type == OrderType.ConsiderNames, onlyCheckLegality);
+			}
+			break;
+		case SubseqPhase.ConfirmDraw:
+			if (order.type == OrderType.ChooseCard) {
+				return TakeFromDiscard (gs, order.args, onlyCheckLegality);
+			}
+			break;
 		case SubseqPhase.Choose:
 			switch (drawType) {
 			case SubseqType.BuildRoom:
@@ -107,11 +154,43 @@ public class Subsequence {
 					return PlaceRoom (gs, order.args, onlyCheckLegality);
 				}
 				break;
+			case SubseqType.ReorderTiles:
+				if (order.type == OrderType.ChooseCard) {
+					return ReorderTiles (gs, order.args, onlyCheckLegality);
+				}
+				break;
+			case SubseqType.CopyAbility:
+				if (order.type == OrderType.ChooseLocation) {
+					return CopyAbility (gs, order.args, onlyCheckLegality);
+				}
+				break;
+			case SubseqType.DestroyRoom:
+				if (order.type == OrderType.ChooseLocation) {
+					return DestroyRoom (gs, order.args, onlyCheckLegality);
+				}
+				break;
 			default:
 				if (order.type == OrderType.ChooseCard) {
 					return ChooseFoundCards (gs, order.args, onlyCheckLegality);
 				}
 				break;
+			}
+			break;
+		case SubseqPhase.Warp:
+			if (order.type == OrderType.ChooseLocation) {
+				return Warp (gs, order.args, onlyCheckLegality);
+			}
+			break;
+		case SubseqPhase.Swap:
+			if (order.type == OrderType.ChoosePlayer) {
+				return SwapPlaces (gs, order.args, onlyCheckLegality);
+			}
+			break;
+		case SubseqPhase.MysticElevator:
+			if (order.type == OrderType.ChooseLocation) {
+				return ChooseElevatorSite (gs, order.args, onlyCheckLegality);
+			} else if (order.type == OrderType.ChooseRotation) {
+				return MoveElevator (gs, order.args, onlyCheckLegality);
 			}
 			break;
 		}
@@ -291,6 +370,15 @@ public class Subsequence {
 	/// Points, then the next link of the chain, or Done.
 	/// </summary>
 	private void Finish (GameState gs, IEnumerable<Card> cardsGained) {
+		ApplyPoints (gs, cardsGained);
+		if (chain != null) {
+			gs.StartSubseq (chain);
+		} else {
+			gs.subseqPhase = SubseqPhase.Done;
+		}
+	}
+
+	private void ApplyPoints (GameState gs, IEnumerable<Card> cardsGained) {
 		switch (points) {
 		case PointEffect.None:
 			break;
@@ -306,11 +394,6 @@ public class Subsequence {
 		default:
 			gs.CurrentPlayer.AddPoints ((int)points);
 			break;
-		}
-		if (chain != null) {
-			gs.StartSubseq (chain);
-		} else {
-			gs.subseqPhase = SubseqPhase.Done;
 		}
 	}
 
@@ -461,15 +544,20 @@ public class Subsequence {
 		default:
 			gs.gemFound.AddRange (drawn);
 			gs.ReportCardsMoved (cardIDs, CardLocation.DrawPile, CardLocation.Revealed);
-			if (IsDig) {
+			if (drawType == SubseqType.ChooseName) {
+				// The player names gems having seen the cards.
+				gs.subseqPhase = SubseqPhase.Name;
+			} else if (IsDig) {
 				var misses = gs.gemFound.Where (card => !Matches (card, gs)).ToList ();
 				if (misses.Count > 0) {
 					gs.gemFound.RemoveAll (card => misses.Contains (card));
 					gs.gemDiscard.AddRange (misses);
 					gs.ReportCardsMoved (misses.Select (card => card.id).ToList (), CardLocation.Revealed, CardLocation.DiscardPile);
 				}
+				Resolve (gs);
+			} else {
+				Resolve (gs);
 			}
-			Resolve (gs);
 			break;
 		}
 		return OrderLegality.Legal;
@@ -648,6 +736,275 @@ public class Subsequence {
 			if (gs.trackAchievements) {
 				gs.lastBuiltLoc = site;
 			}
+			Finish (gs, null);
+		}
+		return OrderLegality.Legal;
+	}
+
+	/// <summary>
+	/// NameGems names exactly gemsToName distinct gems and moves on; ConsiderNames (up to that many)
+	/// only shows them while the player decides.
+	/// </summary>
+	private OrderLegality NameGems (GameState gs, int[] gemIDs, bool onlyConsidering, bool onlyCheckLegality) {
+		if (gemIDs.Length < gemsToName && !onlyConsidering) {
+			return OrderLegality.TooFewChoices;
+		} else if (gemIDs.Length > gemsToName) {
+			return OrderLegality.TooManyChoices;
+		}
+		if (gemIDs.Any (id => id < 0 || id >= Gems.AllCount)) {
+			return OrderLegality.InvalidTarget;
+		}
+		if (gemIDs.Distinct ().Count () < gemIDs.Length) {
+			return OrderLegality.DuplicateChoice;
+		}
+		if (!onlyCheckLegality) {
+			gs.namedGems = gemIDs.Select (id => (Gem)id).ToArray ();
+			if (!onlyConsidering) {
+				if (drawType == SubseqType.ChooseName) {
+					Resolve (gs);
+				} else {
+					EnterDraw (gs);
+				}
+			}
+		}
+		return OrderLegality.Legal;
+	}
+
+	private int FromDiscardCount (GameState gs) {
+		return Math.Min (BaseAmount (gs), gs.gemDiscard.Count);
+	}
+
+	/// <summary>
+	/// No ids takes the latest discards; otherwise the ids pick the cards from the discard pile.
+	/// </summary>
+	private OrderLegality TakeFromDiscard (GameState gs, int[] cardIDs, bool onlyCheckLegality) {
+		int count = FromDiscardCount (gs);
+		if (cardIDs.Length == 0) {
+			cardIDs = gs.gemDiscard.Skip (gs.gemDiscard.Count - count).Select (card => card.id).ToArray ();
+		}
+		if (!gs.gemDiscard.ContainsIDs (cardIDs)) {
+			return OrderLegality.CardMissing;
+		}
+		if (cardIDs.Distinct ().Count () < cardIDs.Length) {
+			return OrderLegality.DuplicateChoice;
+		}
+		if (cardIDs.Length < count) {
+			return OrderLegality.TooFewChoices;
+		} else if (cardIDs.Length > count) {
+			return OrderLegality.TooManyChoices;
+		}
+		if (!onlyCheckLegality) {
+			var taken = gs.gemDiscard.RemoveIDs (cardIDs).ToList ();
+			gs.CurrentPlayer.hand.AddRange (taken);
+			gs.ReportCardsMoved (cardIDs, CardLocation.DiscardPile, CardLocations.HandOfPlayer (gs.currentPlayerNum));
+			Finish (gs, taken);
+		}
+		return OrderLegality.Legal;
+	}
+
+	/// <summary>
+	/// The drawn tiles go back on top of the stack, the first listed on top; no ids keeps the order
+	/// they were drawn in.
+	/// </summary>
+	private OrderLegality ReorderTiles (GameState gs, int[] tileIDs, bool onlyCheckLegality) {
+		if (tileIDs.Length == 0) {
+			tileIDs = gs.tilesFound.Select (tile => tile.id).ToArray ();
+		}
+		var tiles = new List<RoomTile> ();
+		foreach (var id in tileIDs) {
+			var tile = gs.tilesFound.Find (t => t.id == id && !tiles.Contains (t));
+			if (tile == null) {
+				return tiles.Any (t => t.id == id) ? OrderLegality.DuplicateChoice : OrderLegality.CardMissing;
+			}
+			tiles.Add (tile);
+		}
+		if (tiles.Count < gs.tilesFound.Count) {
+			return OrderLegality.TooFewChoices;
+		}
+		if (!onlyCheckLegality) {
+			tiles.Reverse ();
+			gs.tileStack.AddRange (tiles);
+			gs.tilesFound.Clear ();
+			Finish (gs, null);
+		}
+		return OrderLegality.Legal;
+	}
+
+	/// <summary>
+	/// Runs the ability of a room where another player stands, in place of this one's chain; the
+	/// copied room's cost is not charged.
+	/// </summary>
+	private OrderLegality CopyAbility (GameState gs, int[] args, bool onlyCheckLegality) {
+		if (args.Length < 2) {
+			return OrderLegality.InvalidArgCount;
+		}
+		var loc = new Loc (args [0], args [1]);
+		var room = gs.map [loc];
+		if (room == null) {
+			return OrderLegality.NoRoom;
+		}
+		var ability = room.Tile.ability;
+		if (ability == null) {
+			return OrderLegality.MustHaveAbility;
+		}
+		if (!gs.players.Any (player => player.Loc == loc && player != gs.CurrentPlayer)) {
+			return OrderLegality.MustHavePlayer;
+		}
+		if (ability.drawType == SubseqType.CopyAbility || ability.drawType == SubseqType.MysticElevator) {
+			return OrderLegality.InvalidTarget;
+		}
+		if (!onlyCheckLegality) {
+			ApplyPoints (gs, null);
+			gs.StartSubseq (ability);
+		}
+		return OrderLegality.Legal;
+	}
+
+	/// <summary>
+	/// Takes an empty room out of the mine; its tile leaves play.
+	/// </summary>
+	private OrderLegality DestroyRoom (GameState gs, int[] args, bool onlyCheckLegality) {
+		if (args.Length < 2) {
+			return OrderLegality.InvalidArgCount;
+		}
+		var loc = new Loc (args [0], args [1]);
+		var room = gs.map [loc];
+		if (room == null) {
+			return OrderLegality.NoRoom;
+		}
+		if (room.Tile.tunnel != Tunnel.None) {
+			return OrderLegality.Tunnel;
+		}
+		if (gs.players.Any (player => player.Loc == loc)) {
+			return OrderLegality.MustBeEmpty;
+		}
+		if (!onlyCheckLegality) {
+			gs.map [loc] = null;
+			gs.map.CalculateDistancesFrom (gs.CurrentPlayer.Loc);
+			Finish (gs, null);
+		}
+		return OrderLegality.Legal;
+	}
+
+	/// <summary>
+	/// Portal and Mine Cart. In Move the room paid for the walk (GameState.UseRoom), so the moves
+	/// to the destination are charged here; the distances already count the jump. After the action
+	/// the ride is free.
+	/// </summary>
+	private OrderLegality Warp (GameState gs, int[] args, bool onlyCheckLegality) {
+		if (args.Length < 2) {
+			return OrderLegality.InvalidArgCount;
+		}
+		var loc = new Loc (args [0], args [1]);
+		var room = gs.map [loc];
+		if (room == null) {
+			return OrderLegality.NoRoom;
+		}
+		if (room.Tile.tunnel != Tunnel.None) {
+			return OrderLegality.Tunnel;
+		}
+		if (drawType == SubseqType.MineCart && !room.IsMineCart ()) {
+			return OrderLegality.InvalidTarget;
+		}
+		bool paysMoves = gs.Phase == TurnPhase.Move;
+		if (paysMoves && room.distFromPlayer < 0) {
+			return OrderLegality.NoPath;
+		}
+		if (paysMoves && room.distFromPlayer > gs.movesRemaining) {
+			return OrderLegality.MovementInsufficient;
+		}
+		if (!onlyCheckLegality) {
+			if (paysMoves) {
+				gs.movesRemaining -= room.distFromPlayer;
+			}
+			MoveCurrentPlayer (gs, loc);
+			if (gs.trackAchievements) {
+				gs.roomsEnteredThisTurn.Add (room);
+			}
+			Finish (gs, null);
+		}
+		return OrderLegality.Legal;
+	}
+
+	private void MoveCurrentPlayer (GameState gs, Loc loc) {
+		gs.CurrentPlayer.Loc = loc;
+		gs.tentativeMove = loc;
+		gs.map.CalculateDistancesFrom (loc);
+	}
+
+	private OrderLegality SwapPlaces (GameState gs, int[] args, bool onlyCheckLegality) {
+		if (args.Length < 1) {
+			return OrderLegality.InvalidArgCount;
+		}
+		int playerNum = args [0];
+		if (playerNum < 0 || playerNum >= gs.players.Count || playerNum == gs.currentPlayerNum) {
+			return OrderLegality.InvalidTarget;
+		}
+		if (!onlyCheckLegality) {
+			var other = gs.players [playerNum];
+			var ownLoc = gs.CurrentPlayer.Loc;
+			MoveCurrentPlayer (gs, other.Loc);
+			other.Loc = ownLoc;
+			Finish (gs, null);
+		}
+		return OrderLegality.Legal;
+	}
+
+	/// <summary>
+	/// The mine as it is without the elevator the current player stands in.
+	/// </summary>
+	private Map MapWithoutElevator (GameState gs) {
+		var map = new Map (gs.map);
+		map [gs.CurrentPlayer.Loc] = null;
+		return map;
+	}
+
+	/// <summary>
+	/// Picks (or picks again) the empty site the elevator is to move to.
+	/// </summary>
+	private OrderLegality ChooseElevatorSite (GameState gs, int[] args, bool onlyCheckLegality) {
+		if (args.Length < 2) {
+			return OrderLegality.InvalidArgCount;
+		}
+		var site = new Loc (args [0], args [1]);
+		if (gs.map [site] != null) {
+			return OrderLegality.MustBeEmpty;
+		}
+		if (!MapWithoutElevator (gs).AllBuildSites ().Contains (site)) {
+			return OrderLegality.InvalidTarget;
+		}
+		if (!onlyCheckLegality) {
+			gs.tentativeMove = site;
+		}
+		return OrderLegality.Legal;
+	}
+
+	/// <summary>
+	/// Moves the elevator, and everyone in it, to the chosen site in a rotation that gives it a
+	/// door joined to a room there.
+	/// </summary>
+	private OrderLegality MoveElevator (GameState gs, int[] args, bool onlyCheckLegality) {
+		if (args.Length < 1) {
+			return OrderLegality.InvalidArgCount;
+		}
+		var from = gs.CurrentPlayer.Loc;
+		var site = gs.tentativeMove;
+		int rotation = args [0];
+		if (rotation < 0 || rotation >= Directions.directionCount || site == from) {
+			return OrderLegality.InvalidTarget;
+		}
+		var room = new Room (gs.map [from].Tile, rotation);
+		var map = MapWithoutElevator (gs);
+		if (!EnumUtil.GetValues<Direction> ().Any (dir => room.GetDoor (dir) != null && map.HasEntranceFrom (site, dir))) {
+			return OrderLegality.NeedReverseDoor;
+		}
+		if (!onlyCheckLegality) {
+			gs.map [from] = null;
+			gs.map [site] = room;
+			foreach (var player in gs.players.Where (player => player.Loc == from && player != gs.CurrentPlayer)) {
+				player.Loc = site;
+			}
+			MoveCurrentPlayer (gs, site);
 			Finish (gs, null);
 		}
 		return OrderLegality.Legal;
