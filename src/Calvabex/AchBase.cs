@@ -72,6 +72,9 @@ namespace Calvabex
         }
 
         public virtual bool ProgressVisible { get { return true; } }
+        public virtual int MaxProgress { get { return RequiredProgress; } }
+        public virtual bool UseProgress { get { return ProgressVisible; } }
+        public virtual bool Check(int progress) { return progress >= RequiredProgress; }
 
         /// <summary>
         /// An unavailable achievement ignores progress, and its tiers get none either. Each tier

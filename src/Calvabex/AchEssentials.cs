@@ -223,11 +223,18 @@ public interface IAchievement
 	bool Complete { get; }
 	
 	// Alternate tiers of this achievement, if any.
-	IList<IAchievement> Tiers { get; }
+	List<IAchievement> Tiers { get; }
+	// The progress at which it completes, raising OnCompleted.
+	int RequiredProgress { get; }
+	event Action<IAchievement> OnCompleted;
 
 	/*  PROGRESS  */
 	
 	// Updates the last backed-up progress.
-	void LoadProgress (int progress, bool notifyIfThresholdReached);
+	void LoadProgress (int progress, bool takeHigher);
+	void NoteProgress (int amount);
+	void CheckCompleteness ();
+	// Returns the problems found with the codes it refers to, or an empty string.
+	string CheckReferences ();
 }
 }
