@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Calvabex;
+using UnityEngine;
+using Xunit;
+
+// The achievement table and AchMgrMono as the scene starts it; progress is kept in PlayerPrefs under a temp folder.
+public class AchievementTests : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "ach-tests-" + Guid.NewGuid().ToString("N"));
+    readonly List<string> warnings = new List<string>();
+    readonly List<string> completed = new List<string>();
+    readonly List<string> progressed = new List<string>();
+
+    public AchievementTests()
+    {
+        FrameLoop.Reset();
+        Application.persistentDataPath = Directory.CreateDirectory(folder).FullName;
+        Application.logMessageReceived += OnLog;
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        FrameLoop.Reset();
+        Directory.Delete(folder, true);
+    }
+
+    void OnLog(string condition, string stackTrace, LogType type)
+    {
+        if (type != LogType.Log) warnings.Add(condition);
+    }
+
+    // A new AchMgrMono in the scene, after its first frame; its manager's events are recorded.
+    AchievementManager StartAchievements(string path = null)
+    {
+        var mono = new GameObject("Achievements").AddComponent<AchMgrMono>();
+        if (path != null) mono.path = path;
+        FrameLoop.Step();
+        mono.achMgr.OnAchievementCompleted += a => completed.Add(a.Code);
+        mono.achMgr.OnAchievementProgressed += a => progressed.Add(a.Code);
+        return mono.achMgr;
+    }
+
+    static AchMgrMono Mono() { return UnityEngine.Object.FindObjectOfType<AchMgrMono>(); }
+
+    // A manager with no loaders, its table given row by row; returns the load's warnings.
+    static string Load(AchievementManager mgr, params string[] rows)
+    {
+        return mgr.LoadDefinitionsFromString("Code,Name,Value,Type,Required,Special,Picture,Text,CompName,CompPic,CompText,"
+            + "LockedName,LockedPic,LockedText,HiddenUnless,LockedUnless\n" + string.Join("\n", rows));
+    }
+
+    [Fact]
+    public void ShippedTableLoadsEveryCodeTheGameNotesWithoutWarnings()
+    {
+        var mgr = StartAchievements();
+
+        Assert.Empty(warnings);
+        Assert.Equal("Guest", mgr.Profile.Name);
+        var noted = ("fobla foste fpuri fimpr fharm fprep fdupl fconc fdeco fexca fperm ftran points fdivi turnscore turn1 "
+            + "fast15_5 fast20_6 fast20_7 fcont fprest fpres fcaff fconj fevoc fspec olgames rush criscore crisis p1 p2 p3 p4 p5 p6 p7").Split(' ');
+        Assert.All(noted, code => Assert.NotNull(mgr[code]));
+        Assert.Contains(mgr, a => a is AchTier);
+        Assert.Contains(mgr, a => a is AchCollection);
+    }
+
+    [Fact]
+    public void BadRowsAreReportedAndTheGoodRowsKept()
+    {
+        var mgr = new AchievementManager();
+        string result = Load(mgr, "a,A,10,binary,1,,,,,,,,,,,", "odd,Odd,10,bogus,1,,,,,,,,,,,",
+            "a,Again,10,ticker,5,,,,,,,,,,,", "early,Early,10,tier,9,late,,,,,,,,,,", "late,Late,10,ticker,3,,,,,,,,,,,");
+
+        Assert.Contains("Row 2 uses unrecognized achievement type: bogus", result);
+        Assert.Contains("Row 3 uses a code that was already used: a", result);
+        Assert.Contains("Row 4 has invalid base code: late", result);
+        Assert.Equal(new[] { "a", "late" }, mgr.Select(a => a.Code));
+        Assert.IsType<AchBinary>(mgr["a"]);
+    }
+
+    [Fact]
+    public void NotingProgressRaisesProgressAndCompletesOnce()
+    {
+        var mgr = StartAchievements();
+
+        mgr.NoteProgress("fobla", 2);
+        Assert.Equal(new[] { "fobla" }, progressed);
+        Assert.Empty(completed);
+
+        mgr.NoteProgress("fobla", 3);
+        mgr.NoteProgress("fobla", 1);
+        mgr.NoteProgress("fobla", 4);
+
+        Assert.Equal(4, mgr["fobla"].Progress);
+        Assert.Equal(new[] { "fobla", "fobla", "fobla" }, progressed);
+        Assert.Equal(new[] { "fobla" }, completed);
+    }
+
+    [Fact]
+    public void TiersAndCollectionCompleteFromTheirSources()
+    {
+        var mgr = StartAchievements();
+
+        mgr.NoteProgress("points", 450);
+        mgr.NoteProgress("points", 150);
+        for (int players = 1; players <= 7; players++)
+            mgr.NoteProgress("p" + players, 1);
+
+        Assert.Equal(600, mgr["points2"].Progress);
+        Assert.False(mgr["points3"].Complete);
+        Assert.Equal(7, mgr["pall"].Progress);
+        Assert.Equal(new[] { "points", "points2", "p1", "p2", "p3", "p4", "p5", "p6", "p7", "pall" }, completed);
+    }
+
+    [Fact]
+    public void RequirementsChangeVisibilityAndAvailability()
+    {
+        var mgr = new AchievementManager();
+        Load(mgr, "key,Key,0,binary,1,,,,,,,,,,,", "door,Door,0,binary,1,,,,,,,,,,,", "vault,Vault,0,ticker,2,,,,,,,,,,key,!door");
+        var vault = (AchBase)mgr["vault"];
+
+        Assert.False(vault.Visible);
+        mgr.NoteProgress("key");
+        Assert.True(vault.Visible);
+
+        mgr.NoteProgress("vault");
+        mgr.NoteProgress("door");
+        mgr.NoteProgress("vault");
+        Assert.False(vault.Available);
+        Assert.Equal(1, vault.Progress);
+    }
+
+    [Fact]
+    public void SavedProgressIsRestoredWithoutAnnouncingCompletions()
+    {
+        var mgr = StartAchievements();
+        mgr.NoteProgress("points", 120);
+        mgr.NoteProgress("p3", 1);
+        Mono().SaveAchievements();
+        FrameLoop.Reset();
+        completed.Clear();
+
+        mgr = StartAchievements();
+        mgr.LoadProfile(mgr.DefaultProfile);
+        mgr.NoteProgress("p3", 1);
+
+        Assert.Equal(120, mgr["points"].Progress);
+        Assert.True(mgr["points"].Complete);
+        Assert.True(mgr["p3"].Complete);
+        Assert.Equal(1, mgr["pall"].Progress);
+        Assert.Empty(completed);
+    }
+
+    [Fact]
+    public void ResetAchievementsClearsProgressAndTheSave()
+    {
+        var mgr = StartAchievements();
+        mgr.NoteProgress("rush", 1);
+        Mono().SaveAchievements();
+
+        Mono().ResetAchievements();
+        Assert.False(mgr["rush"].Complete);
+        FrameLoop.Reset();
+
+        mgr = StartAchievements();
+        Assert.Equal(0, mgr["rush"].Progress);
+    }
+}
