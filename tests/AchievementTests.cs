@@ -72,12 +72,14 @@ public class AchievementTests : IDisposable
     {
         var mgr = new AchievementManager();
         string result = Load(mgr, "a,A,10,binary,1,,,,,,,,,,,", "odd,Odd,10,bogus,1,,,,,,,,,,,",
-            "a,Again,10,ticker,5,,,,,,,,,,,", "early,Early,10,tier,9,late,,,,,,,,,,", "late,Late,10,ticker,3,,,,,,,,,,,");
+            "a,Again,10,ticker,5,,,,,,,,,,,", "early,Early,10,tier,9,late,,,,,,,,,,", "late,Late,10,ticker,3,,,,,,,,,,,",
+            "set,Set,10,collection,2,a;ghost,,,,,,,,,,");
 
         Assert.Contains("Row 2 uses unrecognized achievement type: bogus", result);
         Assert.Contains("Row 3 uses a code that was already used: a", result);
         Assert.Contains("Row 4 has invalid base code: late", result);
-        Assert.Equal(new[] { "a", "late" }, mgr.Select(a => a.Code));
+        Assert.Contains("set has bad ref: ghost", result);
+        Assert.Equal(new[] { "a", "late", "set" }, mgr.Select(a => a.Code));
         Assert.IsType<AchBinary>(mgr["a"]);
     }
 
@@ -97,6 +99,21 @@ public class AchievementTests : IDisposable
         Assert.Equal(4, mgr["fobla"].Progress);
         Assert.Equal(new[] { "fobla", "fobla", "fobla" }, progressed);
         Assert.Equal(new[] { "fobla" }, completed);
+    }
+
+    [Fact]
+    public void TickersAddUpHighsKeepTheBestAndCapStopsAtTheRequiredAmount()
+    {
+        var mgr = new AchievementManager();
+        Load(mgr, "count,Count,0,ticker,3,,,,,,,,,,,", "capped,Capped,0,ticker,3,cap,,,,,,,,,,",
+            "best,Best,0,high,4,,,,,,,,,,,", "cappedbest,Capped best,0,high,4,cap,,,,,,,,,,");
+
+        foreach (int amount in new[] { 2, 5, 1 })
+            foreach (var ach in mgr)
+                mgr.NoteProgress(ach.Code, amount);
+
+        Assert.Equal(new[] { 8, 3, 5, 4 }, mgr.Select(a => a.Progress));
+        Assert.All(mgr, a => Assert.True(a.Complete));
     }
 
     [Fact]
@@ -152,6 +169,18 @@ public class AchievementTests : IDisposable
         Assert.True(mgr["p3"].Complete);
         Assert.Equal(1, mgr["pall"].Progress);
         Assert.Empty(completed);
+    }
+
+    [Fact]
+    public void UnreadableSavedProgressIsReportedAndTheProfileStillLoads()
+    {
+        PlayerPrefs.SetString("Achievements.Guest", "points:lots");
+
+        var mgr = StartAchievements();
+
+        Assert.Contains(warnings, w => w.Contains("Saved achievements of Guest are unreadable"));
+        Assert.False(mgr.LoadInProgress);
+        Assert.Equal(0, mgr["points"].Progress);
     }
 
     [Fact]

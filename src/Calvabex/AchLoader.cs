@@ -26,15 +26,9 @@ namespace Calvabex
     /// </summary>
     public class AchPrefsLoader : IAchLoader
     {
-        public string keyPrefix;
+        public string keyPrefix = "Achievements.";
         public AchSerializer serializer = new AchSerializer();
-        public int Priority { get; protected set; }
-
-        public AchPrefsLoader(string keyPrefix = "Achievements.", int priority = 0)
-        {
-            this.keyPrefix = keyPrefix;
-            Priority = priority;
-        }
+        public int Priority { get; set; }
 
         protected virtual string Key(IAchProfile profile) { return keyPrefix + profile.Name; }
 
