@@ -23,6 +23,12 @@ namespace Calvabex.GemRush
         protected List<Order> unsentOrders = new List<Order>(); // Local queue, in chronological order
         protected bool botStuck = false;
         protected bool botSkipped = false; // whether our bot thinking end event saw us STARTING to thinking
+        /// <summary>
+        /// The thread a bot thinks on when useThreadsForBots. Until it has ended, its callback may
+        /// still be filling inProgressOrders, so no order is replayed and no other think starts.
+        /// </summary>
+        private Thread botThread;
+        private bool BotThreadRunning { get { return botThread != null && botThread.IsAlive; } }
 
         // We use this to provide quick access to UI behavior
         public static GameView one;
@@ -2060,7 +2066,8 @@ namespace Calvabex.GemRush
             // one per replayIntervalPref seconds after the last order.
             if (HasFocus || networkManager.PlayingNetGame)
             {
-                if (inProgressOrders.Count > 0 && Time.realtimeSinceStartup > lastOrderTimestamp + replayIntervalPref.Value)
+                if (inProgressOrders.Count > 0 && Time.realtimeSinceStartup > lastOrderTimestamp + replayIntervalPref.Value
+                    && !BotThreadRunning)
                 {
                     // The demo loop also waits for card animations so that viewers can follow each
                     // move.
@@ -2137,18 +2144,18 @@ namespace Calvabex.GemRush
                         {
                             errorMessage.ShowMessage("Couldn't locate bot for current player");
                         }
-                        else if (!bot.Thinking)
+                        else if (!bot.Thinking && !BotThreadRunning)
                         {
                             if (useThreadsForBots)
                             {
                                 // With threads, BeginThink and its callback run off the main
                                 // thread. The callback therefore only sets flags and fills the
                                 // queue; messages and UI work happen in Update.
-                                Thread t = new Thread(() =>
+                                botThread = new Thread(() =>
                                 {
                                     bot.BeginThink(gameState, 0, UponBotFinishedThinking);
                                 });
-                                t.Start();
+                                botThread.Start();
                             }
                             else
                             {
