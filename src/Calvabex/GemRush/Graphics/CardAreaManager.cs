@@ -60,8 +60,11 @@ namespace Calvabex.GemRush.Graphics
 
         public void MoveCards(IEnumerable<int> cardIDs, CardLocation from, CardLocation to, GameState gs)
         {
+            int count = cardIDs.Count();
+            if (count == 0)
+                return;
             GetComponent<Text>().text = string.Format("{0} card(s) moved from {1} to {2}",
-                cardIDs.Count(), PlaceName(from, gs), PlaceName(to, gs));
+                count, PlaceName(from, gs), PlaceName(to, gs));
             SyncPileSizes(gs);
             SyncTopDiscard(gs);
             AnimationFinishTime = Math.Max(AnimationFinishTime, Time.realtimeSinceStartup) + cardMoveTime;

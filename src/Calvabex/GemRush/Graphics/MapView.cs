@@ -233,11 +233,8 @@ namespace Calvabex.GemRush.Graphics
             {
                 if (gs.CanDoOrder(Order.RotateTile(rotation)) == OrderLegality.Legal)
                 {
-                    line.Append("\n  rotation ").Append(rotation).Append(':');
-                    foreach (var door in new Room(tile, rotation).Doors.Where(door => door != null))
-                    {
-                        line.Append(' ').Append(door.direction).Append(' ').Append(door.cost).Append(' ').Append(door.points).Append("pt");
-                    }
+                    line.Append("\n  rotation ").Append(rotation).Append(": ").Append(string.Join(", ",
+                        new Room(tile, rotation).Doors.Where(door => door != null).Select(door => door.direction + " " + door.cost + " " + door.points + "pt")));
                 }
             }
             return line.Length == 0 ? "; no rotation fits yet" : line.ToString();
