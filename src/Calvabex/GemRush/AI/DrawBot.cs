@@ -303,7 +303,7 @@ namespace Calvabex.GemRush.AI
 
             plan.rating += 100 * plan.pointsDelta;
             // Reaching the target score in score mode outweighs anything else this rating can add.
-            if (gs.mode == GameState.MODE_SCORE
+            if (gs.mode == GameMode.Rush
                 && plan.pointsDelta + gs.CurrentPlayer.score >= gs.targetScore)
                 plan.rating += 1000;
 
@@ -347,7 +347,7 @@ namespace Calvabex.GemRush.AI
             if (plan.pointsDelta > 0)
             {
                 plan.rating += 10;
-                if (gs.mode == GameState.MODE_SCORE
+                if (gs.mode == GameMode.Rush
                     && plan.pointsDelta + gs.CurrentPlayer.score >= gs.targetScore)
                     plan.rating += 1000;
             }
@@ -782,7 +782,7 @@ namespace Calvabex.GemRush.AI
             // Tunnel rooms are skipped, so no plan builds from them.
             foreach (KeyValuePair<Loc, IRoom> pair in gs.map)
             {
-                if (pair.Value.Tile.tunnel != RoomTunnel.None)
+                if (pair.Value.Tile.tunnel != Tunnel.None)
                     continue;
 
                 IEnumerable<PlanType> doorStuff = BuildOptionsForLocation(pair.Key, gs, cardCombos, maxUsableCards, true);
@@ -874,7 +874,7 @@ namespace Calvabex.GemRush.AI
                 if (pair.Value == null)
                     continue;
 
-                if (pair.Value.Tile.tunnel != RoomTunnel.None)
+                if (pair.Value.Tile.tunnel != Tunnel.None)
                     continue;
 
                 PlanType moveToPlan = new PlanType();
@@ -1306,7 +1306,7 @@ namespace Calvabex.GemRush.AI
                     case SubseqType.Portal:
                         // Create a list of all discovered, non-tunnel rooms.
                         IEnumerable<KeyValuePair<Loc, IRoom>> candidateRooms = gs.map.Where((pair) =>
-                               pair.Value != null && pair.Value.Tile.tunnel == RoomTunnel.None
+                               pair.Value != null && pair.Value.Tile.tunnel == Tunnel.None
                             && (basePlan.clearedLoc == null || pair.Key != basePlan.clearedLoc) // No relocate to its old position
                         );
 

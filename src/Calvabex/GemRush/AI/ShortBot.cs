@@ -164,7 +164,7 @@ namespace Calvabex.GemRush.AI {
 				// Fallback logic in case we didn't find anything
 				if ( bestPlanSoFar == null ) {
 					var cancelOrder = new Order(OrderType.Cancel);
-					if ( gs.CanDoOrder(cancelOrder) == OrderStatus.Ok ) {
+					if ( gs.CanDoOrder(cancelOrder) == OrderLegality.Legal ) {
 						bestPlanSoFar = new PlanType();
 						bestPlanSoFar.orders.Add(cancelOrder);
 					}
@@ -546,7 +546,7 @@ namespace Calvabex.GemRush.AI {
 			var orders = new Order[4];
 			for ( var i=0; i < 4; i++ ) {
 				orders[i] = new Order(OrderType.ChooseRotation, i);
-				if ( gs.CanDoOrder(orders[i]) == OrderStatus.Ok ) {
+				if ( gs.CanDoOrder(orders[i]) == OrderLegality.Legal ) {
 					combinedRatings[i] = 0;
 					for ( var j=0; j < buildingFrom.doors.Count; j++ ) {
 						var door = buildingFrom.doors[j];
@@ -614,7 +614,7 @@ namespace Calvabex.GemRush.AI {
 		protected virtual IEnumerable<Order> PossibleRotationOrders (GameState gs) {
 			for ( var i=0; i < Directions.directionCount; i++ ) {
 				var order = new Order(OrderType.ChooseRotation, i);
-				if ( gs.CanDoOrder(order) == OrderStatus.Ok ) {
+				if ( gs.CanDoOrder(order) == OrderLegality.Legal ) {
 					yield return order;
 				}
 			}
@@ -665,7 +665,7 @@ namespace Calvabex.GemRush.AI {
 				return NewPlan(new Order(OrderType.ChoosePlayer, toSwap.playerNum));
 			} else {
 				var cancel = new Order(OrderType.Cancel);
-				if ( gs.CanDoOrder(cancel) == OrderStatus.Ok ) {
+				if ( gs.CanDoOrder(cancel) == OrderLegality.Legal ) {
 					return NewPlan(cancel);
 				}
 			}
