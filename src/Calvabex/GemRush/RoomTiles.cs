@@ -44,7 +44,7 @@ public static class RoomTiles {
 		Add (25, "Resonance Fountain", "OHH2 - SS1 FOOPT4", new Subsequence (SubseqType.NameRule, 3) { selectAmount = 1, gemsToName = 1, criteria = HasNamedGem });
 		Add (26, "Dowsing Room", "SS1 ESSD4 - PHH2", new Subsequence (SubseqType.NameDig, 1) { selectAmount = 1, gemsToName = 1, criteria = HasNamedGem });
 		Add (27, "Scrying Pool", "SSD3 STT2 FFFHT5 FF1", new Subsequence (SubseqType.ReorderTiles, 3), ActionCost.Move);
-		Add (28, "Rest Cavern", "SSST4 - OES2 ST1", new Subsequence (SubseqType.RefillMovement, 3), ActionCost.Move);
+		Add (28, "Rest Cavern", "SSST4 - OES2 ST1", new Subsequence (SubseqType.RefillMovement, 3), ActionCost.Free);
 		Add (29, "Switchback", "EEEEH5 - FOPS3 OH1", new Subsequence (SubseqType.SwapPlaces, 0), ActionCost.Move);
 		Add (30, "Cave-in", "- PPD3 - D1", new Subsequence (SubseqType.DestroyRoom, 0));
 		Add (31, "Fire Ruby Shrine", "- OPPS3 PH1 H1", new Subsequence (SubseqType.Simple, 0) { discard = DiscardType.FireRuby, points = PointEffect.One });
