@@ -1,0 +1,32 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Calvabex.GemRush.Graphics
+{
+    /// <summary>
+    /// One card of a hand: its id and gems, with a mark while it is selected or considered.
+    /// </summary>
+    [RequireComponent(typeof(Text))]
+    public class CardView : MonoBehaviour
+    {
+        public Card card;
+        public CardSpread cardSpread;
+        public bool marked;
+
+        public void Set(Card card, bool marked)
+        {
+            this.card = card;
+            this.marked = marked;
+            // The spread's name says whose hand it is.
+            GetComponent<Text>().text = (marked ? "* " : "") + card + " in " + cardSpread.name;
+        }
+
+        /// <summary>
+        /// What a click on the card does.
+        /// </summary>
+        public void Click()
+        {
+            cardSpread.spread.Click(gameObject);
+        }
+    }
+}
