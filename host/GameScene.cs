@@ -78,7 +78,6 @@ namespace Host
             prefManager.boolPrefs = new List<BoolPref> { new BoolPref { name = "UI.Enlarge" } };
 
             achievements = Make<AchMgrMono>("achievements");
-            achievements.definitionsPath = "Data/Achievements.csv";
 
             var titleScreen = Make<TitleScreen>("titleScreen");
 
@@ -89,6 +88,7 @@ namespace Host
             v.mapView = Make<MapView>("mapView");
             v.playerList = Make<PlayerList>("playerList", canvas.transform);
             v.playerListExpand = Make<HideActive>("playerListExpand", v.playerList.transform);
+            v.playerList.expanded = v.playerListExpand.transform;
             v.contextInstruction = Make<ContextInstruction>("contextInstruction", canvas.transform);
             v.errorMessage = Make<ErrorMessage>("errorMessage", canvas.transform);
 
