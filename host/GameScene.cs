@@ -49,7 +49,7 @@ namespace Host
             {
                 return new List<Component>();
             }
-            return go.GetComponents<Component>().ToList();
+            return go.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == go).ToList();
         }
 
         T Make<T>(string name, Transform parent = null) where T : Component
