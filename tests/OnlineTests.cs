@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using Calvabex.GemRush;
+using Calvabex.GemRushServer.Transmission;
+using GameServerStandIn;
+using Host;
+using UnityEngine;
+using Xunit;
+
+// A net game: the host's scene and NetworkManager against the server stand-in on a free loopback port.
+public class OnlineTests : IDisposable
+{
+	readonly string dataPath = Path.Combine(Path.GetTempPath(), "OnlineTests", Guid.NewGuid().ToString("N"));
+	readonly GameServer server;
+	readonly GameScene scene;
+	readonly HostShell shell;
+	readonly string url;
+
+	public OnlineTests()
+	{
+		FrameLoop.Reset();
+		Application.persistentDataPath = dataPath;
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		server = new GameServer(port, new[] { "1:Crisis:alice=Soulstone,bob=Electrum" });
+		server.Start();
+		url = "http://127.0.0.1:" + port;
+		scene = GameScene.Build(url);
+		shell = new HostShell(scene);
+		shell.Execute("frames 2");
+	}
+
+	public void Dispose()
+	{
+		server.Stop();
+		FrameLoop.Reset();
+		if (Directory.Exists(dataPath))
+			Directory.Delete(dataPath, true);
+	}
+
+	GameState Game { get { return scene.gameView.gameState; } }
+
+	string PlayAs(string login, params string[] lines)
+	{
+		shell.Execute("networkManager LogIn " + login);
+		string seen = shell.Execute("networkManager OpenGame 1");
+		foreach (var line in lines)
+			seen = shell.Execute(line);
+		return seen;
+	}
+
+	static T Post<T>(string url, object body)
+	{
+		using (var http = new HttpClient())
+		{
+			var reply = http.PostAsync(url, new StringContent(JsonUtility.ToJson(body))).Result;
+			return JsonUtility.FromJson<T>(reply.Content.ReadAsStringAsync().Result);
+		}
+	}
+
+	[Fact]
+	public void TwoPlayersTakeTurnsAndEachSeesTheOthersMoves()
+	{
+		Assert.Contains("errorMessage: Login names have 2 to 32 characters", shell.Execute("networkManager LogIn \"\""));
+
+		string seen = PlayAs("alice", "gameView DefaultAction", "gameView BurnConsideredCards");
+		Assert.Contains("Waiting for the Electrum dwarf", seen);
+
+		// Bob plays his turn from another device while alice's device polls and replays it.
+		var bob = Post<Response<LoginResult>>(url + "/login", LoginRequest.Pass("bob", "")).data;
+		var turn = new OrderLog(Order.DefaultAction, new Order(OrderType.ChooseCard));
+		Assert.True(Post<Response<NetGame>>(url + "/games/1/orders", new SessionAnd<OrderLog>(bob.token, turn)).IsSuccess());
+		seen = shell.Execute("frames 300");
+		Assert.Equal(2, Game.turnNum);
+		Assert.Contains("Soulstone dwarf (to play)", seen);
+		Assert.Contains("gameClock: Turn time left", seen);
+		int aliceHand = Game.players[0].hand.Count, bobHand = Game.players[1].hand.Count;
+
+		// A device that joins late loads the whole log.
+		PlayAs("bob");
+		Assert.Equal(2, Game.turnNum);
+		Assert.Equal(new[] { aliceHand, bobHand }, Game.players.Select(p => p.hand.Count));
+		Assert.Equal(1, scene.gameView.ViewpointPlayerNum);
+	}
+
+	[Fact]
+	public void AnOrderTheServerRefusesIsReportedAndTheServersGameIsReloaded()
+	{
+		PlayAs("alice");
+		var before = Game;
+		scene.networkManager.SubmitOrders(new List<Order> { new Order(OrderType.DrawCard, 5) });
+		string seen = shell.Execute("frames 2");
+		Assert.Contains("errorMessage: Server refused DrawCard (5): only the server may give it", seen);
+		Assert.NotSame(before, Game);
+		Assert.Equal(TurnPhase.Move, Game.Phase);
+	}
+
+	[Fact]
+	public void AServerLogThatConflictsWithPendingOrdersDropsThemAndReloads()
+	{
+		PlayAs("alice");
+		var game = JsonUtility.FromJson<NetGame>(JsonUtility.ToJson(scene.gameView.gameClock.Game));
+		var build = Enumerable.Range(0, 4).Select(d => Order.BuildInDir((Direction)d)).First(o => Game.CanDoOrder(o) == OrderLegality.Legal);
+
+		// DefaultAction goes out and waits for the server's echo, which is held back while the
+		// server's log, as another device saw it, has a Build there instead.
+		scene.gameView.DefaultAction();
+		FrameLoop.Step();
+		var log = JsonUtility.FromJson<OrderLog>(game.ordersJson);
+		log.orders.Add(build);
+		game.ordersJson = JsonUtility.ToJson(log);
+		scene.gameView.LoadNetGame(game);
+
+		Assert.Equal(TurnPhase.Build, Game.Phase);
+		Assert.Contains("errorMessage: Synchronizing with server...", HostShell.Visible());
+	}
+}
