@@ -43,12 +43,12 @@ namespace Host
                 }
                 if (words[0] == "frames")
                 {
-                    FrameLoop.Run(int.Parse(words[1]));
+                    Run(int.Parse(words[1]));
                 }
                 else if (words[0] == "press")
                 {
                     Rewired.ReInput.players.GetPlayer(0).Press(words[1]);
-                    FrameLoop.Run(framesPerLine);
+                    Run(framesPerLine);
                 }
                 else
                 {
@@ -57,7 +57,7 @@ namespace Host
                     {
                         output.AppendLine("= " + Show(result));
                     }
-                    FrameLoop.Run(framesPerLine);
+                    Run(framesPerLine);
                 }
                 WaitForNetwork();
             }
@@ -71,7 +71,24 @@ namespace Host
         }
 
         /// <summary>
-        /// Steps frames, at real-time pace, while the network client has a request out.
+        /// Steps frames; while the network client has a request out, each frame also gives it a
+        /// millisecond of real time, so answers come back within a few frames as they would in a
+        /// game running in real time.
+        /// </summary>
+        void Run(int frames)
+        {
+            for (int i = 0; i < frames && !FrameLoop.QuitRequested; i++)
+            {
+                FrameLoop.Step();
+                if (scene.networkManager.Busy)
+                {
+                    Thread.Sleep(1);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Steps frames, at real-time pace, until the network client's answers are in.
         /// </summary>
         void WaitForNetwork()
         {
@@ -81,7 +98,7 @@ namespace Host
                 Thread.Sleep(5);
                 FrameLoop.Step();
             }
-            FrameLoop.Run(framesPerLine);
+            Run(framesPerLine);
         }
 
         /// <summary>
