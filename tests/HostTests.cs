@@ -42,7 +42,7 @@ public class HostTests : IDisposable
 	[Fact]
 	public void TypedLinesPlayAHotseatTurnAndShowWhatIsVisible()
 	{
-		string seen = shell.Execute("gameView StartGame Crisis Soulstone,Electrum LocalHuman,LocalHuman");
+		string seen = shell.Execute("gameView StartGame Crisis Soulstone,Electrum LocalHuman,LocalHuman Purification,Contemplation");
 		Assert.Contains("Soulstone dwarf (to play)", seen);
 		shell.Execute("gameView DefaultAction");
 		Assert.Equal(TurnPhase.Burn, scene.gameView.gameState.Phase);

@@ -47,10 +47,13 @@ public class OnlineTests : IDisposable
 
 	GameState Game { get { return scene.gameView.gameState; } }
 
+	// A turn held at Start (Prestidigitation) is first let go on to the move.
 	string PlayAs(string login, params string[] lines)
 	{
 		shell.Execute("networkManager LogIn " + login);
 		string seen = shell.Execute("networkManager OpenGame 1");
+		if (lines.Length > 0 && Game.Phase == TurnPhase.Start)
+			shell.Execute("gameView Cancel");
 		foreach (var line in lines)
 			seen = shell.Execute(line);
 		return seen;
@@ -76,6 +79,8 @@ public class OnlineTests : IDisposable
 		// Bob plays his turn from another device while alice's device polls and replays it.
 		var bob = Post<Response<LoginResult>>(url + "/login", LoginRequest.Pass("bob", "")).data;
 		var turn = new OrderLog(Order.DefaultAction, new Order(OrderType.ChooseCard));
+		if (Game.Phase == TurnPhase.Start)
+			turn.orders.Insert(0, new Order(OrderType.Cancel));
 		Assert.True(Post<Response<NetGame>>(url + "/games/1/orders", new SessionAnd<OrderLog>(bob.token, turn)).IsSuccess());
 		seen = shell.Execute("frames 300");
 		Assert.Equal(2, Game.turnNum);
@@ -95,17 +100,18 @@ public class OnlineTests : IDisposable
 	{
 		PlayAs("alice");
 		var before = Game;
+		var phase = Game.Phase;
 		scene.networkManager.SubmitOrders(new List<Order> { new Order(OrderType.DrawCard, 5) });
 		string seen = shell.Execute("frames 2");
 		Assert.Contains("errorMessage: Server refused DrawCard (5): only the server may give it", seen);
 		Assert.NotSame(before, Game);
-		Assert.Equal(TurnPhase.Move, Game.Phase);
+		Assert.Equal(phase, Game.Phase);
 	}
 
 	[Fact]
 	public void AServerLogThatConflictsWithPendingOrdersDropsThemAndReloads()
 	{
-		PlayAs("alice");
+		PlayAs("alice", "frames 1");
 		var game = JsonUtility.FromJson<NetGame>(JsonUtility.ToJson(scene.gameView.gameClock.Game));
 		var build = Enumerable.Range(0, 4).Select(d => Order.BuildInDir((Direction)d)).First(o => Game.CanDoOrder(o) == OrderLegality.Legal);
 
