@@ -29,7 +29,7 @@ public class OnlineTests : IDisposable
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
-		server = new GameServer(port, new[] { "1:Crisis:alice=Soulstone,bob=Electrum" });
+		server = new GameServer(port, new[] { "1:Crisis:alice=Soulstone/Purification,bob=Electrum/Harmonization" });
 		server.Start();
 		url = "http://127.0.0.1:" + port;
 		scene = GameScene.Build(url);
@@ -47,15 +47,16 @@ public class OnlineTests : IDisposable
 
 	GameState Game { get { return scene.gameView.gameState; } }
 
-	// A turn held at Start (Prestidigitation) is first let go on to the move.
+	// After each line, time for the orders the server adds to be replayed.
 	string PlayAs(string login, params string[] lines)
 	{
 		shell.Execute("networkManager LogIn " + login);
 		string seen = shell.Execute("networkManager OpenGame 1");
-		if (lines.Length > 0 && Game.Phase == TurnPhase.Start)
-			shell.Execute("gameView Cancel");
 		foreach (var line in lines)
-			seen = shell.Execute(line);
+		{
+			shell.Execute(line);
+			seen = shell.Execute("frames 60");
+		}
 		return seen;
 	}
 
@@ -79,8 +80,6 @@ public class OnlineTests : IDisposable
 		// Bob plays his turn from another device while alice's device polls and replays it.
 		var bob = Post<Response<LoginResult>>(url + "/login", LoginRequest.Pass("bob", "")).data;
 		var turn = new OrderLog(Order.DefaultAction, new Order(OrderType.ChooseCard));
-		if (Game.Phase == TurnPhase.Start)
-			turn.orders.Insert(0, new Order(OrderType.Cancel));
 		Assert.True(Post<Response<NetGame>>(url + "/games/1/orders", new SessionAnd<OrderLog>(bob.token, turn)).IsSuccess());
 		seen = shell.Execute("frames 300");
 		Assert.Equal(2, Game.turnNum);
@@ -100,18 +99,18 @@ public class OnlineTests : IDisposable
 	{
 		PlayAs("alice");
 		var before = Game;
-		var phase = Game.Phase;
+
 		scene.networkManager.SubmitOrders(new List<Order> { new Order(OrderType.DrawCard, 5) });
 		string seen = shell.Execute("frames 2");
 		Assert.Contains("errorMessage: Server refused DrawCard (5): only the server may give it", seen);
 		Assert.NotSame(before, Game);
-		Assert.Equal(phase, Game.Phase);
+		Assert.Equal(TurnPhase.Move, Game.Phase);
 	}
 
 	[Fact]
 	public void AServerLogThatConflictsWithPendingOrdersDropsThemAndReloads()
 	{
-		PlayAs("alice", "frames 1");
+		PlayAs("alice");
 		var game = JsonUtility.FromJson<NetGame>(JsonUtility.ToJson(scene.gameView.gameClock.Game));
 		var build = Enumerable.Range(0, 4).Select(d => Order.BuildInDir((Direction)d)).First(o => Game.CanDoOrder(o) == OrderLegality.Legal);
 

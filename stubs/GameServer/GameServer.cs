@@ -39,7 +39,8 @@ namespace GameServerStandIn
         public int Port { get; private set; }
 
         /// <summary>
-        /// gameSpecs: "id:Mode:login=Colour,login=Colour,...", e.g. "1:Crisis:alice=Soulstone,bob=Electrum".
+        /// gameSpecs: "id:Mode:login=Colour,login=Colour,...", e.g. "1:Crisis:alice=Soulstone,bob=Electrum";
+        /// "login=Colour/Skill" gives that player the skill instead of a drawn one.
         /// </summary>
         public GameServer(int port, IEnumerable<string> gameSpecs)
         {
@@ -84,9 +85,10 @@ namespace GameServerStandIn
             game.flags = mode == GameMode.Crisis ? GameFlags.Crisis : 0;
             game.players = new List<NetPlayer>();
             var colours = new List<Gem>();
+            var skills = new List<Order>();
             foreach (var seat in parts[2].Split(','))
             {
-                var nameAndColour = seat.Split('=');
+                var nameAndColour = seat.Split('=', '/');
                 var player = new NetPlayer();
                 player.playerNum = game.players.Count;
                 player.playerID = game.gameID * 100 + player.playerNum;
@@ -94,18 +96,24 @@ namespace GameServerStandIn
                 player.userID = UserID(player.name);
                 game.players.Add(player);
                 colours.Add((Gem)Enum.Parse(typeof(Gem), nameAndColour[1], true));
+                if (nameAndColour.Length > 2)
+                {
+                    skills.Add(Order.SetPlayerSkill(player.playerNum, (Skill)Enum.Parse(typeof(Skill), nameAndColour[2], true)));
+                }
             }
             game.maxPlayers = game.players.Count;
             game.status = NetGame.Status.InProgress;
             held.netGame = game;
             games[game.gameID] = held;
 
-            // As GameView.StartGame: the new-game order first, then authority, then play starts;
-            // every draw the state generates goes into the log as it is applied.
+            // As GameView.StartGame: the new-game order and the given skills first, then authority,
+            // then play starts; every draw the state generates goes into the log as it is applied.
             held.state.OnOrderGenerated += (Order generated) => held.log.orders.Add(generated);
-            var newGame = Order.NewGame(mode, colours);
-            held.log.orders.Add(newGame);
-            held.state.DoOrder(newGame);
+            foreach (var setup in new[] { Order.NewGame(mode, colours) }.Concat(skills))
+            {
+                held.log.orders.Add(setup);
+                held.state.DoOrder(setup);
+            }
             held.state.authoritative = true;
             held.state.AutoAdvance();
             Changed(held, true);
