@@ -1113,7 +1113,8 @@ namespace Calvabex.GemRush
         {
             if (activeTutorial != null)
             {
-                OrderLegality why_not = gameState.CanDoOrder(order);
+                // AdvanceTutorial is no game order (GameState doesn't know it), so it isn't checked.
+                OrderLegality why_not = order.type == OrderType.AdvanceTutorial ? OrderLegality.Legal : gameState.CanDoOrder(order);
                 if (why_not != OrderLegality.Legal)
                 {
                     ReportIllegalOrder(why_not, order);
