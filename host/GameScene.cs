@@ -49,7 +49,7 @@ namespace Host
             {
                 return new List<Component>();
             }
-            return go.GetComponents<Component>().ToList();
+            return go.GetComponentsInChildren<Component>(true).Where(c => c.gameObject == go).ToList();
         }
 
         T Make<T>(string name, Transform parent = null) where T : Component
@@ -78,7 +78,6 @@ namespace Host
             prefManager.boolPrefs = new List<BoolPref> { new BoolPref { name = "UI.Enlarge" } };
 
             achievements = Make<AchMgrMono>("achievements");
-            achievements.definitionsPath = "Data/Achievements.csv";
 
             var titleScreen = Make<TitleScreen>("titleScreen");
 
@@ -89,6 +88,7 @@ namespace Host
             v.mapView = Make<MapView>("mapView");
             v.playerList = Make<PlayerList>("playerList", canvas.transform);
             v.playerListExpand = Make<HideActive>("playerListExpand", v.playerList.transform);
+            v.playerList.expanded = v.playerListExpand.transform;
             v.contextInstruction = Make<ContextInstruction>("contextInstruction", canvas.transform);
             v.errorMessage = Make<ErrorMessage>("errorMessage", canvas.transform);
 
