@@ -41,8 +41,6 @@ namespace UnityEngine
                             continue;
                         b.awoken = true;
                         Send(b, "Awake");
-                        if (b.isActiveAndEnabled)
-                            Send(b, "OnEnable");
                     }
 
                 foreach (MonoBehaviour b in Behaviours())

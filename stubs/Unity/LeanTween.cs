@@ -7,14 +7,7 @@ using UnityEngine.UI;
 
 public enum LeanTweenType
 {
-    notUsed, linear,
-    easeInQuad, easeOutQuad, easeInOutQuad,
-    easeInCubic, easeOutCubic, easeInOutCubic,
-    easeInQuart, easeOutQuart, easeInOutQuart,
-    easeInQuint, easeOutQuint, easeInOutQuint,
-    easeInSine, easeOutSine, easeInOutSine,
-    easeInExpo, easeOutExpo, easeInOutExpo,
-    easeInCirc, easeOutCirc, easeInOutCirc,
+    linear, easeInOutQuart,
 }
 
 public class LTDescr
@@ -36,25 +29,11 @@ public class LTDescr
     /// <summary>Eased progress in [0, 1] for the raw share of time passed.</summary>
     internal float Eased(float t)
     {
-        if (ease <= LeanTweenType.linear || t >= 1f)
-            return t >= 1f ? 1f : t;
-        int family = ((int)ease - (int)LeanTweenType.easeInQuad) / 3;
-        int mode = ((int)ease - (int)LeanTweenType.easeInQuad) % 3;
-        Func<float, float> easeIn = x =>
-        {
-            switch (family)
-            {
-                case 0: case 1: case 2: case 3: return (float)Math.Pow(x, family + 2);
-                case 4: return 1f - (float)Math.Cos(x * Math.PI / 2);
-                case 5: return x <= 0f ? 0f : (float)Math.Pow(2, 10 * (x - 1));
-                default: return 1f - (float)Math.Sqrt(1 - x * x);
-            }
-        };
-        if (mode == 0)
-            return easeIn(t);
-        if (mode == 1)
-            return 1f - easeIn(1f - t);
-        return t < 0.5f ? easeIn(2f * t) / 2f : 1f - easeIn(2f - 2f * t) / 2f;
+        if (t >= 1f)
+            return 1f;
+        if (ease == LeanTweenType.linear)
+            return t;
+        return t < 0.5f ? 8f * (float)Math.Pow(t, 4) : 1f - 8f * (float)Math.Pow(1f - t, 4);
     }
 }
 

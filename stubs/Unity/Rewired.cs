@@ -15,7 +15,7 @@ namespace Rewired
             public Player GetPlayer(int playerId)
             {
                 if (!byId.TryGetValue(playerId, out Player player))
-                    byId[playerId] = player = new Player(playerId);
+                    byId[playerId] = player = new Player();
                 return player;
             }
 
@@ -40,9 +40,7 @@ namespace Rewired
         readonly HashSet<string> pressed = new HashSet<string>(), pressedNegative = new HashSet<string>();
         readonly HashSet<string> down = new HashSet<string>(), downNegative = new HashSet<string>();
 
-        public int id { get; private set; }
-
-        internal Player(int id) { this.id = id; }
+        internal Player() { }
 
         /// <summary>For the driver: the action's button is down during the next frame.</summary>
         public void Press(string actionName) { pressed.Add(actionName); }

@@ -15,7 +15,6 @@ namespace UnityEngine
         static double now;
 
         public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float time { get { return (float)now; } }
         public static float realtimeSinceStartup { get { return (float)now; } }
         public static int frameCount { get; private set; }
 
@@ -43,15 +42,12 @@ namespace UnityEngine
         static readonly object logLock = new object();
 
         public static void Log(object message) { Write(LogType.Log, message); }
-        public static void Log(object message, Object context) { Write(LogType.Log, message); }
         public static void LogWarning(object message) { Write(LogType.Warning, message); }
         public static void LogWarning(object message, Object context) { Write(LogType.Warning, message); }
         public static void LogError(object message) { Write(LogType.Error, message); }
         public static void LogError(object message, Object context) { Write(LogType.Error, message); }
-        public static void LogException(Exception exception) { Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace); }
-        public static void LogException(Exception exception, Object context) { LogException(exception); }
+        public static void LogException(Exception exception, Object context) { Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace); }
         public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args)); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args)); }
         public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args)); }
 
         static void Write(LogType type, object message, string stackTrace = null)
@@ -159,14 +155,6 @@ namespace UnityEngine
             s.strings.Remove(key);
         }
 
-        public static void DeleteAll()
-        {
-            Store s = Current;
-            s.floats.Clear();
-            s.ints.Clear();
-            s.strings.Clear();
-        }
-
         public static void Save()
         {
             Store s = Current;
@@ -205,46 +193,21 @@ namespace UnityEngine
             }
         }
 
-        public static string ToJson(object obj) { return ToJson(obj, false); }
-
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null)
                 return "";
-            return JsonSerializer.Serialize(obj, obj.GetType(), new JsonSerializerOptions(options) { WriteIndented = prettyPrint });
+            return JsonSerializer.Serialize(obj, obj.GetType(), options);
         }
 
         /// <summary>Null or empty JSON gives null; JSON that doesn't parse throws ArgumentException, as Unity's does.</summary>
-        public static T FromJson<T>(string json) { return (T)FromJson(json, typeof(T)); }
-
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
             if (string.IsNullOrEmpty(json))
-                return null;
+                return default(T);
             try
             {
-                return JsonSerializer.Deserialize(json, type, options);
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message, e);
-            }
-        }
-
-        /// <summary>Sets the public fields that the JSON names, leaving the others as they are.</summary>
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json))
-                return;
-            try
-            {
-                using (JsonDocument doc = JsonDocument.Parse(json))
-                    foreach (JsonProperty property in doc.RootElement.EnumerateObject())
-                    {
-                        FieldInfo field = objectToOverwrite.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
-                        if (field != null && !field.IsDefined(typeof(NonSerializedAttribute)))
-                            field.SetValue(objectToOverwrite, property.Value.Deserialize(field.FieldType, options));
-                    }
+                return JsonSerializer.Deserialize<T>(json, options);
             }
             catch (JsonException e)
             {

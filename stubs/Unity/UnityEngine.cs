@@ -53,8 +53,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
 
-        public static implicit operator bool(Object obj) { return obj != null; }
-
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && this == null; }
 
         public override int GetHashCode() { return base.GetHashCode(); }
@@ -96,22 +94,15 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Runs a change that may switch behaviours of this subtree on or off, then sends OnEnable or
-        /// OnDisable to each awoken behaviour that switched (and stops coroutines of deactivated ones).
+        /// Runs a change that may switch parts of this subtree off, then stops the coroutines of the
+        /// behaviours it deactivated.
         /// </summary>
         internal void ChangeHierarchy(Action change)
         {
-            MonoBehaviour[] behaviours = GetComponentsInChildren<MonoBehaviour>(true);
-            bool[] before = behaviours.Select(b => b.isActiveAndEnabled).ToArray();
             change();
-            for (int i = 0; i < behaviours.Length; i++)
-            {
-                MonoBehaviour b = behaviours[i];
+            foreach (MonoBehaviour b in GetComponentsInChildren<MonoBehaviour>(true))
                 if (!b.gameObject.activeInHierarchy)
                     b.StopAllCoroutines();
-                if (b.awoken && before[i] != b.isActiveAndEnabled)
-                    FrameLoop.Send(b, before[i] ? "OnDisable" : "OnEnable");
-            }
         }
 
         public T AddComponent<T>() where T : Component
@@ -127,9 +118,8 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent require in type.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                    if (needed != null && !needed.IsAbstract && GetComponent(needed) == null)
-                        AddComponent(needed);
+                if (!require.m_Type0.IsAbstract && GetComponent(require.m_Type0) == null)
+                    AddComponent(require.m_Type0);
             Component component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             FillSerializedFields(component, 0);
@@ -144,8 +134,7 @@ namespace UnityEngine
             for (Type t = target.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    bool serialized = (field.IsPublic || field.IsDefined(typeof(SerializeField)))
-                        && !field.IsDefined(typeof(NonSerializedAttribute)) && !field.IsInitOnly;
+                    bool serialized = field.IsPublic && !field.IsDefined(typeof(NonSerializedAttribute)) && !field.IsInitOnly;
                     if (!serialized || field.GetValue(target) != null)
                         continue;
                     Type ft = field.FieldType;
@@ -171,10 +160,7 @@ namespace UnityEngine
         {
             if (component is MonoBehaviour b)
             {
-                bool wasLive = b.isActiveAndEnabled;
                 b.StopAllCoroutines();
-                if (b.awoken && wasLive)
-                    FrameLoop.Send(b, "OnDisable");
                 if (b.awoken)
                     FrameLoop.Send(b, "OnDestroy");
             }
@@ -244,24 +230,11 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool enabledValue = true;
         internal bool awoken, started;
 
-        public bool enabled
-        {
-            get { return enabledValue; }
-            set
-            {
-                if (value == enabledValue)
-                    return;
-                bool before = isActiveAndEnabled;
-                enabledValue = value;
-                if (awoken && before != isActiveAndEnabled)
-                    FrameLoop.Send(this, value ? "OnEnable" : "OnDisable");
-            }
-        }
+        public bool enabled { get; set; } = true;
 
-        public bool isActiveAndEnabled { get { return enabledValue && !destroyed && gameObject.activeInHierarchy; } }
+        public bool isActiveAndEnabled { get { return enabled && !destroyed && gameObject.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
@@ -282,15 +255,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine coroutine)
-        {
-            if (coroutine != null)
-            {
-                coroutine.done = true;
-                coroutines.Remove(coroutine);
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines)
@@ -306,18 +270,14 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
 
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         readonly IEnumerator routine;
         internal bool done;
@@ -370,7 +330,6 @@ namespace UnityEngine
         Transform parentValue;
         Vector3 eulerAngles;
 
-        public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         /// <summary>Like Unity's (read back from a rotation), each angle reads in [0, 360).</summary>
@@ -380,11 +339,7 @@ namespace UnityEngine
             set { eulerAngles = new Vector3(Mathf.Repeat(value.x, 360f), Mathf.Repeat(value.y, 360f), Mathf.Repeat(value.z, 360f)); }
         }
 
-        public Transform parent { get { return parentValue; } set { SetParent(value); } }
-
-        public int childCount { get { return children.Count; } }
-
-        public Transform GetChild(int index) { return children[index]; }
+        public Transform parent { get { return parentValue; } }
 
         public void SetParent(Transform newParent)
         {
@@ -406,16 +361,10 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
     }
 
-    /// <summary>Anchors and pivot sit at the centre, so anchoredPosition is the x and y of localPosition.</summary>
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-
-        public Vector2 anchoredPosition
-        {
-            get { return localPosition; }
-            set { localPosition = new Vector3(value.x, value.y, localPosition.z); }
-        }
+        public Vector2 anchoredPosition { get; set; }
     }
 
     public class CanvasGroup : Behaviour
@@ -442,8 +391,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
 
         public void Play() { isPlaying = true; }
-
-        public void Stop() { isPlaying = false; }
     }
 
     public static class AudioListener
@@ -451,24 +398,11 @@ namespace UnityEngine
         public static float volume = 1f;
     }
 
-    public class Sprite : Object
-    {
-    }
-
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
 
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
     }
 }
