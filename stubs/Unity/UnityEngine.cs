@@ -115,7 +115,7 @@ namespace UnityEngine
         /// attributes ask for, and fills its null serialized fields the way Unity's serializer would.
         /// Awake waits for the next frame of the frame loop.
         /// </summary>
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             foreach (RequireComponent require in type.GetCustomAttributes<RequireComponent>(true))
                 if (!require.m_Type0.IsAbstract && GetComponent(require.m_Type0) == null)
@@ -189,7 +189,7 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             return components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         }
@@ -221,11 +221,6 @@ namespace UnityEngine
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
-        {
-            return gameObject.GetComponentsInChildren<T>(includeInactive);
-        }
     }
 
     public class Behaviour : Component
