@@ -1,3 +1,4 @@
+// Stand-in for the game's online server: the command line that starts GameServer.cs on 127.0.0.1 at the given port.
 using System;
 using System.Linq;
 using System.Threading;
