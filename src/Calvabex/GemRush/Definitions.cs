@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace Calvabex.GemRush {
 
@@ -293,7 +292,6 @@ public enum LoginTypes {
 public interface IRoom {
 	RoomTile Tile { get; }
 	string Name { get; }
-	IEnumerable<Door> Doors { get; }
 	/// <summary>Null when that side has no door.</summary>
 	Door GetDoor (Direction leadingDirection);
 	/// <summary>Throws on a room that is not a tunnel.</summary>
