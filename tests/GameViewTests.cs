@@ -129,6 +129,7 @@ public class GameViewTests : IDisposable
 			Step();
 		}
 		Assert.True(gs.map.Count >= 2);
+		Assert.Equal("Soulstone dwarf at " + gs.players[0].Loc, Shown("pawn0")); // entered the new room
 		Assert.Equal(gs.map.Count, UnityEngine.Object.FindObjectsOfType<Text>().Count(t => t.name.StartsWith("room")));
 		Assert.Empty(errors);
 	}

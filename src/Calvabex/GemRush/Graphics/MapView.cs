@@ -150,13 +150,15 @@ namespace Calvabex.GemRush.Graphics
                 );
         }
 
+        /// <summary>
+        /// GameView calls this on every soft update, so every pawn is redrawn here, also where it
+        /// stands: the game moves dwarves without a tentative move too (entering a new room, warp,
+        /// swap, the elevator).
+        /// </summary>
         public void SetPawnsClickable(bool clickable)
         {
-            if (pawnsClickable != clickable)
-            {
-                pawnsClickable = clickable;
-                UpdateAllPawnPositions(null);
-            }
+            pawnsClickable = clickable;
+            UpdateAllPawnPositions(null);
         }
 
         /// <summary>
