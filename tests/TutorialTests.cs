@@ -55,6 +55,7 @@ public class TutorialTests : IDisposable
 		Assert.Contains("errorMessage: Click \"Continue\" to proceed", HostShell.Visible());
 
 		scene.tutorial.Continue();
+		Assert.DoesNotContain("errorMessage:", HostShell.Visible());
 		scene.tutorial.Continue();
 		Assert.Equal(OrderLegality.WrongPhase, scene.gameView.TryOrder(Order.DefaultAction));
 		FrameLoop.Run(2);

@@ -70,11 +70,16 @@ namespace Calvabex.GemRush
         }
 
         /// <summary>
-        /// The "Continue" button.
+        /// The "Continue" button. A step it passes is no game order, so GameView doesn't dismiss the
+        /// last refusal ("Click "Continue" to proceed") as it does after one: it is dismissed here.
         /// </summary>
         public void Continue()
         {
-            GameView.one.TryOrder(new Order(OrderType.AdvanceTutorial));
+            var view = GameView.one;
+            if (view.TryOrder(new Order(OrderType.AdvanceTutorial)) == OrderLegality.Legal)
+            {
+                view.errorMessage.Dismiss();
+            }
         }
 
         private void ShowStep()
