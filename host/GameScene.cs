@@ -20,7 +20,6 @@ namespace Host
     public class GameScene
     {
         public GameView gameView;
-        public PrefManager prefManager;
         public AchMgrMono achievements;
         public NetworkManager networkManager;
         public Tutorial tutorial;
@@ -72,7 +71,7 @@ namespace Host
 
         void BuildObjects(string serverAddress)
         {
-            prefManager = Make<PrefManager>("prefManager");
+            var prefManager = Make<PrefManager>("prefManager");
             prefManager.floatPrefs = new List<FloatPref> { new FloatPref { name = "ReplayInterval", defaultValue = 0.3f } };
             prefManager.intPrefs = new List<IntPref>();
             prefManager.boolPrefs = new List<BoolPref> { new BoolPref { name = "UI.Enlarge" } };

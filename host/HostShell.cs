@@ -20,9 +20,9 @@ namespace Host
     /// </summary>
     public class HostShell
     {
-        public int framesPerLine = 10;
+        const int framesPerLine = 10;
         /// <summary>Longest real time a line waits for the network client's answers.</summary>
-        public float networkWaitSeconds = 10f;
+        const float networkWaitSeconds = 10f;
 
         readonly GameScene scene;
 

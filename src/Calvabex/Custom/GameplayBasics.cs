@@ -9,7 +9,7 @@ namespace Calvabex.Custom
     [RequireComponent(typeof(Text))]
     public class GameplayBasics : HideActive
     {
-        public string basics = "Each turn, move up to 3 rooms through built doors.\n"
+        private const string basics = "Each turn, move up to 3 rooms through built doors.\n"
             + "Build a door leading to an empty square by paying its gems with cards from your hand; a new room is drawn there and you score the door's points.\n"
             + "Instead, use the ability of the room you stand in, or take the default action and draw a card.\n"
             + "Keep at most 4 cards at the start of your turn.\n"

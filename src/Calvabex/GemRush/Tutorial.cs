@@ -15,15 +15,15 @@ namespace Calvabex.GemRush
     public class Tutorial : MonoBehaviour
     {
         /// <summary>
-        /// Relative paths are taken from the folder the game runs from.
+        /// Taken from the folder the game runs from.
         /// </summary>
-        public string scriptPath = "Data/Tutorial.txt";
+        private const string scriptPath = "Data/Tutorial.txt";
 
         public Text instructionText;
         public GameObject continueButton;
 
         public List<Order> requiredOrders = new List<Order>();
-        public List<string> instructions = new List<string>();
+        private List<string> instructions = new List<string>();
         public int currentStep;
 
         public void Begin()
@@ -99,13 +99,11 @@ namespace Calvabex.GemRush
             }
         }
 
-        public void LoadScript()
+        private void LoadScript()
         {
             requiredOrders = new List<Order>();
             instructions = new List<string>();
-            var path = Path.IsPathRooted(scriptPath)
-                ? scriptPath : Path.Combine(AppContext.BaseDirectory, scriptPath);
-            foreach (var rawLine in File.ReadAllLines(path))
+            foreach (var rawLine in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, scriptPath)))
             {
                 var line = rawLine.Trim();
                 if (line.Length == 0 || line.StartsWith("#"))

@@ -26,7 +26,7 @@ namespace Calvabex.Networking
         /// <summary>
         /// Seconds between two polls of the open game.
         /// </summary>
-        public float pollInterval = 1f;
+        private const float pollInterval = 1f;
 
         public GameView gameView;
         public Text statusText;
@@ -35,8 +35,8 @@ namespace Calvabex.Networking
         /// 0 until logged in (the server's user ids start at 1).
         /// </summary>
         public long OurUserID { get; protected set; }
-        public string DisplayName { get; protected set; }
-        public bool LoggedIn { get { return token != null; } }
+        private string displayName;
+        private bool LoggedIn { get { return token != null; } }
 
         /// <summary>
         /// Whether orders go to the server: a game is open and has been loaded.
@@ -82,8 +82,8 @@ namespace Calvabex.Networking
                 }
                 token = response.data.token;
                 OurUserID = response.data.userID;
-                DisplayName = response.data.displayName;
-                SetStatus("Logged in as " + DisplayName);
+                displayName = response.data.displayName;
+                SetStatus("Logged in as " + displayName);
             });
         }
 
@@ -215,7 +215,7 @@ namespace Calvabex.Networking
             }
             game.CopyStringsToDates();
             netGame = game;
-            SetStatus(string.Format("{0}: game {1}", DisplayName, game.gameID));
+            SetStatus(string.Format("{0}: game {1}", displayName, game.gameID));
             View.LoadNetGame(game, forceNew);
         }
 

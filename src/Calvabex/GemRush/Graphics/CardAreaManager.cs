@@ -23,10 +23,10 @@ namespace Calvabex.GemRush.Graphics
             one = this;
         }
 
-        public CardStack drawPile;
+        private CardStack drawPile;
         public CardStack discard;
-        public CardStack burnPile;
-        public float cardMoveTime = 0.5f;
+        private CardStack burnPile;
+        private const float cardMoveTime = 0.5f;
 
         public float AnimationFinishTime { get; private set; }
 

@@ -11,12 +11,10 @@ namespace Calvabex.GemRush.Graphics
     {
         public Card card;
         public CardSpread cardSpread;
-        public bool marked;
 
         public void Set(Card card, bool marked)
         {
             this.card = card;
-            this.marked = marked;
             // The spread's name says whose hand it is.
             GetComponent<Text>().text = (marked ? "* " : "") + card + " in " + cardSpread.name;
         }

@@ -14,8 +14,8 @@ namespace Calvabex.GemRush.Graphics
     [RequireComponent(typeof(Text))]
     public class MapView : MonoBehaviour
     {
-        public float cellSize = 100f;
-        public float panTime = 0.5f;
+        private const float cellSize = 100f;
+        private const float panTime = 0.5f;
 
         private Dictionary<Loc, Text> rooms = new Dictionary<Loc, Text>();
         private Dictionary<Gem, Text> pawns = new Dictionary<Gem, Text>();
