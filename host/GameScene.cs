@@ -94,7 +94,7 @@ namespace Host
             v.actionButtonGroup = Label("actionButtonGroup", "Actions: UseRoom, DefaultAction, BeginUseSkill", canvas.transform);
             v.burnButton = Label("burnButton", "Burn: BurnConsideredCards", canvas.transform);
             v.burnArea = Label("burnArea", "Burn area", canvas.transform);
-            v.viewpointSwitchButton = Label("viewpointSwitchButton", "Next player: AllowViewpointChange", canvas.transform);
+            v.viewpointSwitchButton = Label("viewpointSwitchButton", "Next player: switchViewpointPanel Begin", canvas.transform);
             v.demoOverlay = Label("demoOverlay", "Demo: bots at play", canvas.transform);
             v.skillUseIndicator = Make<HideActive>("skillUseIndicator", canvas.transform);
             Label("skillUseText", "Using skill: pick a card", v.skillUseIndicator.transform);
