@@ -29,11 +29,7 @@ namespace Calvabex.GemRush.Graphics
         public void SyncToGameState(GameState gs)
         {
             gameState = gs;
-            foreach (var room in rooms.Values)
-            {
-                Destroy(room.gameObject);
-            }
-            rooms.Clear();
+            DestroyAll(rooms);
             foreach (var pair in gs.map)
             {
                 AddRoom(pair.Key, pair.Value);
@@ -93,16 +89,8 @@ namespace Calvabex.GemRush.Graphics
 
         public void Clear()
         {
-            foreach (var room in rooms.Values)
-            {
-                Destroy(room.gameObject);
-            }
-            rooms.Clear();
-            foreach (var pawn in pawns.Values)
-            {
-                Destroy(pawn.gameObject);
-            }
-            pawns.Clear();
+            DestroyAll(rooms);
+            DestroyAll(pawns);
             route = "";
             construction = "";
             Redraw();
@@ -261,6 +249,15 @@ namespace Calvabex.GemRush.Graphics
             panTween = LeanTween.move((RectTransform)transform,
                 new Vector2(-loc.x * cellSize, -loc.y * cellSize), instant ? 0f : panTime).uniqueId;
             Redraw();
+        }
+
+        private static void DestroyAll<TKey>(Dictionary<TKey, Text> children)
+        {
+            foreach (var child in children.Values)
+            {
+                Destroy(child.gameObject);
+            }
+            children.Clear();
         }
 
         private Text NewChild(string name, Loc loc)
