@@ -1,3 +1,4 @@
+// Stand-in for the game's online server: the console program that starts it (GameServer.cs) on a port.
 using System;
 using System.Linq;
 using System.Threading;
