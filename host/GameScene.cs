@@ -20,7 +20,6 @@ namespace Host
     public class GameScene
     {
         public GameView gameView;
-        public PrefManager prefManager;
         public AchMgrMono achievements;
         public NetworkManager networkManager;
         public Tutorial tutorial;
@@ -72,7 +71,7 @@ namespace Host
 
         void BuildObjects(string serverAddress)
         {
-            prefManager = Make<PrefManager>("prefManager");
+            var prefManager = Make<PrefManager>("prefManager");
             prefManager.floatPrefs = new List<FloatPref> { new FloatPref { name = "ReplayInterval", defaultValue = 0.3f } };
             prefManager.intPrefs = new List<IntPref>();
             prefManager.boolPrefs = new List<BoolPref> { new BoolPref { name = "UI.Enlarge" } };
@@ -95,7 +94,7 @@ namespace Host
             v.actionButtonGroup = Label("actionButtonGroup", "Actions: UseRoom, DefaultAction, BeginUseSkill", canvas.transform);
             v.burnButton = Label("burnButton", "Burn: BurnConsideredCards", canvas.transform);
             v.burnArea = Label("burnArea", "Burn area", canvas.transform);
-            v.viewpointSwitchButton = Label("viewpointSwitchButton", "Next player: AllowViewpointChange", canvas.transform);
+            v.viewpointSwitchButton = Label("viewpointSwitchButton", "Next player: switchViewpointPanel Begin", canvas.transform);
             v.demoOverlay = Label("demoOverlay", "Demo: bots at play", canvas.transform);
             v.skillUseIndicator = Make<HideActive>("skillUseIndicator", canvas.transform);
             Label("skillUseText", "Using skill: pick a card", v.skillUseIndicator.transform);

@@ -15,15 +15,15 @@ namespace Calvabex.GemRush
     public class Tutorial : MonoBehaviour
     {
         /// <summary>
-        /// Relative paths are taken from the folder the game runs from.
+        /// Taken from the folder the game runs from.
         /// </summary>
-        public string scriptPath = "Data/Tutorial.txt";
+        private const string scriptPath = "Data/Tutorial.txt";
 
         public Text instructionText;
         public GameObject continueButton;
 
         public List<Order> requiredOrders = new List<Order>();
-        public List<string> instructions = new List<string>();
+        private List<string> instructions = new List<string>();
         public int currentStep;
 
         public void Begin()
@@ -70,11 +70,16 @@ namespace Calvabex.GemRush
         }
 
         /// <summary>
-        /// The "Continue" button.
+        /// The "Continue" button. A step it passes is no game order, so GameView doesn't dismiss the
+        /// last refusal ("Click "Continue" to proceed") as it does after one: it is dismissed here.
         /// </summary>
         public void Continue()
         {
-            GameView.one.TryOrder(new Order(OrderType.AdvanceTutorial));
+            var view = GameView.one;
+            if (view.TryOrder(new Order(OrderType.AdvanceTutorial)) == OrderLegality.Legal)
+            {
+                view.errorMessage.Dismiss();
+            }
         }
 
         private void ShowStep()
@@ -94,13 +99,11 @@ namespace Calvabex.GemRush
             }
         }
 
-        public void LoadScript()
+        private void LoadScript()
         {
             requiredOrders = new List<Order>();
             instructions = new List<string>();
-            var path = Path.IsPathRooted(scriptPath)
-                ? scriptPath : Path.Combine(AppContext.BaseDirectory, scriptPath);
-            foreach (var rawLine in File.ReadAllLines(path))
+            foreach (var rawLine in File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, scriptPath)))
             {
                 var line = rawLine.Trim();
                 if (line.Length == 0 || line.StartsWith("#"))

@@ -14,8 +14,8 @@ namespace Calvabex.GemRush.Graphics
     [RequireComponent(typeof(Text))]
     public class MapView : MonoBehaviour
     {
-        public float cellSize = 100f;
-        public float panTime = 0.5f;
+        private const float cellSize = 100f;
+        private const float panTime = 0.5f;
 
         private Dictionary<Loc, Text> rooms = new Dictionary<Loc, Text>();
         private Dictionary<Gem, Text> pawns = new Dictionary<Gem, Text>();
@@ -29,11 +29,7 @@ namespace Calvabex.GemRush.Graphics
         public void SyncToGameState(GameState gs)
         {
             gameState = gs;
-            foreach (var room in rooms.Values)
-            {
-                Destroy(room.gameObject);
-            }
-            rooms.Clear();
+            DestroyAll(rooms);
             foreach (var pair in gs.map)
             {
                 AddRoom(pair.Key, pair.Value);
@@ -93,16 +89,8 @@ namespace Calvabex.GemRush.Graphics
 
         public void Clear()
         {
-            foreach (var room in rooms.Values)
-            {
-                Destroy(room.gameObject);
-            }
-            rooms.Clear();
-            foreach (var pawn in pawns.Values)
-            {
-                Destroy(pawn.gameObject);
-            }
-            pawns.Clear();
+            DestroyAll(rooms);
+            DestroyAll(pawns);
             route = "";
             construction = "";
             Redraw();
@@ -150,13 +138,15 @@ namespace Calvabex.GemRush.Graphics
                 );
         }
 
+        /// <summary>
+        /// GameView calls this on every soft update, so every pawn is redrawn here, also where it
+        /// stands: the game moves dwarves without a tentative move too (entering a new room, warp,
+        /// swap, the elevator).
+        /// </summary>
         public void SetPawnsClickable(bool clickable)
         {
-            if (pawnsClickable != clickable)
-            {
-                pawnsClickable = clickable;
-                UpdateAllPawnPositions(null);
-            }
+            pawnsClickable = clickable;
+            UpdateAllPawnPositions(null);
         }
 
         /// <summary>
@@ -259,6 +249,15 @@ namespace Calvabex.GemRush.Graphics
             panTween = LeanTween.move((RectTransform)transform,
                 new Vector2(-loc.x * cellSize, -loc.y * cellSize), instant ? 0f : panTime).uniqueId;
             Redraw();
+        }
+
+        private static void DestroyAll<TKey>(Dictionary<TKey, Text> children)
+        {
+            foreach (var child in children.Values)
+            {
+                Destroy(child.gameObject);
+            }
+            children.Clear();
         }
 
         private Text NewChild(string name, Loc loc)
