@@ -1,37 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Calvabex;
 using UnityEngine;
 using Xunit;
 
 // The achievement table and AchMgrMono as the scene starts it; progress is kept in PlayerPrefs under a temp folder.
-public class AchievementTests : IDisposable
+public class AchievementTests : EngineTest
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "ach-tests-" + Guid.NewGuid().ToString("N"));
-    readonly List<string> warnings = new List<string>();
     readonly List<string> completed = new List<string>();
     readonly List<string> progressed = new List<string>();
-
-    public AchievementTests()
-    {
-        FrameLoop.Reset();
-        Application.persistentDataPath = Directory.CreateDirectory(folder).FullName;
-        Application.logMessageReceived += OnLog;
-    }
-
-    public void Dispose()
-    {
-        Application.logMessageReceived -= OnLog;
-        FrameLoop.Reset();
-        Directory.Delete(folder, true);
-    }
-
-    void OnLog(string condition, string stackTrace, LogType type)
-    {
-        if (type != LogType.Log) warnings.Add(condition);
-    }
 
     // A new AchMgrMono in the scene, after its first frame; its manager's events are recorded.
     AchievementManager StartAchievements(string path = null)

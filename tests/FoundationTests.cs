@@ -1,36 +1,12 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 // The first commit's UI components and settings, joined as a scene would join them, under the frame loop.
-public class FoundationTests : IDisposable
+public class FoundationTests : EngineTest
 {
-	readonly string dataPath = Path.Combine(Path.GetTempPath(), "FoundationTests", Guid.NewGuid().ToString("N"));
-	readonly List<string> errors = new List<string>();
 
-	public FoundationTests()
-	{
-		FrameLoop.Reset();
-		Application.persistentDataPath = dataPath;
-		Application.logMessageReceived += OnLog;
-	}
-
-	public void Dispose()
-	{
-		Application.logMessageReceived -= OnLog;
-		FrameLoop.Reset();
-		if (Directory.Exists(dataPath))
-			Directory.Delete(dataPath, true);
-	}
-
-	void OnLog(string condition, string stackTrace, LogType type)
-	{
-		if (type == LogType.Error || type == LogType.Exception)
-			errors.Add(condition);
-	}
 
 	static T Add<T>(string name = "Object") where T : Component
 	{

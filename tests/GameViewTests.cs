@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Calvabex;
@@ -13,10 +12,8 @@ using Xunit;
 
 // GameView and its views, panels and controls in the scene the host builds, played through the calls its
 // buttons, cards and Rewired keys make, under the frame loop.
-public class GameViewTests : IDisposable
+public class GameViewTests : EngineTest
 {
-	readonly string dataPath = Path.Combine(Path.GetTempPath(), "GameViewTests", Guid.NewGuid().ToString("N"));
-	readonly List<string> errors = new List<string>();
 	readonly GameScene scene;
 	readonly GameView view;
 
@@ -25,28 +22,12 @@ public class GameViewTests : IDisposable
 
 	public GameViewTests()
 	{
-		FrameLoop.Reset();
-		Application.persistentDataPath = dataPath;
-		Application.logMessageReceived += OnLog;
 		scene = GameScene.Build();
 		view = scene.gameView;
 		Step();
 		PrefManager.fPref("ReplayInterval").Value = 0f;
 	}
 
-	public void Dispose()
-	{
-		Application.logMessageReceived -= OnLog;
-		FrameLoop.Reset();
-		if (Directory.Exists(dataPath))
-			Directory.Delete(dataPath, true);
-	}
-
-	void OnLog(string condition, string stackTrace, LogType type)
-	{
-		if (type == LogType.Error || type == LogType.Exception)
-			errors.Add(condition);
-	}
 
 	static void Step(int frames = 5)
 	{

@@ -1,31 +1,19 @@
-using System;
-using System.IO;
 using Calvabex.GemRush;
 using Host;
 using UnityEngine;
 using Xunit;
 
 // The host as the README starts it: the scene GameScene builds, driven by typed lines.
-public class HostTests : IDisposable
+public class HostTests : EngineTest
 {
-	readonly string dataPath = Path.Combine(Path.GetTempPath(), "HostTests", Guid.NewGuid().ToString("N"));
 	readonly GameScene scene;
 	readonly HostShell shell;
 
 	public HostTests()
 	{
-		FrameLoop.Reset();
-		Application.persistentDataPath = dataPath;
 		scene = GameScene.Build();
 		shell = new HostShell(scene);
 		shell.Execute("frames 2");
-	}
-
-	public void Dispose()
-	{
-		FrameLoop.Reset();
-		if (Directory.Exists(dataPath))
-			Directory.Delete(dataPath, true);
 	}
 
 	[Fact]

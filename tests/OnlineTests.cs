@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -13,9 +12,8 @@ using UnityEngine;
 using Xunit;
 
 // A net game: the host's scene and NetworkManager against the server stand-in on a free loopback port.
-public class OnlineTests : IDisposable
+public class OnlineTests : EngineTest
 {
-	readonly string dataPath = Path.Combine(Path.GetTempPath(), "OnlineTests", Guid.NewGuid().ToString("N"));
 	readonly GameServer server;
 	readonly GameScene scene;
 	readonly HostShell shell;
@@ -23,8 +21,6 @@ public class OnlineTests : IDisposable
 
 	public OnlineTests()
 	{
-		FrameLoop.Reset();
-		Application.persistentDataPath = dataPath;
 		var probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
 		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -37,12 +33,10 @@ public class OnlineTests : IDisposable
 		shell.Execute("frames 2");
 	}
 
-	public void Dispose()
+	public override void Dispose()
 	{
 		server.Stop();
-		FrameLoop.Reset();
-		if (Directory.Exists(dataPath))
-			Directory.Delete(dataPath, true);
+		base.Dispose();
 	}
 
 	GameState Game { get { return scene.gameView.gameState; } }

@@ -1,31 +1,19 @@
-using System;
-using System.IO;
 using Calvabex.GemRush;
 using Host;
 using UnityEngine;
 using Xunit;
 
 // The tutorial script (src/Data/Tutorial.txt) played through GameView as the host's scene holds it.
-public class TutorialTests : IDisposable
+public class TutorialTests : EngineTest
 {
-	readonly string dataPath = Path.Combine(Path.GetTempPath(), "TutorialTests", Guid.NewGuid().ToString("N"));
 	readonly GameScene scene;
 
 	public TutorialTests()
 	{
-		FrameLoop.Reset();
-		Application.persistentDataPath = dataPath;
 		scene = GameScene.Build();
 		FrameLoop.Run(2);
 		scene.gameView.StartTutorial();
 		FrameLoop.Run(2);
-	}
-
-	public void Dispose()
-	{
-		FrameLoop.Reset();
-		if (Directory.Exists(dataPath))
-			Directory.Delete(dataPath, true);
 	}
 
 	[Fact]
