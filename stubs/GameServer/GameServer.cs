@@ -150,9 +150,16 @@ namespace GameServerStandIn
                     return;
                 }
                 string body;
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                try
                 {
-                    body = reader.ReadToEnd();
+                    using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+                    {
+                        body = reader.ReadToEnd();
+                    }
+                }
+                catch (Exception)
+                {
+                    continue; // The client went away or the server is stopping.
                 }
                 string answer;
                 try
@@ -167,9 +174,16 @@ namespace GameServerStandIn
                     answer = JsonUtility.ToJson(Response<string>.Fail("Bad request: " + e.Message));
                 }
                 var bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                catch (Exception)
+                {
+                    // The client went away or the server is stopping.
+                }
             }
         }
 
