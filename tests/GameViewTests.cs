@@ -119,17 +119,26 @@ public class GameViewTests : EngineTest
 	public void PrestidigitationAsksYesOrNoThenTheHandIsDiscardedDown()
 	{
 		var gs = Start(GameMode.Crisis, Skill.Prestidigitation, Skill.Concentration);
-		Assert.StartsWith("Use Prestidigitation?", Shown("skillConfirmPanel"));
+		var fifth = gs.gemDraw.First(); // the discard asks for the hand limit, not the 5 cards held
+		gs.gemDraw.Remove(fifth);
+		gs.CurrentPlayer.hand.Add(fifth);
+		view.SoftUpdateUI();
+		Assert.Equal("Use Prestidigitation? Draw a card, then discard down to 4 cards. Yes or no", Shown("skillConfirmPanel"));
 		view.Confirm();
 		Step();
 		Assert.Null(Shown("skillConfirmPanel"));
 		Assert.Equal("Discard down to 4 cards", Shown("contextInstruction"));
+		Assert.Contains("(Prestidigitation used)", Shown("dwarf0"));
 		view.playerHand.First().Click();
+		view.playerHand.Last().Click();
 		view.ConfirmHandSelection();
 		Step();
 		Assert.Equal(TurnPhase.Move, gs.Phase);
 		Assert.Equal(4, gs.CurrentPlayer.hand.Count);
-		Assert.StartsWith("Discard pile: 1 cards, top", Shown("discardPile"));
+		Assert.StartsWith("Discard pile: 2 cards, top", Shown("discardPile"));
+		Start(GameMode.Crisis, Skill.Excavation, Skill.Concentration); // a new game: no marks or moves from the last
+		Assert.DoesNotContain("used", Shown("dwarf0"));
+		Assert.Equal("", Shown("cardAreaManager"));
 	}
 
 	[Fact]

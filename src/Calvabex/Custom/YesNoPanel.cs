@@ -6,7 +6,7 @@ namespace Calvabex.Custom
 {
     /// <summary>
     /// Open while Prestidigitation waits at the start of the turn: yes is GameView's Confirm (draw a
-    /// card, then discard back to the old hand size), no is its Cancel.
+    /// card, then discard down to the lower of the old hand size and the hand limit), no is its Cancel.
     /// </summary>
     [RequireComponent(typeof(Text))]
     public class YesNoPanel : MonoBehaviour
@@ -20,7 +20,7 @@ namespace Calvabex.Custom
             gameObject.SetActive(open);
             if (open)
                 GetComponent<Text>().text = "Use Prestidigitation? Draw a card, then discard down to "
-                    + gs.CurrentPlayer.hand.Count + " cards. Yes or no";
+                    + System.Math.Min(gs.CurrentPlayer.CurrentHandLimit, gs.CurrentPlayer.hand.Count) + " cards. Yes or no";
         }
     }
 }

@@ -27,6 +27,7 @@ namespace Calvabex.GemRush.Graphics
         public CardStack discard;
         private CardStack burnPile;
         private const float cardMoveTime = 0.5f;
+        private GameState lastMoveGame;
 
         public float AnimationFinishTime { get; private set; }
 
@@ -48,6 +49,8 @@ namespace Calvabex.GemRush.Graphics
 
         public void SyncPileSizes(GameState gs)
         {
+            if (gs != lastMoveGame)
+                GetComponent<Text>().text = "";
             // The draw pile is face down.
             drawPile.Set(gs.gemDraw.Count, null);
             burnPile.Set(gs.gemBurned.Count, gs.gemBurned.LastOrDefault());
@@ -63,6 +66,7 @@ namespace Calvabex.GemRush.Graphics
             int count = cardIDs.Count();
             if (count == 0)
                 return;
+            lastMoveGame = gs;
             GetComponent<Text>().text = string.Format("{0} card(s) moved from {1} to {2}",
                 count, PlaceName(from, gs), PlaceName(to, gs));
             SyncPileSizes(gs);

@@ -37,6 +37,8 @@ namespace Calvabex.GemRush.Graphics
         /// </summary>
         public void Set(Player player, GameState gs, bool showCards)
         {
+            if (gs != gameState)
+                shiningSkill = Skill.None;
             this.player = player;
             gameState = gs;
             playerNum = player == null ? -1 : player.playerNum;
