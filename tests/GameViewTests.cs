@@ -166,6 +166,11 @@ public class GameViewTests : EngineTest
 		Assert.Same(card.card, gs.transmogrifiedCard);
 		Assert.False(view.UsingSkill);
 		Assert.Null(Shown("skillUseText"));
+		var now = "(" + string.Join("+", gs.TransmogrifiedGems) + ")";
+		Assert.Equal(now + " in viewpointPlayerHand", Shown(card.name));
+		view.UseDoor(gs.tentativeMove, EnumUtil.GetValues<Direction>().First(d => gs.map.DoorIsBuildable(gs.tentativeMove, d)));
+		card.Click();
+		Assert.Contains("Selected: " + now, Shown("constructionPanel"));
 	}
 
 	[Fact]

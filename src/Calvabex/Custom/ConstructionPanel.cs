@@ -43,7 +43,7 @@ namespace Calvabex.Custom
                 selected.Select(card => card.id));
             GetComponent<Text>().text = string.Format("Door {0} of {1}: cost {2}, {3} points\nSelected: {4}\n{5}{6}",
                 gs.buildDirection, gs.tentativeMove, door.cost, door.points,
-                selected.Count == 0 ? "nothing" : string.Join(" ", selected),
+                selected.Count == 0 ? "nothing" : string.Join(" ", selected.Select(card => "(" + string.Join("+", card.CurrentGems(gs, gs.CurrentPlayer)) + ")")),
                 gs.CanDoOrder(payment) == OrderLegality.Legal ? "These cards pay for it" : "These cards don't pay for it",
                 useWarpstone ? " (using Warpstone)" : ""
                 );

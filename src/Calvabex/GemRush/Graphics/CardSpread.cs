@@ -40,6 +40,10 @@ namespace Calvabex.GemRush.Graphics
                     Destroy(views[i].gameObject);
                     views.RemoveAt(i);
                 }
+                else
+                {
+                    views[i].Set(views[i].card, views[i].marked);
+                }
             }
             foreach (var card in held)
             {

@@ -11,12 +11,16 @@ namespace Calvabex.GemRush.Graphics
     {
         public Card card;
         public CardSpread cardSpread;
+        public bool marked;
 
         public void Set(Card card, bool marked)
         {
             this.card = card;
+            this.marked = marked;
+            var gs = GameView.one.gameState;
+            var gems = card.CurrentGems(gs, gs.players.Find(player => player.hand.Contains(card)));
             // The spread's name says whose hand it is.
-            GetComponent<Text>().text = (marked ? "* " : "") + card + " in " + cardSpread.name;
+            GetComponent<Text>().text = (marked ? "* " : "") + "(" + string.Join("+", gems) + ") in " + cardSpread.name;
         }
 
         /// <summary>
