@@ -193,6 +193,10 @@ public class GameViewTests : EngineTest
 		Assert.Equal("Burned: 3 cards, top " + gs.gemBurned.Last(), Shown("burnPile"));
 		Assert.Equal(1, view.ViewpointPlayerNum);
 		Assert.StartsWith("Electrum dwarf (to play)", Shown("viewpointPlayer"));
+		view.DefaultAction();
+		view.BurnConsideredCards();
+		Step();
+		Assert.StartsWith("Crisis: turn 2, round 2", Shown("playerList"));
 	}
 
 	[Fact]

@@ -128,10 +128,9 @@ public class GameState {
 
 	public int RoundNum {
 		get {
-			// Turn numbers start at 1 for the first round; with 3 players, turns 1 to 3 are round
-			// 1 and turn 4 is round 2. Turn 0 falls in round 1 only through integer division
-			// truncating toward zero.
-			return 1 + (turnNum - 1) / players.Count;
+			// Turn numbers start at 0 for the first round; with 3 players, turns 0 to 2 are round
+			// 1 and turn 3 is round 2.
+			return 1 + turnNum / players.Count;
 		}
 	}
 
