@@ -89,6 +89,9 @@ public class GameViewTests : EngineTest
 		Assert.Equal(0, view.ViewpointPlayerNum);
 		Assert.StartsWith("Move (3 moves left)", Shown("contextInstruction"));
 		Assert.StartsWith("Soulstone dwarf (to play): 0 points, skill Oblation, 4 cards", Shown("viewpointPlayer"));
+		var turn = RoomTiles.deck.First(t => t.tunnel == Tunnel.Turn); // the door leads into a tunnel first
+		gs.tileStack.Remove(turn);
+		gs.tileStack.Add(turn);
 
 		var start = gs.CurrentPlayer.Loc;
 		view.UseDoor(start, EnumUtil.GetValues<Direction>().First(d => gs.map.DoorIsBuildable(start, d)));
@@ -103,6 +106,8 @@ public class GameViewTests : EngineTest
 		view.ConfirmHandSelection(); // Oblation builds with the gems missing
 		Step();
 		Assert.Null(Shown("constructionPanel"));
+		var entered = gs.map.GoThrough(start, gs.buildDirection).Value.facing.Reverse();
+		Assert.Contains("rotation 1: from " + entered + ", leads " + new Room(turn, 1).TunnelExit(entered), Shown("mapView"));
 		while (gs.subseq == GameState.buildDraw)
 		{
 			Assert.Contains("rotation", Shown("mapView"));

@@ -219,12 +219,15 @@ namespace Calvabex.GemRush.Graphics
         private static string Rotations(GameState gs, RoomTile tile)
         {
             var line = new StringBuilder();
+            // A tunnel's doors tell nothing: each rotation says where it leads from the side the route enters it.
+            var entered = gs.map.GoThrough(gs.tentativeMove, gs.buildDirection)?.facing.Reverse();
             for (int rotation = 0; rotation < Directions.directionCount; rotation++)
             {
                 if (gs.CanDoOrder(Order.RotateTile(rotation)) == OrderLegality.Legal)
                 {
-                    line.Append("\n  rotation ").Append(rotation).Append(": ").Append(string.Join(", ",
-                        new Room(tile, rotation).Doors.Where(door => door != null).Select(door => door.direction + " " + door.cost + " " + door.points + "pt")));
+                    line.Append("\n  rotation ").Append(rotation).Append(": ").Append(tile.tunnel != Tunnel.None && entered != null
+                        ? "from " + entered + ", leads " + new Room(tile, rotation).TunnelExit(entered.Value)
+                        : string.Join(", ", new Room(tile, rotation).Doors.Where(door => door != null).Select(door => door.direction + " " + door.cost + " " + door.points + "pt")));
                 }
             }
             return line.Length == 0 ? "; no rotation fits yet" : line.ToString();
