@@ -96,6 +96,11 @@ namespace Host
             v.burnArea = Label("burnArea", "Burn area", canvas.transform);
             v.viewpointSwitchButton = Label("viewpointSwitchButton", "Next player: switchViewpointPanel Begin", canvas.transform);
             v.demoOverlay = Label("demoOverlay", "Demo: bots at play", canvas.transform);
+            // Hidden until GameView shows them for a game.
+            v.actionButtonGroup.SetActive(false);
+            v.burnButton.SetActive(false);
+            v.burnArea.SetActive(false);
+            v.demoOverlay.SetActive(false);
             v.skillUseIndicator = Make<HideActive>("skillUseIndicator", canvas.transform);
             Label("skillUseText", "Using skill: pick a card", v.skillUseIndicator.transform);
 
@@ -117,6 +122,7 @@ namespace Host
             v.gameplayBasics = Make<GameplayBasics>("gameplayBasics", canvas.transform);
             v.discardView = Make<DiscardView>("discardView", canvas.transform);
             v.pauseMenu = Make<PauseMenu>("pauseMenu");
+            Label("pauseMenuText", "Paused: press UIMenu to resume, or gameView QuitToDesktop to quit", v.pauseMenu.transform);
             v.hideOnAnyKey = new Hideable[] { v.skillDetail, v.roomDetail, v.cardDetail, v.gameplayBasics, v.discardView };
             v.otherScreens = new Hideable[0];
 
