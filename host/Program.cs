@@ -32,7 +32,7 @@ namespace Host
                 Console.WriteLine("> " + line);
                 Console.WriteLine(shell.Execute(line));
             }
-            FrameLoop.Quit();
+            Application.Quit();
             return 0;
         }
     }
