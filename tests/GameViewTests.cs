@@ -160,6 +160,18 @@ public class GameViewTests : EngineTest
 	}
 
 	[Fact]
+	public void AimingAtAnEmptySquareOffersNoWarpAndRefusesTheDefaultAction()
+	{
+		var gs = Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);
+		view.MoveTo(new Loc(9, 9));
+		view.playerHand.First().Click();
+		view.DefaultAction();
+		Step();
+		Assert.Equal("First choose a room tile", Shown("errorMessage"));
+		Assert.Equal(TurnPhase.Move, gs.Phase);
+	}
+
+	[Fact]
 	public void CrisisTurnEndsBurningCardsPickedFromEveryHand()
 	{
 		var gs = Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);

@@ -955,6 +955,9 @@ public class GameState {
 	}
 
 	private OrderLegality FinalizeMovement(bool onlyCheckLegality = false) {
+		if (TentativeRoom == null) {
+			return OrderLegality.TileUnspecified;
+		}
 		// A negative distance means the room is unreachable from the player's location.
 		if (TentativeRoom.distFromPlayer < 0) {
 			return OrderLegality.NoPath;

@@ -1828,6 +1828,7 @@ namespace Calvabex.GemRush
             // away from the starting room.
             if (gameState.subseq == null
                 && gameState.Phase == TurnPhase.Move
+                && gameState.TentativeRoom != null
                 && gameState.TentativeRoom.distFromPlayer != 0 // Don't warp if you didn't move
                 )
             {
