@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Calvabex;
 using Calvabex.GemRush;
+using Calvabex.GemRush.AI;
 using Calvabex.GemRush.Graphics;
 using Calvabex.GemRushServer.Transmission;
 using Host;
@@ -227,6 +229,28 @@ public class GameViewTests : EngineTest
 		var best = view.gameState.players.Max(p => p.score);
 		Assert.Contains(":" + " " + best, Shown("winRushPanel"));
 		Assert.Empty(errors);
+	}
+
+	// A bot that answers only when told to, as a bot thread still thinking would.
+	class LateBot : IBot
+	{
+		public Action<IBot> answer;
+		public bool Thinking { get { return answer != null; } }
+		public IEnumerable<Order> PreferredMoves { get { return new[] { Order.DefaultAction }; } }
+		public void BeginThink(GameState gs, int thinkID, Action<IBot> whenFinished) { answer = whenFinished; }
+	}
+
+	[Fact]
+	public void APlanForAGameThatWasReplacedIsDropped()
+	{
+		view.StartGame(GameMode.Crisis, two, new[] { PlayerControlType.BotAdept, PlayerControlType.BotAdept });
+		var bot = new LateBot();
+		view.controlManager.controllerForPlayer[view.gameState.currentPlayerNum].bot = bot;
+		Step();
+		var gs = Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);
+		bot.answer(bot);
+		Step();
+		Assert.Equal(TurnPhase.Move, gs.Phase);
 	}
 
 	[Fact]

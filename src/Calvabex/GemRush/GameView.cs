@@ -29,6 +29,7 @@ namespace Calvabex.GemRush
         /// </summary>
         private Thread botThread;
         private bool BotThreadRunning { get { return botThread != null && botThread.IsAlive; } }
+        private GameState botGameState; // the game the bot last started thinking on
 
         // We use this to provide quick access to UI behavior
         public static GameView one;
@@ -2148,6 +2149,7 @@ namespace Calvabex.GemRush
                         }
                         else if (!bot.Thinking && !BotThreadRunning)
                         {
+                            botGameState = gameState;
                             if (useThreadsForBots)
                             {
                                 // With threads, BeginThink and its callback run off the main
@@ -2186,7 +2188,7 @@ namespace Calvabex.GemRush
         protected void UponBotFinishedThinking(IBot bot)
         {
             // TOCTOU issue: possibly automatically paused or something
-            if (gameState != null && gameState.authoritative
+            if (gameState != null && gameState == botGameState && gameState.authoritative
                 && !gameState.gameIsOver && inProgressOrders.Count == 0)
             {
                 foreach (var b_order in bot.PreferredMoves)
