@@ -303,6 +303,22 @@ public class GameViewTests : EngineTest
 	}
 
 	[Fact]
+	public void AchievementProgressIsSavedWhenTheProgramQuits()
+	{
+		Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);
+		view.DefaultAction();
+		view.BurnConsideredCards();
+		Step();
+		var progress = scene.achievements.achMgr["fcont"].Progress;
+		view.QuitToDesktop();
+		FrameLoop.Quit();
+		FrameLoop.Reset();
+		var next = GameScene.Build();
+		Step();
+		Assert.Equal(progress, next.achievements.achMgr["fcont"].Progress);
+	}
+
+	[Fact]
 	public void ALoadedGameIsPlayedByTheCheckBotsPlanAndItsOrdersSaved()
 	{
 		var gs = LoadInRoom(SubseqType.Choose);

@@ -31,5 +31,10 @@ namespace Calvabex
         /// </summary>
         public void SaveAchievements() { if (achMgr != null) achMgr.SaveAll(); }
         public void ResetAchievements() { if (achMgr != null) achMgr.ResetCurrentProfile(); }
+
+        protected virtual void OnApplicationQuit()
+        {
+            SaveAchievements();
+        }
     }
 }
