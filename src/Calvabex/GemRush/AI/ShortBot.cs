@@ -172,6 +172,9 @@ namespace Calvabex.GemRush.AI {
 			}
 
 			Thinking = false;
+			if ( verbose ) {
+				UnityEngine.Debug.Log("Bot plan: " + string.Join("; ", PreferredMoves));
+			}
 			if ( whenFinished != null ) {
 				whenFinished(this);
 			}
