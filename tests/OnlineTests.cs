@@ -102,6 +102,17 @@ public class OnlineTests : EngineTest
 	}
 
 	[Fact]
+	public void ARefusedOpenKeepsTheOpenGameAndForgettingItLeavesTheLogin()
+	{
+		PlayAs("alice");
+		Assert.Contains("errorMessage: No such game", shell.Execute("networkManager OpenGame 9"));
+		Assert.True(scene.networkManager.PlayingNetGame);
+		Assert.Contains("networkStatus: alice: game 1", HostShell.Visible());
+		scene.networkManager.ForgetNetGame();
+		Assert.Contains("networkStatus: Logged in as alice", HostShell.Visible());
+	}
+
+	[Fact]
 	public void AServerLogThatConflictsWithPendingOrdersDropsThemAndReloads()
 	{
 		PlayAs("alice");

@@ -101,15 +101,25 @@ namespace Calvabex.Networking
                 ShowMessage("Log in first");
                 return;
             }
+            long shownGameID = openGameID;
+            NetGame shownGame = netGame;
             openGameID = gameID;
             netGame = null;
-            RequestGame(true);
+            RequestGame(true, () =>
+            {
+                openGameID = shownGameID;
+                netGame = shownGame;
+            });
         }
 
         public void ForgetNetGame()
         {
             openGameID = -1;
             netGame = null;
+            if (LoggedIn)
+            {
+                SetStatus("Logged in as " + displayName);
+            }
         }
 
         /// <summary>
@@ -185,9 +195,9 @@ namespace Calvabex.Networking
 
         /// <summary>
         /// Asks for the open game; a poll names the version we have, and the server answers no game
-        /// when nothing changed.
+        /// when nothing changed. whenRefused runs when the server refuses.
         /// </summary>
-        protected void RequestGame(bool forceNew)
+        protected void RequestGame(bool forceNew, Action whenRefused = null)
         {
             lastPollTime = Time.realtimeSinceStartup;
             long gameID = openGameID;
@@ -201,6 +211,10 @@ namespace Calvabex.Networking
                 if (!response.IsSuccess())
                 {
                     ShowMessage(response.message);
+                    if (whenRefused != null)
+                    {
+                        whenRefused();
+                    }
                     return;
                 }
                 Received(response.data, forceNew);
