@@ -5,13 +5,13 @@ namespace Host
 {
     /// <summary>
     /// Starts the game: builds the scene, then runs the typed lines from standard input until it
-    /// ends or the game quits. Arguments: --server URL (also env GEMRUSH_SERVER; empty = offline).
+    /// ends or the game quits. Arguments: --server URL (none or empty = offline).
     /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
-            string server = Environment.GetEnvironmentVariable("GEMRUSH_SERVER") ?? "";
+            string server = "";
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--server")

@@ -22,7 +22,7 @@ public class AchievementTests : EngineTest
         return mono.achMgr;
     }
 
-    static AchMgrMono Mono() { return UnityEngine.Object.FindObjectOfType<AchMgrMono>(); }
+    static AchMgrMono Mono() { return UnityEngine.Object.FindObjectsOfType<AchMgrMono>()[0]; }
 
     // A manager with no loaders, its table given row by row; returns the load's warnings.
     static string Load(AchievementManager mgr, params string[] rows)

@@ -6,6 +6,8 @@ using Xunit;
 // The first commit's UI components and settings, joined as a scene would join them, under the frame loop.
 public class FoundationTests : EngineTest
 {
+	static readonly Color red = new Color(1f, 0f, 0f, 1f), green = new Color(0f, 1f, 0f, 1f), blue = new Color(0f, 0f, 1f, 1f);
+
 
 
 	static T Add<T>(string name = "Object") where T : Component
@@ -31,7 +33,7 @@ public class FoundationTests : EngineTest
 		switch (kind)
 		{
 			case "HideActive":
-				read = () => go.activeSelf.ToString();
+				read = () => go.activeInHierarchy.ToString();
 				hidden = "False";
 				return go.AddComponent<HideActive>();
 			case "HideGroup":
@@ -40,7 +42,7 @@ public class FoundationTests : EngineTest
 				inverted.hideOnStart = true;
 				group.items.Add(item);
 				group.inverted.Add(inverted);
-				read = () => item.gameObject.activeSelf + "/" + inverted.gameObject.activeSelf;
+				read = () => item.gameObject.activeInHierarchy + "/" + inverted.gameObject.activeInHierarchy;
 				hidden = "False/True";
 				return group;
 			case "HideFade":
@@ -51,7 +53,7 @@ public class FoundationTests : EngineTest
 				return fade;
 			case "HideColor":
 				Image image = go.AddComponent<Image>();
-				image.color = Color.red;
+				image.color = red;
 				read = () => image.color.ToString();
 				hidden = Color.black.ToString();
 				return go.AddComponent<HideColor>();
@@ -197,7 +199,7 @@ public class FoundationTests : EngineTest
 		AddPrefManager();
 		FrameLoop.Step();
 		Assert.Equal((0.4f, 0.8f), (music.volume, AudioListener.volume));
-		Assert.Equal((true, false), (smallText.gameObject.activeSelf, largeText.gameObject.activeSelf));
+		Assert.Equal((true, false), (smallText.gameObject.activeInHierarchy, largeText.gameObject.activeInHierarchy));
 
 		PrefManager.fPref("Volume").Value = 0.5f;
 		Assert.Equal((0.25f, 0.5f), (music.volume, AudioListener.volume));
@@ -205,10 +207,10 @@ public class FoundationTests : EngineTest
 		PrefManager.Get<bool>("UI.Enlarge").Value = true;
 		Assert.Equal(1, hides);
 		Assert.Equal(new Vector3(3f, 3f, 1f), resize.transform.localScale);
-		Assert.Equal((false, true), (smallText.gameObject.activeSelf, largeText.gameObject.activeSelf));
+		Assert.Equal((false, true), (smallText.gameObject.activeInHierarchy, largeText.gameObject.activeInHierarchy));
 		PrefManager.Get<bool>("UI.Enlarge").Value = false;
 		Assert.Equal(new Vector3(2f, 2f, 1f), resize.transform.localScale);
-		Assert.True(smallText.gameObject.activeSelf);
+		Assert.True(smallText.gameObject.activeInHierarchy);
 
 		// A destroyed watcher no longer follows the pref.
 		UnityEngine.Object.Destroy(master);
@@ -233,29 +235,29 @@ public class FoundationTests : EngineTest
 	public void ColorFadeCyclesThroughItsColorsAndRevertRestoresTheOriginal()
 	{
 		Image image = Add<Image>();
-		image.color = Color.blue;
+		image.color = blue;
 		// No targets given: it colours the Image on its own object.
 		ColorFade fade = image.gameObject.AddComponent<ColorFade>();
-		fade.colors = new[] { Color.red, Color.green };
+		fade.colors = new[] { red, green };
 		fade.pauseTime = 0.5f;
 		FrameLoop.Step();
-		Assert.Equal(Color.red, image.color);
+		Assert.Equal(red, image.color);
 		FrameLoop.RunFor(1f);
 		Assert.InRange(image.color.g, 0.45f, 0.6f);
 		Assert.InRange(image.color.r, 0.4f, 0.55f);
 		FrameLoop.RunFor(2f);
-		Assert.Equal(Color.red, image.color);
+		Assert.Equal(red, image.color);
 
 		fade.Revert();
 		FrameLoop.Step();
-		Assert.Equal(Color.blue, image.color);
+		Assert.Equal(blue, image.color);
 	}
 
 	[Fact]
 	public void ColorFadeWithNothingToColourLogsAnErrorAndStaysPaused()
 	{
 		ColorFade fade = Add<ColorFade>();
-		fade.colors = new[] { Color.red, Color.green };
+		fade.colors = new[] { red, green };
 		FrameLoop.Run(2);
 		Assert.True(fade.paused);
 		Assert.Single(errors);

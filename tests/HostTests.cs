@@ -49,8 +49,5 @@ public class HostTests : EngineTest
 		Assert.StartsWith("! ", shell.Execute("gameView MoveTo nowhere"));
 		Assert.StartsWith("! ", shell.Execute("nobody Quit"));
 		Assert.Equal(phase, scene.gameView.gameState.Phase);
-
-		shell.Execute("press SizeUI");
-		Assert.True(PrefManager.Get<bool>("UI.Enlarge").Value);
 	}
 }

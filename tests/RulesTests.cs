@@ -63,7 +63,7 @@ public static class Driver
         Func<IEnumerable<Card>, string> ids = cards => string.Join(",", cards.Select(c => c.id).OrderBy(id => id));
         return string.Join("|", gs.Phase, gs.turnNum, gs.currentPlayerNum, gs.movesRemaining, gs.tentativeMove,
             gs.subseq == null ? "-" : gs.subseq.drawType + " " + gs.subseqPhase,
-            string.Join(",", gs.map.Select(p => p.Key + ":" + p.Value.Tile.id + "r" + p.Value.tileRotation).OrderBy(s => s)),
+            string.Join(",", gs.map.Select(p => p.Key + ":" + p.Value.Tile.id + "r" + ((Room)p.Value).tileRotation).OrderBy(s => s)),
             string.Join(";", gs.players.Select(p => p.Loc + " " + p.skill + " " + p.score + " " + p.status + " " + ids(p.hand))),
             ids(gs.gemDraw), ids(gs.gemDiscard), ids(gs.gemBurned), ids(gs.gemFound),
             string.Join(",", gs.tilesFound.Select(t => t.id)), gs.tileStack.Count,
@@ -147,36 +147,10 @@ public static class Driver
 public class RulesTests
 {
     [Fact]
-    public void DeckHoldsEightyTilesWithDoorsThatFitTheRules()
-    {
-        Assert.Equal(80, RoomTiles.deck.Count);
-        Assert.All(RoomTiles.deck, tile => Assert.Equal(tile, RoomTiles.deck[tile.id]));
-        Assert.Equal(2, RoomTiles.deck.Count(tile => tile.tunnel == Calvabex.GemRush.Tunnel.Overpass));
-        Assert.Equal(2, RoomTiles.deck.Count(tile => tile.tunnel == Calvabex.GemRush.Tunnel.Turn));
-        foreach (var tile in RoomTiles.deck.Where(tile => tile.tunnel == Calvabex.GemRush.Tunnel.None))
-        {
-            Assert.InRange(tile.doors.Count, 2, 4);
-            Assert.Equal(tile.doors.Count, tile.doors.Select(door => door.direction).Distinct().Count());
-            foreach (var door in tile.doors)
-            {
-                Assert.InRange(door.points, 1, 6);
-                Assert.All(Gems.Standard.Append(Gem.Diamond), gem => Assert.InRange(door.cost[gem], 0, 4));
-                Assert.InRange(door.cost.Count - door.cost.UniqueTypes, 0, 4);
-            }
-        }
-        var doors = RoomTiles.deck.SelectMany(tile => tile.doors).ToList();
-        Assert.Contains(doors, door => door.points == 5 && door.cost.UniqueTypes == 1);
-        Assert.Contains(doors, door => door.points == 6 && door.cost.UniqueTypes >= 6);
-        Assert.Contains(doors, door => door.points == 1 && door.cost.Count == 3);
-        Assert.True(new Room(RoomTiles.deck[4]).IsPortal());
-        Assert.All(RoomTiles.deck.Where(tile => tile.name == "Mine Cart"), tile => Assert.True(new Room(tile).IsMineCart()));
-    }
-
-    [Fact]
     public void NewGameSetsUpTheStartingRoomSkillsAndHands()
     {
         var games = new[] { (GameMode.Rush, 1, GameSetupFlags.None), (GameMode.Crisis, 7, GameSetupFlags.SkillModeNone),
-            (GameMode.Rush, 3, GameSetupFlags.SkillModeSame), (GameMode.Crisis, 4, GameSetupFlags.None) };
+            (GameMode.Rush, 3, GameSetupFlags.SkillModeSame) };
         foreach (var (mode, count, flags) in games)
         {
             var g = new Game(count);

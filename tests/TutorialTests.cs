@@ -27,7 +27,7 @@ public class TutorialTests : EngineTest
 			Assert.Equal(OrderLegality.Legal, scene.gameView.TryOrder(order));
 		}
 		Assert.True(tutorial.TutorialIsOver());
-		Assert.False(tutorial.gameObject.activeSelf);
+		Assert.False(tutorial.gameObject.activeInHierarchy);
 
 		var game = scene.gameView.gameState;
 		Assert.Equal(2, game.turnNum);

@@ -1,5 +1,5 @@
 // Stand-in for the Rewired input asset: players whose buttons the frame loop's driver presses; a pressed
-// button is down during the next frame only.
+// button is down during the next frame only. The driver presses only positive buttons, so no negative one is ever down.
 using System.Collections.Generic;
 
 namespace Rewired
@@ -37,33 +37,27 @@ namespace Rewired
 
     public class Player
     {
-        readonly HashSet<string> pressed = new HashSet<string>(), pressedNegative = new HashSet<string>();
-        readonly HashSet<string> down = new HashSet<string>(), downNegative = new HashSet<string>();
+        readonly HashSet<string> pressed = new HashSet<string>();
+        readonly HashSet<string> down = new HashSet<string>();
 
         internal Player() { }
 
         /// <summary>For the driver: the action's button is down during the next frame.</summary>
         public void Press(string actionName) { pressed.Add(actionName); }
 
-        /// <summary>For the driver: the action's negative button (axis pushed the other way) is down during the next frame.</summary>
-        public void PressNegative(string actionName) { pressedNegative.Add(actionName); }
-
         public bool GetButtonDown(string actionName) { return down.Contains(actionName); }
         public bool GetAnyButtonDown() { return down.Count > 0; }
-        public bool GetAnyNegativeButtonDown() { return downNegative.Count > 0; }
+        public bool GetAnyNegativeButtonDown() { return false; }
 
         internal void BeginFrame()
         {
             down.UnionWith(pressed);
-            downNegative.UnionWith(pressedNegative);
             pressed.Clear();
-            pressedNegative.Clear();
         }
 
         internal void EndFrame()
         {
             down.Clear();
-            downNegative.Clear();
         }
     }
 }

@@ -36,11 +36,6 @@ namespace UnityEngine
                 .SelectMany(go => go.components).OfType<T>().Where(c => !c.destroyed).ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return FindObjectsOfType<T>().FirstOrDefault();
-        }
-
         // Like Unity, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
         {
@@ -75,8 +70,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)components[0]; } }
-
-        public bool activeSelf { get { return activeSelfValue; } }
 
         public bool activeInHierarchy
         {
@@ -383,9 +376,8 @@ namespace UnityEngine
     {
         public float volume = 1f;
 
-        public bool isPlaying { get; private set; }
-
-        public void Play() { isPlaying = true; }
+        // No sound device here: playing makes no sound.
+        public void Play() { }
     }
 
     public static class AudioListener

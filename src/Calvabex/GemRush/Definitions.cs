@@ -298,7 +298,6 @@ public interface IRoom {
 	Direction TunnelExit (Direction entryDirection);
 	int distFromPlayer { get; set; }
 	Loc? cameFrom { get; set; }
-	int tileRotation { get; }
 }
 
 }
