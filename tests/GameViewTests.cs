@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Calvabex;
 using Calvabex.GemRush;
+using Calvabex.GemRush.AI;
 using Calvabex.GemRush.Graphics;
 using Calvabex.GemRushServer.Transmission;
 using Host;
@@ -179,6 +181,18 @@ public class GameViewTests : EngineTest
 	}
 
 	[Fact]
+	public void AimingAtAnEmptySquareOffersNoWarpAndRefusesTheDefaultAction()
+	{
+		var gs = Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);
+		view.MoveTo(new Loc(9, 9));
+		view.playerHand.First().Click();
+		view.DefaultAction();
+		Step();
+		Assert.Equal("First choose a room tile", Shown("errorMessage"));
+		Assert.Equal(TurnPhase.Move, gs.Phase);
+	}
+
+	[Fact]
 	public void CrisisTurnEndsBurningCardsPickedFromEveryHand()
 	{
 		var gs = Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);
@@ -240,6 +254,28 @@ public class GameViewTests : EngineTest
 		Assert.Empty(errors);
 	}
 
+	// A bot that answers only when told to, as a bot thread still thinking would.
+	class LateBot : IBot
+	{
+		public Action<IBot> answer;
+		public bool Thinking { get { return answer != null; } }
+		public IEnumerable<Order> PreferredMoves { get { return new[] { Order.DefaultAction }; } }
+		public void BeginThink(GameState gs, int thinkID, Action<IBot> whenFinished) { answer = whenFinished; }
+	}
+
+	[Fact]
+	public void APlanForAGameThatWasReplacedIsDropped()
+	{
+		view.StartGame(GameMode.Crisis, two, new[] { PlayerControlType.BotAdept, PlayerControlType.BotAdept });
+		var bot = new LateBot();
+		view.controlManager.controllerForPlayer[view.gameState.currentPlayerNum].bot = bot;
+		Step();
+		var gs = Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);
+		bot.answer(bot);
+		Step();
+		Assert.Equal(TurnPhase.Move, gs.Phase);
+	}
+
 	[Fact]
 	public void TheBotDemoLoopPlaysAndRestarts()
 	{
@@ -287,6 +323,22 @@ public class GameViewTests : EngineTest
 		Assert.Equal(gs.players[0].hand.Count, achMgr["fcont"].Progress);
 		scene.achievements.SaveAchievements();
 		Assert.Contains("fcont", PlayerPrefs.GetString("Achievements.Guest"));
+	}
+
+	[Fact]
+	public void AchievementProgressIsSavedWhenTheProgramQuits()
+	{
+		Start(GameMode.Crisis, Skill.Concentration, Skill.Concentration);
+		view.DefaultAction();
+		view.BurnConsideredCards();
+		Step();
+		var progress = scene.achievements.achMgr["fcont"].Progress;
+		view.QuitToDesktop();
+		FrameLoop.Quit();
+		FrameLoop.Reset();
+		var next = GameScene.Build();
+		Step();
+		Assert.Equal(progress, next.achievements.achMgr["fcont"].Progress);
 	}
 
 	[Fact]

@@ -29,6 +29,7 @@ namespace Calvabex.GemRush
         /// </summary>
         private Thread botThread;
         private bool BotThreadRunning { get { return botThread != null && botThread.IsAlive; } }
+        private GameState botGameState; // the game the bot last started thinking on
 
         // We use this to provide quick access to UI behavior
         public static GameView one;
@@ -1828,6 +1829,7 @@ namespace Calvabex.GemRush
             // away from the starting room.
             if (gameState.subseq == null
                 && gameState.Phase == TurnPhase.Move
+                && gameState.TentativeRoom != null
                 && gameState.TentativeRoom.distFromPlayer != 0 // Don't warp if you didn't move
                 )
             {
@@ -2147,6 +2149,7 @@ namespace Calvabex.GemRush
                         }
                         else if (!bot.Thinking && !BotThreadRunning)
                         {
+                            botGameState = gameState;
                             if (useThreadsForBots)
                             {
                                 // With threads, BeginThink and its callback run off the main
@@ -2185,7 +2188,7 @@ namespace Calvabex.GemRush
         protected void UponBotFinishedThinking(IBot bot)
         {
             // TOCTOU issue: possibly automatically paused or something
-            if (gameState != null && gameState.authoritative
+            if (gameState != null && gameState == botGameState && gameState.authoritative
                 && !gameState.gameIsOver && inProgressOrders.Count == 0)
             {
                 foreach (var b_order in bot.PreferredMoves)
