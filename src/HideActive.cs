@@ -13,4 +13,14 @@ public class HideActive : Hideable
 	{
 		gameObject.SetActive(false);
 	}
+
+	/// <summary>
+	/// The snap to hidden switches the object off, which would stop the base class's coroutine
+	/// before it shows again, so both happen at once.
+	/// </summary>
+	public override void AnimateShow(float time, LeanTweenType ease)
+	{
+		Hide(0f, LeanTweenType.linear);
+		Show(time, ease);
+	}
 }

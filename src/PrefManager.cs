@@ -29,9 +29,9 @@ public class PrefManager : MonoBehaviour
 	/// </summary>
 	public static Pref<T> Get<T>(string prefName)
 	{
-		// Throws KeyNotFoundException for an unknown name; returns null when the pref exists but
-		// is not a Pref<T>.
-		return one.allPrefs[prefName] as Pref<T>;
+		// Returns null for an unknown or unset name, and when the pref exists but is not a Pref<T>.
+		Pref pref;
+		return prefName != null && one.allPrefs.TryGetValue(prefName, out pref) ? pref as Pref<T> : null;
 	}
 
 	public static FloatPref fPref(string name)

@@ -24,6 +24,15 @@ public class WhenHidden : MonoBehaviour
 		}
 	}
 
+	void OnDestroy()
+	{
+		if (hideable != null)
+		{
+			hideable.onShow -= UponShow;
+			hideable.onHide -= UponHide;
+		}
+	}
+
 	protected void UponShow(float time, LeanTweenType ease)
 	{
 		OnShow.Invoke();

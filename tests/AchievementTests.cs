@@ -51,13 +51,13 @@ public class AchievementTests : EngineTest
         var mgr = new AchievementManager();
         string result = Load(mgr, "a,A,10,binary,1,,,,,,,,,,,", "odd,Odd,10,bogus,1,,,,,,,,,,,",
             "a,Again,10,ticker,5,,,,,,,,,,,", "early,Early,10,tier,9,late,,,,,,,,,,", "late,Late,10,ticker,3,,,,,,,,,,,",
-            "set,Set,10,collection,2,a;ghost,,,,,,,,,,");
+            "set,Set,10,collection,2,a;ghost,,,,,,,,,,", "short,Short,10,binary,1");
 
         Assert.Contains("Row 2 uses unrecognized achievement type: bogus", result);
         Assert.Contains("Row 3 uses a code that was already used: a", result);
         Assert.Contains("Row 4 has invalid base code: late", result);
         Assert.Contains("set has bad ref: ghost", result);
-        Assert.Equal(new[] { "a", "late", "set" }, mgr.Select(a => a.Code));
+        Assert.Equal(new[] { "a", "late", "set", "short" }, mgr.Select(a => a.Code));
         Assert.IsType<AchBinary>(mgr["a"]);
     }
 
@@ -147,6 +147,31 @@ public class AchievementTests : EngineTest
         Assert.True(mgr["p3"].Complete);
         Assert.Equal(1, mgr["pall"].Progress);
         Assert.Empty(completed);
+    }
+
+    // A loader that answers only when told to.
+    class LaterLoader : AchPrefsLoader
+    {
+        public Action answer;
+        public override void LoadData(IAchProfile profile, Action<IAchLoader, IAchProfile, IDictionary<string, int>> onLoaded,
+            Action<IAchLoader, IAchProfile, string> onFailure)
+        {
+            answer = () => base.LoadData(profile, onLoaded, onFailure);
+        }
+    }
+
+    [Fact]
+    public void ProgressNotedWhileTheProfileLoadsIsAppliedWhenItHasLoaded()
+    {
+        var mgr = new AchievementManager();
+        var loader = new LaterLoader();
+        mgr.RegisterLoader(loader);
+        Load(mgr, "a,A,0,ticker,3,,,,,,,,,,,");
+
+        mgr.NoteProgress("a", 2);
+        Assert.True(mgr.LoadInProgress);
+        loader.answer();
+        Assert.Equal(2, mgr["a"].Progress);
     }
 
     [Fact]

@@ -208,6 +208,26 @@ public class BotTests
         }, OrderType.Confirm, OrderType.Cancel);
     }
 
+    // Payments are reckoned with the cards' own gems, so a card the skill has transformed is
+    // changed back first.
+    [Fact]
+    public void BotsUndoATransformationBeforePaying()
+    {
+        BotsAnswer(() =>
+        {
+            var gs = new GameState();
+            Legal(gs, Order.NewGame(GameMode.Rush, colours.Take(2)));
+            Legal(gs, new Order(OrderType.DrawTile, 6));
+            Legal(gs, Order.RotateTile(0));
+            Legal(gs, new Order(OrderType.DrawSkill, (int)Skill.Harmonization));
+            Legal(gs, new Order(OrderType.DrawSkill, (int)Skill.Ostentation));
+            Legal(gs, new Order(OrderType.DrawCard, 23, 16, 67, 37));
+            Legal(gs, new Order(OrderType.DrawCard, 40, 35, 15, 36));
+            Legal(gs, new Order(OrderType.UseSkill, 23));
+            return gs;
+        }, OrderType.ChooseLocation);
+    }
+
     [Fact]
     public void BotsBurnInCrisis()
     {

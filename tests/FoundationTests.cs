@@ -120,14 +120,13 @@ public class FoundationTests : EngineTest
 		FrameLoop.RunFor(hideable.defaultTime);
 		Assert.Equal(shown, read());
 
-		// Animating snaps to the opposite state at once, then animates from the next frame.
-		if (kind != "HideActive") // HideActive's snap turns its object off, and coroutines don't run on inactive objects
-		{
-			hideable.AnimateShow();
+		// Animating snaps to the opposite state at once, then animates from the next frame;
+		// HideActive, whose snap turns its object off, shows again at once.
+		hideable.AnimateShow();
+		if (kind != "HideActive")
 			Assert.Equal(hidden, read());
-			FrameLoop.RunFor(hideable.defaultTime);
-			Assert.Equal(shown, read());
-		}
+		FrameLoop.RunFor(hideable.defaultTime);
+		Assert.Equal(shown, read());
 		hideable.AnimateHide();
 		Assert.False(hideable.Hidden);
 		FrameLoop.RunFor(hideable.defaultTime);

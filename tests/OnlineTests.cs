@@ -35,6 +35,8 @@ public class OnlineTests : EngineTest
 
 	public override void Dispose()
 	{
+		Environment.SetEnvironmentVariable("TZ", null);
+		TimeZoneInfo.ClearCachedData();
 		server.Stop();
 		base.Dispose();
 	}
@@ -66,6 +68,9 @@ public class OnlineTests : EngineTest
 	[Fact]
 	public void TwoPlayersTakeTurnsAndEachSeesTheOthersMoves()
 	{
+		// The server's times are UTC; this device's clock is five hours behind.
+		Environment.SetEnvironmentVariable("TZ", "Etc/GMT+5");
+		TimeZoneInfo.ClearCachedData();
 		Assert.Contains("errorMessage: Login names have 2 to 32 characters", shell.Execute("networkManager LogIn \"\""));
 
 		string seen = PlayAs("alice", "gameView DefaultAction", "gameView BurnConsideredCards");
@@ -79,6 +84,7 @@ public class OnlineTests : EngineTest
 		Assert.Equal(2, Game.turnNum);
 		Assert.Contains("Soulstone dwarf (to play)", seen);
 		Assert.Contains("gameClock: Turn time left", seen);
+		Assert.InRange(scene.gameView.gameClock.Game.BankNeeded(), -86400, -86000); // the turn has just begun
 		int aliceHand = Game.players[0].hand.Count, bobHand = Game.players[1].hand.Count;
 
 		// A device that joins late loads the whole log.

@@ -269,6 +269,19 @@ public class RulesTests
     }
 
     [Fact]
+    public void TransmutationPaysWithPairsOfSpareGemsAndSpareDiamondsScoreNothing()
+    {
+        var g = Tutorial();
+        var gs = g.gs;
+        g.Do(Order.SetPlayerSkill(0, Skill.Transmutation));
+        int diamond = gs.gemDraw.First(c => c.id < 8).id;
+        Give(gs, 0, diamond);
+        g.Do(Order.BuildInDir(Direction.West)); // one Raw Hope, paid by the two Fire Rubies of 9 and 35
+        Assert.Equal(Legal, g.Do(Choose(9, 35, diamond)));
+        Assert.Equal(1, gs.players[0].score);
+    }
+
+    [Fact]
     public void PrestidigitationConfirmDrawsAndCancelSkips()
     {
         var g = Tutorial();
@@ -367,6 +380,13 @@ public class RulesTests
         EndTurn(g);
         Assert.Equal(1, gs.currentPlayerNum); // player 0 no longer plays
         Assert.Equal(1, gs.turnNum);
+
+        // Another player's retirement discards that player's hand, not the current one's.
+        g = Tutorial();
+        Assert.Equal(Legal, g.Do(new Order(OrderType.ChangePlayerStatus, 1, (int)Player.Status.Dropped)));
+        Assert.Empty(g.gs.players[1].hand);
+        Assert.Equal(4, g.gs.players[0].hand.Count);
+        Assert.Equal(0, g.gs.currentPlayerNum);
     }
 
     [Fact]

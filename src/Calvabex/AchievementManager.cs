@@ -28,8 +28,8 @@ namespace Calvabex
         protected int highestPriorityLoaded = Int32.MinValue;
 
         /// <summary>
-        /// Progress noted during a load is kept here in call order. It is replayed when a
-        /// definitions load finishes.
+        /// Progress noted during a load is kept here in call order. It is replayed when the load
+        /// finishes.
         /// </summary>
         protected List<KeyValuePair<string, int>> queuedProgress = new List<KeyValuePair<string, int>>();
 
@@ -237,8 +237,7 @@ namespace Calvabex
                         continue;
                     }
 
-                    // GetCol indexes by Columns position. A row that yields fewer values than the
-                    // table has columns throws out of the loop, outside the per-row catch.
+                    // GetCol indexes by Columns position. Columns a row leaves out read as empty.
                     var code = GetCol(columns, Columns.Code);
                     if (code == string.Empty)
                     {
@@ -380,8 +379,9 @@ namespace Calvabex
                                     {
                                         ach = new AchTier(code, tieredAch, req, achOpts);
                                         // Tiers are kept in table order. CheckReferences requires
-                                        // their RequiredProgress to rise strictly in that order.
-                                        tieredAch.Tiers.Add(ach);
+                                        // their RequiredProgress to rise strictly in that order. A
+                                        // tier whose code is already used is not added.
+                                        if (!achs.ContainsKey(code)) tieredAch.Tiers.Add(ach);
                                     }
                                 }
                                 break;
@@ -441,17 +441,16 @@ namespace Calvabex
             finally
             {
                 // Runs even if a row throws, so later NoteProgress calls are not queued forever.
-                // Queued progress is replayed here.
                 loadingDefinitions = false;
-                ApplyQueuedProgress();
             }
 
             // Raised only when every row parsed without throwing. The profile is then reloaded as
             // DefaultProfile, not as the current Profile.
             if (OnDefinitionsLoaded != null) OnDefinitionsLoaded();
 
-            // Reload profile data, if any.
-            LoadProfile(DefaultProfile);
+            // Reload profile data, if any. Queued progress is replayed once that load finishes, or
+            // here when there is none, so the reset it begins with doesn't wipe it.
+            if (!LoadProfile(DefaultProfile)) ApplyQueuedProgress();
 
             return sb.ToString();
         }
@@ -479,7 +478,7 @@ namespace Calvabex
             LockedUnless
         }
         private static string GetCol(string[] columns, Columns col) { return columns[(int)col]; }
-        private static string GetCol(IList<string> columns, Columns col) { return columns[(int)col]; }
+        private static string GetCol(IList<string> columns, Columns col) { return (int)col < columns.Count ? columns[(int)col] : string.Empty; }
 
         // Progress feed setup.
         public virtual void RegisterLoader(IAchLoader loader)
@@ -590,8 +589,9 @@ namespace Calvabex
             }
 
             // Cleared only after the derivative pass, so completions caused by loaded data stay
-            // silent.
+            // silent. Progress noted during the load is applied after it.
             loadingProfile = false;
+            ApplyQueuedProgress();
             if (OnProfileLoaded != null) OnProfileLoaded();
             return true;
         }

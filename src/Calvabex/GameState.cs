@@ -1326,12 +1326,11 @@ public class GameState {
 		}
 		if (!onlyCheckLegality) {
 			players [playerNum].status = (Player.Status)status;
-			// The current player's hand goes to the discard pile, whichever player's status
-			// changed.
-			if (CurrentPlayer.hand.Count > 0) {
-				ReportCardsMoved(CurrentPlayer.hand.Select(card => card.id), CardLocations.HandOfPlayer(currentPlayerNum), CardLocation.DiscardPile);
-				gemDiscard.AddRange (CurrentPlayer.hand);
-				CurrentPlayer.hand.Clear ();
+			// That player's hand goes to the discard pile.
+			if (players [playerNum].hand.Count > 0) {
+				ReportCardsMoved(players [playerNum].hand.Select(card => card.id), CardLocations.HandOfPlayer(playerNum), CardLocation.DiscardPile);
+				gemDiscard.AddRange (players [playerNum].hand);
+				players [playerNum].hand.Clear ();
 			}
 			if (playerNum == currentPlayerNum && !players [playerNum].IsPlaying ()) {
 				CleanUpTurnInProgress ();

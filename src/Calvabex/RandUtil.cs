@@ -49,8 +49,8 @@ public static class IListExt
     /// </summary>
     public static void PartialShuffle<T>(this IList<T> list, IRand rand, int resultCount, int poolCount = -1, int startIndex=0)
     {
-        if (resultCount > list.Count) { resultCount = list.Count; }
-        if (poolCount < 0) { poolCount = list.Count; }
+        if (resultCount > list.Count - startIndex) { resultCount = list.Count - startIndex; }
+        if (poolCount < 0) { poolCount = list.Count - startIndex; }
         if (poolCount < resultCount) { poolCount = resultCount; }
         for (int i = startIndex; i - startIndex < resultCount; i++)
         {

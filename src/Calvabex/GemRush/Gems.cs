@@ -450,7 +450,7 @@ Like the stars they came from, the tears shine brightly in dark places, and an e
         }
 
         // Add leftover orichalcum 
-        expectedWarpDiamonds = Math.Min(orInHand / 2, -diamondInHand);
+        expectedWarpDiamonds = Math.Max(0, Math.Min(orInHand / 2, -diamondInHand));
         orInHand -= 2 * expectedWarpDiamonds;
         diamondInHand += expectedWarpDiamonds;
       }

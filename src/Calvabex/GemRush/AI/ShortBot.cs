@@ -1451,7 +1451,7 @@ namespace Calvabex.GemRush.AI {
 				var room = gs.map[loc];
 				var door = room.GetDoor(facing);
 				var buildOrder = Order.BuildInDir(facing);
-				var paymentPlans = PaymentOptions(gs, door, cardCombos, maxUsableCards, requireCardsLegal);
+				var paymentPlans = PaymentOptions(gs, door, cardCombos, maxUsableCards, requireCardsLegal).ToList();
 				// When a card has already been transformed, every payment starts with the skill
 				// order using -1 as its argument.
 				if ( gs.transmogrifiedCard != null && Skills.TargetsCard(gs.CurrentPlayer.skill) ) {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Calvabex.GemRush;
 
@@ -252,7 +253,7 @@ public class Chat {
 	public void CopyStringToDate ()
 	{
 		// A missing or unparsable string leaves sentTime at DateTime.MinValue instead of throwing.
-		DateTime.TryParse (sentTimeStr, out sentTime);
+		DateTime.TryParse (sentTimeStr, null, DateTimeStyles.RoundtripKind, out sentTime);
 	}
 
 	public Chat (string message, Style style = Style.Text)
@@ -498,9 +499,9 @@ public class NetGame : NetGameSettings {
 
 	public void CopyStringsToDates ()
 	{
-		DateTime.TryParse (turnStartTimeStr, out turnStartTime);
-		DateTime.TryParse (createdTimeStr, out createdTime);
-		DateTime.TryParse (modifiedTimeStr, out modifiedTime);
+		DateTime.TryParse (turnStartTimeStr, null, DateTimeStyles.RoundtripKind, out turnStartTime);
+		DateTime.TryParse (createdTimeStr, null, DateTimeStyles.RoundtripKind, out createdTime);
+		DateTime.TryParse (modifiedTimeStr, null, DateTimeStyles.RoundtripKind, out modifiedTime);
 	}
 
 	public void SetModifiedNow ()
