@@ -213,7 +213,7 @@ public class BotTests
     [Fact]
     public void BotsUndoATransformationBeforePaying()
     {
-        BotsAnswer(() =>
+        Func<GameState> transformed = () =>
         {
             var gs = new GameState();
             Legal(gs, Order.NewGame(GameMode.Rush, colours.Take(2)));
@@ -224,6 +224,18 @@ public class BotTests
             Legal(gs, new Order(OrderType.DrawCard, 23, 16, 67, 37));
             Legal(gs, new Order(OrderType.DrawCard, 40, 35, 15, 36));
             Legal(gs, new Order(OrderType.UseSkill, 23));
+            return gs;
+        };
+        BotsAnswer(transformed, OrderType.ChooseLocation);
+        // Once the transformed card has paid for a door, the spent skill can't undo it.
+        BotsAnswer(() =>
+        {
+            var gs = transformed();
+            Legal(gs, Order.BuildInDir(Direction.North));
+            Legal(gs, new Order(OrderType.ChooseCard, 23, 16));
+            Legal(gs, new Order(OrderType.DrawTile, 12));
+            Legal(gs, Order.RotateTile(0));
+            Assert.True(gs.CurrentPlayer.skillExhausted);
             return gs;
         }, OrderType.ChooseLocation);
     }

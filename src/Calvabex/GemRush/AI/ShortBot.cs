@@ -1452,9 +1452,9 @@ namespace Calvabex.GemRush.AI {
 				var door = room.GetDoor(facing);
 				var buildOrder = Order.BuildInDir(facing);
 				var paymentPlans = PaymentOptions(gs, door, cardCombos, maxUsableCards, requireCardsLegal).ToList();
-				// When a card has already been transformed, every payment starts with the skill
-				// order using -1 as its argument.
-				if ( gs.transmogrifiedCard != null && Skills.TargetsCard(gs.CurrentPlayer.skill) ) {
+				// When a card has already been transformed and the skill is not yet spent, every
+				// payment starts with the skill order using -1 as its argument.
+				if ( gs.transmogrifiedCard != null && Skills.TargetsCard(gs.CurrentPlayer.skill) && ! gs.CurrentPlayer.skillExhausted ) {
 					var transmogrifyingOrder = new Order(OrderType.UseSkill, -1);
 					foreach ( var pp in paymentPlans ) {
 						pp.orders.Insert(0, transmogrifyingOrder);
