@@ -265,10 +265,7 @@ namespace Calvabex.GemRush
                         return gameState.currentPlayerNum;
                     for (var pn = 0; pn < gameState.players.Count; pn++)
                     {
-                        var trypn = ((
-                            (int)gameState.currentPlayerNum + pn)
-                            % gameState.players.Count
-                            );
+                        var trypn = (gameState.currentPlayerNum + pn) % gameState.players.Count;
                         if (controlManager.controllerForPlayer[trypn].controlType == PlayerControlType.LocalHuman)
                         {
                             return trypn;
@@ -788,7 +785,7 @@ namespace Calvabex.GemRush
             {
                 cardAreaManager.MoveCards(cardIDs, from, to, gameState);
             };
-            var gems_discard = cardAreaManager.discard as CardStack;
+            var gems_discard = cardAreaManager.discard;
             if (gems_discard != null)
             {
                 gameState.OnShuffleGems += gems_discard.Clear;
@@ -860,14 +857,13 @@ namespace Calvabex.GemRush
         /// </summary>
         public void StartBotGameLoop()
         {
-            GameMode mode = GameMode.Crisis;
             // Random.Range on ints excludes the upper bound, so the demo uses 1 to 7 players.
-            int numPlayers = UnityEngine.Random.Range(1, 8);
+            int numPlayers = UnityEngine.Random.Range(GameState.minPlayers, GameState.maxPlayers + 1);
             var gems = Gems.Standard.SelectRandom(numPlayers);
             List<PlayerControlType> ctypes = new List<PlayerControlType>();
             for (int p = 0; p < numPlayers; p++)
                 ctypes.Add(PlayerControlType.BotAdept);
-            StartGame(mode, gems, ctypes);
+            StartGame(GameMode.Crisis, gems, ctypes);
             // botLoop is set after StartGame because StartGame calls ClearSpecialStates, which
             // resets it.
             botLoop = true;
@@ -1160,11 +1156,11 @@ namespace Calvabex.GemRush
                 return OrderLegality.WrongPhase;
             }
 
-            OrderLegality why_not_custom = gameState.DoOrder(order);
-            if (why_not_custom != OrderLegality.Legal)
+            OrderLegality legality = gameState.DoOrder(order);
+            if (legality != OrderLegality.Legal)
             {
-                Debug.LogFormat("{0} stopped {1}", why_not_custom, order);
-                ReportIllegalOrder(why_not_custom, order);
+                Debug.LogFormat("{0} stopped {1}", legality, order);
+                ReportIllegalOrder(legality, order);
                 // After an illegal order the UI is resynced, since optimistic visuals such as
                 // selections or marks may no longer match the state.
                 SoftUpdateUI();
@@ -1181,7 +1177,7 @@ namespace Calvabex.GemRush
                 completedOrders.Add(order);
             }
 
-            return why_not_custom;
+            return legality;
         }
         private void ReportIllegalOrder(OrderLegality problem, Order order)
         {
@@ -1871,7 +1867,7 @@ namespace Calvabex.GemRush
             {
                 var target_id = cv.card.id;
                 bool already_considered = false;
-                var updated_orders = new List<int>();
+                var updated_ids = new List<int>();
                 foreach (var card_in_ids in gameState.consideredCardIDs)
                 {
                     if (card_in_ids == target_id)
@@ -1880,15 +1876,15 @@ namespace Calvabex.GemRush
                     }
                     else
                     {
-                        updated_orders.Add(card_in_ids);
+                        updated_ids.Add(card_in_ids);
                     }
                 }
                 if (!already_considered)
                 {
-                    updated_orders.Add(target_id);
+                    updated_ids.Add(target_id);
                 }
 
-                TryOrder(new Order(OrderType.ConsiderCards, updated_orders));
+                TryOrder(new Order(OrderType.ConsiderCards, updated_ids));
             }
         }
 
@@ -1896,8 +1892,7 @@ namespace Calvabex.GemRush
         {
             if (ClientHasControl)
             {
-                Order burnOrder = new Order(OrderType.ChooseCard, gameState.consideredCardIDs);
-                TryOrder(burnOrder);
+                TryOrder(new Order(OrderType.ChooseCard, gameState.consideredCardIDs));
             }
         }
 
@@ -1905,8 +1900,7 @@ namespace Calvabex.GemRush
         {
             if (ClientHasControl)
             {
-                Order moveOrder = Order.ToLoc(destination);
-                TryOrder(moveOrder);
+                TryOrder(Order.ToLoc(destination));
             }
         }
         #endregion
@@ -2221,7 +2215,7 @@ namespace Calvabex.GemRush
                 achMgr.NoteProgress("fpuri", gameState.diamondOnlyPointsThisTurn);
 
                 // The door's cost count gates the duplication and the leftover-gem checks below.
-                int cardGemLimit = door.cost.Count;
+                int costGemCount = door.cost.Count;
 
                 int distinctCostGems = 0;
                 foreach (var gem in Gems.All)
@@ -2245,7 +2239,7 @@ namespace Calvabex.GemRush
                     achMgr.NoteProgress("fprep", 1);
                 }
 
-                if (cardGemLimit >= 2 && player.hand.Count >= 3)
+                if (costGemCount >= 2 && player.hand.Count >= 3)
                 {
                     achMgr.NoteProgress("fdupl", 1);
                 }
@@ -2264,7 +2258,7 @@ namespace Calvabex.GemRush
                 {
                     achMgr.NoteProgress("fexca", 1);
                 }
-                if (cardGemLimit > 0)
+                if (costGemCount > 0)
                 {
                     if (pointsEarned >= 2 * cardIDs.Length)
                     {
