@@ -393,7 +393,7 @@ public class GameState {
 		movesRemaining = movesPerTurn;
 		// Caffeination adds three moves, giving six in total.
 		if(CurrentPlayer.HasSkill(Skill.Caffeination)){
-			movesRemaining += 3;
+			movesRemaining += movesPerTurn;
 			if (OnSkillUsed != null) {
 				OnSkillUsed (CurrentPlayer, Skill.Caffeination);
 			}
@@ -430,14 +430,14 @@ public class GameState {
 	}
 
 	private void StartNextTurn (bool incrementTurnNumber = true) {
-		int nextPlayserNum = NextPlayerNum ();
-		if (nextPlayserNum >= 0) {
+		int nextPlayerNum = NextPlayerNum ();
+		if (nextPlayerNum >= 0) {
 			if (incrementTurnNumber) {
 				turnNum++;
 			}
 			// When the index does not grow, play has wrapped around the table.
-			bool passedFirstPlayer = nextPlayserNum <= currentPlayerNum;
-			currentPlayerNum = nextPlayserNum;
+			bool passedFirstPlayer = nextPlayerNum <= currentPlayerNum;
+			currentPlayerNum = nextPlayerNum;
 			StartUpTurn (passedFirstPlayer);
 		}
 	}
@@ -468,18 +468,18 @@ public class GameState {
 			// During map setup the rotation is chosen automatically. Where possible, a random door
 			// of the new tile is turned to face back toward the initial connection.
 			if (subseqPhase == SubseqPhase.Choose && authoritative && Phase == TurnPhase.SetupMap) {
-				int facingArrow;
+				int rotation;
 				var foundLoc = map.GoThrough (initialConnectionRoot, initialConnectionDir, true);
 				if(foundLoc != null && tilesFound.Count >= 1 && map.Count >= 1) {
-					var newRoom = tilesFound[0];
-					var doorIndex = rand.Next (newRoom.doors.Count);
+					var newTile = tilesFound[0];
+					var doorIndex = rand.Next (newTile.doors.Count);
 					var placementLoc = (LocAndFacing)foundLoc;
-					facingArrow = (int)(Directions.RotateBy(Directions.Reverse (placementLoc.facing), -(int)newRoom.doors [doorIndex].direction));
+					rotation = (int)(Directions.RotateBy(Directions.Reverse (placementLoc.facing), -(int)newTile.doors [doorIndex].direction));
 				}else{
 					// If there is no connecting location, any of the four rotations is picked.
-					facingArrow = rand.Next (4);
+					rotation = rand.Next (Directions.directionCount);
 				}
-				var rotateOrder = Order.RotateTile (facingArrow);
+				var rotateOrder = Order.RotateTile (rotation);
 				if (OnOrderGenerated != null) {
 					OnOrderGenerated (rotateOrder);
 				}
@@ -896,10 +896,10 @@ public class GameState {
 		}
 		// Burn needs three cards in total. Those not taken from hands are drawn from the draw and
 		// discard piles, so the shortfall must be available there.
-		if(cardIDs.Length > 3) {
+		if(cardIDs.Length > burnsPerTurn) {
 			return OrderLegality.TooManyChoices;
 		}
-		if(3 - cardIDs.Length > DrawableCardCount) {
+		if(burnsPerTurn - cardIDs.Length > DrawableCardCount) {
 			return OrderLegality.TooFewChoices;
 		}
 		// Each chosen id must be in some player's hand. Any id not removed from this copy is
@@ -928,7 +928,7 @@ public class GameState {
 				}
 			}
 			// The burn subsequence removes the remaining 3 - n cards from the piles.
-			StartSubseq (new Subsequence (SubseqType.Burn, 3 - cardIDs.Length));
+			StartSubseq (new Subsequence (SubseqType.Burn, burnsPerTurn - cardIDs.Length));
 			Phase = TurnPhase.Done;
 		}
 		return OrderLegality.Legal;
@@ -1062,17 +1062,17 @@ public class GameState {
 		if (Phase != TurnPhase.Build) {
 			return OrderLegality.WrongPhase;
 		}
-		var hand = CurrentPlayer.hand.CardsOfIDs (cardIDs).ToList();
-		if (hand.Count != cardIDs.Length) {
+		var paidCards = CurrentPlayer.hand.CardsOfIDs (cardIDs).ToList();
+		if (paidCards.Count != cardIDs.Length) {
 			return OrderLegality.CardMissing;
 		}
-		GemGroup cardGems = new GemGroup (hand, this, CurrentPlayer);
+		GemGroup cardGems = new GemGroup (paidCards, this, CurrentPlayer);
 		// If the walk plus the build step is out of reach, Warpstone must be used.
 		if (TentativeRoom.distFromPlayer + 1 > movesRemaining) {
 			forceUseWarpstone = true;
 		}
 		GemGroup remainingGems;
-		int gemPointsLeftAfterOneCard = cardGems.TryPayFor (DoorBeingBuilt.cost, CurrentPlayer, forceUseWarpstone, out remainingGems);
+		int missingGems = cardGems.TryPayFor (DoorBeingBuilt.cost, CurrentPlayer, forceUseWarpstone, out remainingGems);
 		int warpstoneLeftAfterMoney = remainingGems [Gem.Warpstone];
 		int orichalcumLeft = remainingGems [Gem.Orichalcum];
 		int movesLeftAfterPaying = movesRemaining;
@@ -1087,36 +1087,36 @@ public class GameState {
 		if (CurrentPlayer.HasSkill (Skill.Excavation)) {
 			// Excavation once per turn covers any shortfall on a one-point door.
 			if (!CurrentPlayer.skillExhausted && DoorBeingBuilt.points == 1) {
-				if (gemPointsLeftAfterOneCard > 0) {
+				if (missingGems > 0) {
 					useExcavation = true;
-					gemPointsLeftAfterOneCard = 0;
+					missingGems = 0;
 				}
 			}
 		}
 		bool usePreparation = false;
 		if (CurrentPlayer.HasSkill (Skill.Preparation)) {
 			// Preparation spends 2 extra moves to cover one missing gem.
-			if (movesLeftAfterPaying >= 2 && gemPointsLeftAfterOneCard > 0) {
+			if (movesLeftAfterPaying >= 2 && missingGems > 0) {
 				usePreparation = true;
-				--gemPointsLeftAfterOneCard;
+				--missingGems;
 			}
 		}
 		// Oblation allows building with gems still missing; each missing gem costs a point further
 		// down.
 		if (CurrentPlayer.HasSkill (Skill.Oblation)) {
-		} else if (gemPointsLeftAfterOneCard > 0) {
+		} else if (missingGems > 0) {
 			return OrderLegality.GemsInsufficient;	
 		}
-		if (!DoorBeingBuilt.cost.AllCardsAllowed(hand, this, CurrentPlayer, true)) {
+		if (!DoorBeingBuilt.cost.AllCardsAllowed(paidCards, this, CurrentPlayer, true)) {
 			return OrderLegality.IrrelevantCard;
 		}
 		if (!onlyCheckLegality) {
 			if (OnSkillUsed != null) {
-				var gemsWithoutPlayer = new GemGroup (hand, this, null);
-				if (gemsWithoutPlayer.MissingGemsWhenPayingFor (DoorBeingBuilt.cost, CurrentPlayer, false) > gemPointsLeftAfterOneCard) {
+				var gemsWithoutPlayer = new GemGroup (paidCards, this, null);
+				if (gemsWithoutPlayer.MissingGemsWhenPayingFor (DoorBeingBuilt.cost, CurrentPlayer, false) > missingGems) {
 					OnSkillUsed (CurrentPlayer, CurrentPlayer.skill);
 				}
-				if (cardGems.MissingGemsWhenPayingFor (DoorBeingBuilt.cost, null, false) > gemPointsLeftAfterOneCard) {
+				if (cardGems.MissingGemsWhenPayingFor (DoorBeingBuilt.cost, null, false) > missingGems) {
 					OnSkillUsed (CurrentPlayer, CurrentPlayer.skill);
 				}
 				if (gemsWithoutPlayer [Gem.Orichalcum] < cardGems [Gem.Orichalcum]) {
@@ -1150,8 +1150,8 @@ public class GameState {
 					OnSkillUsed (CurrentPlayer, Skill.Ostentation);
 				}
 			}
-			if (CurrentPlayer.HasSkill (Skill.Oblation) && gemPointsLeftAfterOneCard > 0) {
-				pointsEarned -= gemPointsLeftAfterOneCard;
+			if (CurrentPlayer.HasSkill (Skill.Oblation) && missingGems > 0) {
+				pointsEarned -= missingGems;
 				if (OnSkillUsed != null) {
 					OnSkillUsed (CurrentPlayer, Skill.Oblation);
 				}
@@ -1165,13 +1165,13 @@ public class GameState {
 				}
 			}
 			// Concentration rewards spending the whole hand on this door.
-			if (CurrentPlayer.HasSkill (Skill.Concentration) && hand.Count == CurrentPlayer.hand.Count) {
+			if (CurrentPlayer.HasSkill (Skill.Concentration) && paidCards.Count == CurrentPlayer.hand.Count) {
 				pointsEarned += 1;
 				if (OnSkillUsed != null) {
 					OnSkillUsed (CurrentPlayer, Skill.Concentration);
 				}
 			}
-			if (hand.Contains (transmogrifiedCard)) {
+			if (paidCards.Contains (transmogrifiedCard)) {
 				CurrentPlayer.skillExhausted = true;
 				if (OnSkillUsed != null) {
 					OnSkillUsed (CurrentPlayer, CurrentPlayer.skill);
@@ -1181,7 +1181,7 @@ public class GameState {
 			IEnumerable<int> cardsToMove = cardIDs;
 			if (CurrentPlayer.HasSkill (Skill.Duplication)) {
 				// With Duplication, cards showing the player's own color gem stay in hand.
-				cardsToMove = hand.Where(card => !card.gems.Contains(CurrentPlayer.colorGem)).Select(card => card.id);
+				cardsToMove = paidCards.Where(card => !card.gems.Contains(CurrentPlayer.colorGem)).Select(card => card.id);
 				if (cardsToMove.Count () < cardIDs.Length && OnSkillUsed != null) {
 					OnSkillUsed (CurrentPlayer, Skill.Duplication);
 				}
@@ -1394,8 +1394,7 @@ public class GameState {
 	}
 
 	private void DrawStartingCards() {
-		var sub = new Subsequence (SubseqType.Simple, CurrentPlayer.MaxHandSize);
-		StartSubseq (sub, true);
+		StartSubseq (new Subsequence (SubseqType.Simple, CurrentPlayer.MaxHandSize), true);
 	}
 
 	/// <summary>

@@ -224,16 +224,16 @@ namespace Calvabex.GemRush
             }
 
             rooms[origin].distFromPlayer = 0;
-            var visited = new LinkedList<Loc>();
-            visited.AddFirst(origin);
+            var queue = new LinkedList<Loc>();
+            queue.AddFirst(origin);
             // The mine cart network is joined only once, the first time a mine cart is taken from
             // the queue.
             bool minecartDone = false;
 
-            while (visited.Count > 0)
+            while (queue.Count > 0)
             {
-                Loc srcloc = visited.First();
-                visited.RemoveFirst();
+                Loc srcloc = queue.First();
+                queue.RemoveFirst();
                 IRoom src = rooms[srcloc];
                 int dist = src.distFromPlayer + 1;
 
@@ -245,10 +245,10 @@ namespace Calvabex.GemRush
                             // front of the queue so they are expanded before farther rooms,
                             // keeping the search in order of distance.
                             if (pair.Value.distFromPlayer == invalidDistance || pair.Value.distFromPlayer > src.distFromPlayer) {
-                                visited.Remove(pair.Key);
+                                queue.Remove(pair.Key);
                                 pair.Value.cameFrom = srcloc;
                                 pair.Value.distFromPlayer = src.distFromPlayer;
-                                visited.AddFirst(pair.Key);
+                                queue.AddFirst(pair.Key);
                             }
                         }
                     }
@@ -268,7 +268,7 @@ namespace Calvabex.GemRush
 
                     dest.cameFrom = srcloc;
                     dest.distFromPlayer = dist;
-                    visited.AddLast(destloc.Value);
+                    queue.AddLast(destloc.Value);
                 }
 
                 // If we are scoring from a portal room, then every room not yet reached is one step away.

@@ -50,7 +50,7 @@ namespace Calvabex.GemRush
             get
             {
                 // The Caffeination skill doubles moves from 3 to 6.
-                return HasSkill(Skill.Caffeination) ? 6 : 3;
+                return HasSkill(Skill.Caffeination) ? 2 * GameState.movesPerTurn : GameState.movesPerTurn;
             }
         }
 
@@ -58,10 +58,10 @@ namespace Calvabex.GemRush
         {
             get
             {
-                int temp = 4;
+                int handSize = GameState.handMax;
                 if (HasSkill(Skill.Preservation))
-                    temp += 1;
-                return temp;
+                    handSize += 1;
+                return handSize;
             }
         }
 

@@ -56,10 +56,9 @@ namespace Calvabex.GemRush
         {
             _tile = tile;
             tileRotation = rotation;
-            int directionCount = EnumUtil.CountValues<Direction>();
             // One slot per direction, indexed by the rotated direction. Sides without a door stay
             // null, which GetDoor returns.
-            doors = new Door[directionCount];
+            doors = new Door[Directions.directionCount];
             foreach (var door in tile.doors)
             {
                 int d = (int)door.direction.RotateBy(rotation);
@@ -98,25 +97,25 @@ namespace Calvabex.GemRush
                     {
                         // Rotates back to the tile's unrotated frame, applies the fixed bend
                         // there, then rotates the result back.
-                        var verticalDir = entryDirection.RotateBy(-tileRotation);
-                        switch (verticalDir)
+                        var unrotatedDir = entryDirection.RotateBy(-tileRotation);
+                        switch (unrotatedDir)
                         {
                             case Direction.North:
-                                verticalDir = Direction.West;
+                                unrotatedDir = Direction.West;
                                 break;
                             case Direction.West:
-                                verticalDir = Direction.North;
+                                unrotatedDir = Direction.North;
                                 break;
                             case Direction.South:
-                                verticalDir = Direction.East;
+                                unrotatedDir = Direction.East;
                                 break;
                             case Direction.East:
-                                verticalDir = Direction.South;
+                                unrotatedDir = Direction.South;
                                 break;
                             default:
-                                throw new NotImplementedException("Unrecognized direction: " + verticalDir);
+                                throw new NotImplementedException("Unrecognized direction: " + unrotatedDir);
                         }
-                        return verticalDir.RotateBy(tileRotation);
+                        return unrotatedDir.RotateBy(tileRotation);
                     }
                 default:
                     throw new NotImplementedException("Unrecognized tunnel type: " + _tile.tunnel);
