@@ -82,8 +82,7 @@ namespace Calvabex.GemRush.AI
             GemGroup gems = new GemGroup();
             foreach (Card card in cards)
             {
-                IEnumerable<Gem> cardGems = card.GemsForPlayer(player);
-                gems.AddRange(cardGems);
+                gems.AddRange(card.GemsForPlayer(player));
                 ++cardCount;
             }
             {
@@ -153,9 +152,9 @@ namespace Calvabex.GemRush.AI
                                 {
                                     // With Transmutation each pair of one standard gem counts as a
                                     // wild gem. Five rubies give 2 pairs: +2 wild and +40.
-                                    int tranmutatablePairs = gems[gem] / 2;
-                                    wildCount += tranmutatablePairs;
-                                    rating += 20 * tranmutatablePairs;
+                                    int transmutablePairs = gems[gem] / 2;
+                                    wildCount += transmutablePairs;
+                                    rating += 20 * transmutablePairs;
                                 }
                             }
                         }
@@ -419,8 +418,7 @@ namespace Calvabex.GemRush.AI
                     foreach (Card card in gs.CurrentPlayer.hand)
                         if (!plan.cardIDsNeeded.Contains(card.id))
                             preserve.Add(card);
-                    int movesThisTurn = gs.CurrentPlayer.MovesPerTurn;
-                    float patienceTotal = 0f;
+                    float cardRatingTotal = 0f;
                     foreach (SampleDraw sample in plan.sampleDraws)
                     {
                         IEnumerable<Card> cardsToPreserve = preserve.Concat(sample.autoCards);
@@ -433,17 +431,17 @@ namespace Calvabex.GemRush.AI
                             float handRating = RateHand(handCards, gs.CurrentPlayer);
                             bestHand = Math.Max(bestHand, handRating);
                         }
-                        patienceTotal += bestHand;
+                        cardRatingTotal += bestHand;
                     }
                     // Averaging keeps the scale independent of drawTrials.
-                    patienceTotal /= plan.sampleDraws.Count;
-                    plan.rating += patience * patienceTotal;
+                    cardRatingTotal /= plan.sampleDraws.Count;
+                    plan.rating += patience * cardRatingTotal;
                 }
                 else
                 {
                     float predictedHandCount = gs.CurrentPlayer.hand.Count;
                     predictedHandCount += plan.cardsDelta;
-                    float patienceTotal = 0f;
+                    float cardRatingTotal = 0f;
                     foreach (SampleDraw sample in plan.sampleDraws)
                     {
                         float futureHandCount = predictedHandCount + sample.Count;
@@ -469,32 +467,32 @@ namespace Calvabex.GemRush.AI
 
                         // Quadratic in the usable hand size, so each extra card is worth more: 3
                         // cards give 225 and 4 give 320.
-                        float patienceMini = 60 * futureHandCountMax + 5 * futureHandCountMax * futureHandCountMax;
+                        float sampleCardRating = 60 * futureHandCountMax + 5 * futureHandCountMax * futureHandCountMax;
                         if (futureHandCountOverflow > 0 && considerSpareCards)
                         {
                             // In this rating overflow cards add a small amount, 25 each, rather
                             // than a penalty. Past 2 over, each step takes 7 back.
-                            patienceMini += 25 * futureHandCountOverflow;
+                            sampleCardRating += 25 * futureHandCountOverflow;
                             if (futureHandCountOverflow > 2)
                             {
                                 futureHandCountOverflow -= 2;
-                                patienceMini -= 7 * futureHandCountOverflow;
+                                sampleCardRating -= 7 * futureHandCountOverflow;
                                 if (futureHandCountOverflow > 2)
                                 {
                                     futureHandCountOverflow -= 2;
-                                    patienceMini -= 7 * futureHandCountOverflow;
+                                    sampleCardRating -= 7 * futureHandCountOverflow;
                                     if (futureHandCountOverflow > 2)
                                     {
                                         futureHandCountOverflow -= 2;
-                                        patienceMini -= 7 * futureHandCountOverflow;
+                                        sampleCardRating -= 7 * futureHandCountOverflow;
                                     }
                                 }
                             }
                         }
-                        patienceTotal += patienceMini;
+                        cardRatingTotal += sampleCardRating;
                     }
-                    patienceTotal /= plan.sampleDraws.Count;
-                    plan.rating += patience * patienceTotal;
+                    cardRatingTotal /= plan.sampleDraws.Count;
+                    plan.rating += patience * cardRatingTotal;
                 }
             }
             else
@@ -520,29 +518,29 @@ namespace Calvabex.GemRush.AI
                 float finalHandCountMax = Math.Min(finalHandCount, gs.CurrentPlayer.MaxHandSize);
                 float finalHandCountOverflow = finalHandCount - finalHandCountMax;
 
-                float patienceTotal = 60 * finalHandCountMax + 5 * finalHandCountMax * finalHandCountMax;
+                float cardRating = 60 * finalHandCountMax + 5 * finalHandCountMax * finalHandCountMax;
 
                 if (finalHandCountOverflow > 0 && considerSpareCards)
                 {
-                    patienceTotal += 25 * finalHandCountOverflow;
+                    cardRating += 25 * finalHandCountOverflow;
                     if (finalHandCountOverflow > 2)
                     {
                         finalHandCountOverflow -= 2;
-                        patienceTotal -= 7 * finalHandCountOverflow;
+                        cardRating -= 7 * finalHandCountOverflow;
                         if (finalHandCountOverflow > 2)
                         {
                             finalHandCountOverflow -= 2;
-                            patienceTotal -= 7 * finalHandCountOverflow;
+                            cardRating -= 7 * finalHandCountOverflow;
                             if (finalHandCountOverflow > 2)
                             {
                                 finalHandCountOverflow -= 2;
-                                patienceTotal -= 7 * finalHandCountOverflow;
+                                cardRating -= 7 * finalHandCountOverflow;
                             }
                         }
                     }
                 }
 
-                plan.rating += patience * patienceTotal;
+                plan.rating += patience * cardRating;
             }
         }
 
@@ -558,7 +556,7 @@ namespace Calvabex.GemRush.AI
                 return NewPlan(new Order(OrderType.ChooseCard));
 
             // Build card groups.
-            List<Card> cardsNotYetFound = new List<Card>(gs.CurrentPlayer.hand);
+            List<Card> guaranteedCards = new List<Card>(gs.CurrentPlayer.hand);
             IEnumerable<Card> cardsToChooseFrom;
             // With no criteria, or for DigChoose, every found card is a choice. Otherwise cards
             // that match the criteria join the hand automatically and only the others are chosen
@@ -570,7 +568,7 @@ namespace Calvabex.GemRush.AI
             else
             {
                 cardsToChooseFrom = gs.gemFound.Where((card) => !gs.subseq.criteria(card, gs));
-                cardsNotYetFound.AddRange(gs.gemFound.Where((card) => gs.subseq.criteria(card, gs)));
+                guaranteedCards.AddRange(gs.gemFound.Where((card) => gs.subseq.criteria(card, gs)));
             }
 
             float patience = CalcPatience(gs);
@@ -609,7 +607,7 @@ namespace Calvabex.GemRush.AI
             int movesThisTurn = gs.CurrentPlayer.MovesPerTurn;
 
             // Use GetProspectiveOptions just to hit dig combos; we won't use the results.
-            IEnumerable<PlanType> prospectiveMovePlans = GetProspectiveOptions(gs, gs.CurrentPlayer, gs.CurrentPlayer.Loc, movesThisTurn, cardsNotYetFound, cardsToChooseFrom, gs.subseq.selectAmount).ToList();
+            IEnumerable<PlanType> prospectiveMovePlans = GetProspectiveOptions(gs, gs.CurrentPlayer, gs.CurrentPlayer.Loc, movesThisTurn, guaranteedCards, cardsToChooseFrom, gs.subseq.selectAmount).ToList();
             foreach (PlanType movePlan in prospectiveMovePlans)
                 RateProspectivePlan(movePlan, gs, movesThisTurn, patience);
             {
@@ -704,8 +702,8 @@ namespace Calvabex.GemRush.AI
 
                 if (decisionPatience <= 0.01f)
                 {
-                    IEnumerable<Gem> name = Gems.All.SelectRandom(rand, gs.subseq.gemsToName);
-                    return NewPlan(new Order(OrderType.NameGems, name.Cast<int>()));
+                    IEnumerable<Gem> names = Gems.All.SelectRandom(rand, gs.subseq.gemsToName);
+                    return NewPlan(new Order(OrderType.NameGems, names.Cast<int>()));
                 }
 
                 UpdateNoise(gs);
@@ -767,8 +765,7 @@ namespace Calvabex.GemRush.AI
             // No max needed here.
             IDictionary<Loc, IEnumerable<PlanType>> possibleBuilds = ProspectiveBuildOptions(gs, player, possibleHands, 9999);
             IDictionary<Loc, List<PlanType>> possibleMoves = GetMovePlansHypothetical(gs, startLoc, startMove);
-            IEnumerable<PlanType> fullPlans = CombineMoveAndBuildPlans(possibleMoves, possibleBuilds, startMove, gs);
-            return fullPlans;
+            return CombineMoveAndBuildPlans(possibleMoves, possibleBuilds, startMove, gs);
         }
 
         /// <summary>
@@ -902,12 +899,12 @@ namespace Calvabex.GemRush.AI
         {
             if (predictDraws)
             {
-                PlanType d = (PlanType)planToGetHere.Clone();
-                d.orders.Add(new Order(OrderType.DefaultAction));
-                d.sampleDraws.AddRange(GenerateSampleDraws(gs, 1, 0, (anyCard, anyGS) => true));
+                PlanType plan = (PlanType)planToGetHere.Clone();
+                plan.orders.Add(new Order(OrderType.DefaultAction));
+                plan.sampleDraws.AddRange(GenerateSampleDraws(gs, 1, 0, (anyCard, anyGS) => true));
                 // -1000 marks the pass plan; RateNormalPlan tests movesLeft < -100 to find it.
-                d.movesDelta = -1000;
-                return d;
+                plan.movesDelta = -1000;
+                return plan;
             }
             return base.DefaultAbilityPlan(gs, planToGetHere);
         }
@@ -1362,8 +1359,7 @@ namespace Calvabex.GemRush.AI
                 {
                     List<PlanType> laterStage = planStages[planStages.Count - 1];
                     List<PlanType> earlierStage = planStages[planStages.Count - 2];
-                    List<PlanType> newStage = LegalCombos(earlierStage, laterStage).ToList();
-                    planStages[planStages.Count - 2] = newStage;
+                    planStages[planStages.Count - 2] = LegalCombos(earlierStage, laterStage).ToList();
                     planStages.RemoveAt(planStages.Count - 1);
                 }
                 // Final results are the other options, fully combined.
@@ -1386,8 +1382,7 @@ namespace Calvabex.GemRush.AI
 
         protected virtual SampleDraw GenerateSampleDraw(GameState gs, int amountToDraw, int pickCount, Subsequence.CardFilter autoCriteria = null)
         {
-            IEnumerable<Card> drawnCards = SimulateDraw(gs, amountToDraw);
-            return KeepAndPick(drawnCards, pickCount, autoCriteria);
+            return KeepAndPick(SimulateDraw(gs, amountToDraw), pickCount, autoCriteria);
         }
 
         protected virtual SampleDraw KeepAndPick(IEnumerable<Card> drawnCards, int pickCount, Subsequence.CardFilter autoCriteria = null)

@@ -71,8 +71,7 @@ namespace Calvabex.GemRush.AI {
 			foreach (var end in ends) {
 				foreach (var start in starts) {
 					if (start.CanPreceed(end)) {
-						var combinedPlan = (PlanType)start.Concat(end);
-						yield return combinedPlan;
+						yield return (PlanType)start.Concat(end);
 					}
 				}
 			}
@@ -109,14 +108,12 @@ namespace Calvabex.GemRush.AI {
 				UpdateNoise(gs);
 				var patience = CalcPatience(gs);
 				BeforeRatingPlans(gs, gs.CurrentPlayer, patience);
-				var ratings = new List<PlanType>();
 
 				foreach ( var plan in GetNormalOptions(gs) ) {
 					RateNormalPlan(plan, gs, patience);
 					if ( bestPlanSoFar == null || plan.rating > bestPlanSoFar.rating ) {
 						bestPlanSoFar = plan;
 					}
-					ratings.Add(plan);
 				}
 			} else {
 
@@ -264,24 +261,24 @@ namespace Calvabex.GemRush.AI {
 			if ( buildSite == null ) {
 				return null;
 			}
-			var db = buildSite.Value.loc;
+			var siteLoc = buildSite.Value.loc;
 
 			SkillPresence[] skillPresence = null;
-			Gem[] gems = null;
+			Gem[] skillColorGems = null;
 			if ( rotateForSkills ) {
 				// Indexed by the skill's numeric value. The current player is marked Own and
 				// others only fill empty slots, so a skill held by several players stays rated as
 				// the first match. In Crisis other players count as allies.
 				skillPresence = new SkillPresence[22];
-				gems = new Gem[22];
-				var maxEnemy = gs.mode != GameMode.Crisis? SkillPresence.Enemy: SkillPresence.Ally;
+				skillColorGems = new Gem[22];
+				var othersPresence = gs.mode != GameMode.Crisis? SkillPresence.Enemy: SkillPresence.Ally;
 				foreach ( var player in gs.players) {
 					if (player == gs.CurrentPlayer) {
 						skillPresence[(int)player.skill] = SkillPresence.Own;
-						gems[(int)player.skill] = player.colorGem;
+						skillColorGems[(int)player.skill] = player.colorGem;
 					} else if (skillPresence[(int)player.skill] == SkillPresence.Absent) {
-						skillPresence[(int)player.skill] = maxEnemy;
-						gems[(int)player.skill] = player.colorGem;
+						skillPresence[(int)player.skill] = othersPresence;
+						skillColorGems[(int)player.skill] = player.colorGem;
 					}
 				}
 			}
@@ -331,7 +328,7 @@ namespace Calvabex.GemRush.AI {
 						// nonflex 1.
 						var flex = door.cost.UniqueTypes;
 						var nonflex = numGems - flex;
-						switch (skillPresence[9]) {
+						switch (skillPresence[(int)Skill.Improvisation]) {
 							case SkillPresence.Own:
 								switch (flex) {
 									case 6:
@@ -375,7 +372,7 @@ namespace Calvabex.GemRush.AI {
 								} 
 							break;
 						}
-						switch (skillPresence[12]) {
+						switch (skillPresence[(int)Skill.Harmonization]) {
 						case SkillPresence.Own:
 							switch (nonflex) {
 								case 3:
@@ -416,7 +413,7 @@ namespace Calvabex.GemRush.AI {
 							} 
 						break;
 						}
-						switch (skillPresence[7]) {
+						switch (skillPresence[(int)Skill.Ostentation]) {
 						case SkillPresence.Own:
 							if (door.points >= 4)
 								rating += 20;
@@ -430,7 +427,7 @@ namespace Calvabex.GemRush.AI {
 								rating -= 10;
 						break;
 						}
-						switch (skillPresence[3]) {
+						switch (skillPresence[(int)Skill.Excavation]) {
 						case SkillPresence.Own:
 							if (door.points == 1)
 								rating += 20*4;
@@ -444,7 +441,7 @@ namespace Calvabex.GemRush.AI {
 								rating -= 10*3;
 						break;
 						}
-						switch (skillPresence[19]) {
+						switch (skillPresence[(int)Skill.Purification]) {
 						case SkillPresence.Own:
 							if (door.cost[Gem.Diamond] > 0)
 								rating += 20;
@@ -458,60 +455,60 @@ namespace Calvabex.GemRush.AI {
 								rating -= 10;
 						break;
 						}
-						switch (skillPresence[2]) {
+						switch (skillPresence[(int)Skill.Evocation]) {
 						case SkillPresence.Own:
-							rating += 20 * door.cost[gems[2]];
+							rating += 20 * door.cost[skillColorGems[(int)Skill.Evocation]];
 						break;
 						case SkillPresence.Ally:
-							rating += 15 * door.cost[gems[2]];
+							rating += 15 * door.cost[skillColorGems[(int)Skill.Evocation]];
 						break;
 						case SkillPresence.Enemy:
-							rating -= 10 * door.cost[gems[2]];
+							rating -= 10 * door.cost[skillColorGems[(int)Skill.Evocation]];
 						break;
 						}
-						switch (skillPresence[14]) {
+						switch (skillPresence[(int)Skill.Duplication]) {
 						case SkillPresence.Own:
-							if (door.cost[gems[14]] > 0)
+							if (door.cost[skillColorGems[(int)Skill.Duplication]] > 0)
 								rating += 15;
-							rating += 10 * door.cost[gems[14]];
+							rating += 10 * door.cost[skillColorGems[(int)Skill.Duplication]];
 						break;
 						case SkillPresence.Ally:
-							if (door.cost[gems[14]] > 0)
+							if (door.cost[skillColorGems[(int)Skill.Duplication]] > 0)
 								rating += 5;
-							rating += 2 * door.cost[gems[14]];
+							rating += 2 * door.cost[skillColorGems[(int)Skill.Duplication]];
 						break;
 						case SkillPresence.Enemy:
-							if (door.cost[gems[14]] > 0)
+							if (door.cost[skillColorGems[(int)Skill.Duplication]] > 0)
 								rating -= 10;
-							rating -= 3 * door.cost[gems[14]];
+							rating -= 3 * door.cost[skillColorGems[(int)Skill.Duplication]];
 						break;
 						}
-						switch (skillPresence[18]) {
+						switch (skillPresence[(int)Skill.Permeation]) {
 						case SkillPresence.Own:
-							if (door.cost[gems[18]] > 0)
+							if (door.cost[skillColorGems[(int)Skill.Permeation]] > 0)
 								rating += 20;
 						break;
 						case SkillPresence.Ally:
-							if (door.cost[gems[18]] > 0)
+							if (door.cost[skillColorGems[(int)Skill.Permeation]] > 0)
 								rating += 5;
 						break;
 						case SkillPresence.Enemy:
-							if (door.cost[gems[18]] > 0)
+							if (door.cost[skillColorGems[(int)Skill.Permeation]] > 0)
 								rating -= 10;
 						break;
 						}
-						switch (skillPresence[5]) {
+						switch (skillPresence[(int)Skill.Specialization]) {
 						case SkillPresence.Own:
-							rating -= 12 * door.cost[gems[5]];
+							rating -= 12 * door.cost[skillColorGems[(int)Skill.Specialization]];
 						break;
 						case SkillPresence.Ally:
-							rating -= 8 * door.cost[gems[5]];
+							rating -= 8 * door.cost[skillColorGems[(int)Skill.Specialization]];
 						break;
 						case SkillPresence.Enemy:
-							rating += 5 * door.cost[gems[5]];
+							rating += 5 * door.cost[skillColorGems[(int)Skill.Specialization]];
 						break;
 						}
-						switch (skillPresence[10]) {
+						switch (skillPresence[(int)Skill.Oblation]) {
 						case SkillPresence.Own:
 							rating += 10 * (door.points-2);
 						break;
@@ -522,7 +519,7 @@ namespace Calvabex.GemRush.AI {
 							rating -= 2 * (door.points-2);
 						break;
 						}
-						switch (skillPresence[1]) {
+						switch (skillPresence[(int)Skill.Decoration]) {
 						case SkillPresence.Own:
 							rating -= 10 * (door.points-4);
 						break;
@@ -539,23 +536,23 @@ namespace Calvabex.GemRush.AI {
 				doorRatings.Add(rating);
 			}
 
-			var doPortals = new bool[] {false, false, false, false};
-			for ( var i=0; i < 4; i++ ) {
+			var openSides = new bool[Directions.directionCount];
+			for ( var i=0; i < Directions.directionCount; i++ ) {
 				// Only doors leading to sides with no existing entrance add value.
-				doPortals[i] = !gs.map.HasEntranceFrom(db, (Direction)i);
+				openSides[i] = !gs.map.HasEntranceFrom(siteLoc, (Direction)i);
 			}
 
-			var combinedRatings = new float[4];
-			var orders = new Order[4];
-			for ( var i=0; i < 4; i++ ) {
+			var combinedRatings = new float[Directions.directionCount];
+			var orders = new Order[Directions.directionCount];
+			for ( var i=0; i < Directions.directionCount; i++ ) {
 				orders[i] = new Order(OrderType.ChooseRotation, i);
 				if ( gs.CanDoOrder(orders[i]) == OrderLegality.Legal ) {
 					combinedRatings[i] = 0;
 					for ( var j=0; j < buildingFrom.doors.Count; j++ ) {
 						var door = buildingFrom.doors[j];
 						// Rotating by i turns each door's direction i steps, wrapping modulo 4.
-						var newDir = (int)( ((int)door.direction + i)%4 );
-						if ( doPortals[newDir] ) {
+						var newDir = ((int)door.direction + i) % Directions.directionCount;
+						if ( openSides[newDir] ) {
 							combinedRatings[i] += doorRatings[j];
 						}
 					}
@@ -568,7 +565,7 @@ namespace Calvabex.GemRush.AI {
 
 			var bestDir = -1;
 			var bestRating = -99999f;
-			for ( var i=0; i < 4; i++ ) {
+			for ( var i=0; i < Directions.directionCount; i++ ) {
 				combinedRatings[i] += RatingNoise();
 				if ( combinedRatings[i] > bestRating ) {
 					bestRating = combinedRatings[i];
@@ -699,19 +696,17 @@ namespace Calvabex.GemRush.AI {
 		protected virtual PlanType DecideBurn (GameState gs) {
 			// Brings the drawable count up to 3 by burning cards; own hand is used first and all
 			// hands if it is too small.
-			var discardRequired = 3 - gs.DrawableCardCount;
+			var discardRequired = GameState.burnsPerTurn - gs.DrawableCardCount;
 			if ( discardRequired < 0) {
 				// Can burn nothing
 				return NewPlan(new Order(OrderType.ChooseCard));
 			} else if ( discardRequired <= gs.CurrentPlayer.hand.Count ) {
 				// Can discard from own hand
 				var toDisc = gs.CurrentPlayer.hand.SelectRandom(rand, discardRequired);
-				var order = new Order(OrderType.ChooseCard, toDisc.Select(c => c.id).ToArray());
-				return NewPlan(order);
+				return NewPlan(new Order(OrderType.ChooseCard, toDisc.Select(c => c.id).ToArray()));
 			} else {
 				var toDisc = AllPlayerCards(gs).SelectRandom(rand, discardRequired);
-				var order = new Order(OrderType.ChooseCard, toDisc.Select(c => c.id).ToArray());
-				return NewPlan(order);
+				return NewPlan(new Order(OrderType.ChooseCard, toDisc.Select(c => c.id).ToArray()));
 			}
 		}
 
@@ -844,25 +839,24 @@ namespace Calvabex.GemRush.AI {
 					cardMetric = Math.Max(cardMetric, 3);
 				}
 			}
-			// The names are swapped: the first value is cards up to the max hand size and the
-			// second is cards above it. For example, 8 cards with a max of 6 give 6 and 2. The
+			// The first value is cards up to the max hand size and the second is cards above it. For example, 8 cards with a max of 6 give 6 and 2. The
 			// first six are worth 60*6+5*36=540.
-			var cardsAboveHandLimit = Math.Min( cardMetric, (float)gs.CurrentPlayer.MaxHandSize );
-			var cardsBelowHandLimit = cardMetric - cardsAboveHandLimit;
-			var cardRating = 60*cardsAboveHandLimit + 5*cardsAboveHandLimit*cardsAboveHandLimit;
+			var cardsUpToHandLimit = Math.Min( cardMetric, gs.CurrentPlayer.MaxHandSize );
+			var cardsOverHandLimit = cardMetric - cardsUpToHandLimit;
+			var cardRating = 60*cardsUpToHandLimit + 5*cardsUpToHandLimit*cardsUpToHandLimit;
 			// Cards over the limit are worth 25 each, with 7 taken back per card beyond 2 over,
 			// again beyond 4, and again beyond 6, so each extra spare card is worth less.
-			if ( cardsBelowHandLimit > 0 && considerSpareCards ) {
-				cardRating += 25 * cardsBelowHandLimit;
-				if ( cardsBelowHandLimit > 2 ) {
-					cardsBelowHandLimit -= 2;
-					cardRating -= 7 * cardsBelowHandLimit;
-					if ( cardsBelowHandLimit > 2 ) {
-						cardsBelowHandLimit -= 2;
-						cardRating -= 7 * cardsBelowHandLimit;
-						if ( cardsBelowHandLimit > 2 ) {
-							cardsBelowHandLimit -= 2;
-							cardRating -= 7 * cardsBelowHandLimit;
+			if ( cardsOverHandLimit > 0 && considerSpareCards ) {
+				cardRating += 25 * cardsOverHandLimit;
+				if ( cardsOverHandLimit > 2 ) {
+					cardsOverHandLimit -= 2;
+					cardRating -= 7 * cardsOverHandLimit;
+					if ( cardsOverHandLimit > 2 ) {
+						cardsOverHandLimit -= 2;
+						cardRating -= 7 * cardsOverHandLimit;
+						if ( cardsOverHandLimit > 2 ) {
+							cardsOverHandLimit -= 2;
+							cardRating -= 7 * cardsOverHandLimit;
 						}
 					}
 				}
@@ -1057,16 +1051,14 @@ namespace Calvabex.GemRush.AI {
 
 		protected virtual IEnumerable<PlanType> GetDiscardPlans (GameState gs) {
 			if ( gs.Phase != TurnPhase.Discard ) {
-				var emptyPlan = new PlanType();
-				yield return emptyPlan;
+				yield return new PlanType();
 				yield break;
 			}
 
 			var cardLimit = gs.CurrentPlayer.CurrentHandLimit;
 			var numToDiscard = gs.CurrentPlayer.hand.Count - cardLimit;
 			if ( numToDiscard <= 0 ) {
-				var emptyDiscard = NewPlan(new Order(OrderType.ChooseCard));
-				yield return emptyDiscard;
+				yield return NewPlan(new Order(OrderType.ChooseCard));
 				yield break;
 			}
 
@@ -1404,9 +1396,9 @@ namespace Calvabex.GemRush.AI {
 				foreach ( Direction direction in EnumUtil.GetValues<Direction>() ) {
 					LocAndFacing lf;
 					lf.loc = kvp.Key;
-					lf.facing = lf.facing = direction;
+					lf.facing = direction;
 
-					var options = BuildOptionsForLocAndFacing(lf.loc, lf.facing = direction, gs, cardCombos, maxUsableCards,
+					var options = BuildOptionsForLocAndFacing(lf.loc, lf.facing, gs, cardCombos, maxUsableCards,
 						! useMysticElevator, true, dummyCard, dummyTransmogrifies, dummyCardCombos);
 					if ( options.Any() ) {
 						doors.Add(lf, options);
@@ -1425,7 +1417,6 @@ namespace Calvabex.GemRush.AI {
 		protected virtual IEnumerable<PlanType> BuildOptionsForLocation (Loc loc, GameState gs, IEnumerable<IEnumerable<Card>> cardCombos, int maxUsableCards,
 			bool onlyBuildable, bool requireCardsLegal,
 			Card dummyCard, IEnumerable<PlanType> transmogrifyPlans, IEnumerable<IEnumerable<Card>> transmogrifiedCardCombos) {
-			var room = gs.map[loc];
 			foreach ( var dir in EnumUtil.GetValues<Direction>() ) {
 				foreach ( var plan in BuildOptionsForLocAndFacing(loc, dir, gs, cardCombos, maxUsableCards,
 					onlyBuildable, requireCardsLegal, dummyCard, transmogrifyPlans, transmogrifiedCardCombos) ) {
@@ -1582,7 +1573,7 @@ namespace Calvabex.GemRush.AI {
 				} 
 				// Leftover warpstone is stored in the rating so the move and build combiner can
 				// tell when a warp is available; RateNormalPlan later replaces this value.
-				payPlan.rating = ((float)extraWarpstone);
+				payPlan.rating = extraWarpstone;
 
 				yield return payPlan;
 			}
@@ -1914,8 +1905,7 @@ namespace Calvabex.GemRush.AI {
 				while ( planStages.Count > 1 ) {
 					var nextStage = planStages[planStages.Count - 1];
 					var prevStage = planStages[planStages.Count - 2];
-					var mergedStages = LegalCombos(prevStage, nextStage).ToList();
-					planStages[planStages.Count - 2] = mergedStages;
+					planStages[planStages.Count - 2] = LegalCombos(prevStage, nextStage).ToList();
 					planStages.RemoveAt(planStages.Count - 1);
 				}
 				foreach ( var plan in planStages[0] ) {
@@ -2002,7 +1992,7 @@ namespace Calvabex.GemRush.AI {
 			for ( var i=0; i < numTrials; i++ ) {
 				keepCount += cardKeeper(SimulateDraw(gs, amountToDraw)) ;
 			}
-			return ((float)keepCount)/((float)numTrials);
+			return ((float)keepCount)/numTrials;
 		}
 
 		protected virtual IEnumerable<Card> SimulateDraw (GameState gs, int amountToDraw) {
