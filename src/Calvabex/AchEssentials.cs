@@ -231,7 +231,7 @@ public interface IAchievement
 	/*  PROGRESS  */
 	
 	// Updates the last backed-up progress.
-	void LoadProgress (int progress, bool notifyIfThresholdReached);
+	void LoadProgress (int progress, bool takeHigher);
 	void NoteProgress (int amount);
 	void CheckCompleteness ();
 	// Returns the problems found with the codes it refers to, or an empty string.

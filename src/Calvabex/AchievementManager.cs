@@ -139,14 +139,14 @@ namespace Calvabex
                     if (OnAchievementProgressed != null)
                         OnAchievementProgressed(ach);
 
-                    List<IDerivativeAchievement> refines = null;
-                    if (derivativeAchs.TryGetValue(ach.Code, out refines))
+                    List<IDerivativeAchievement> derivatives = null;
+                    if (derivativeAchs.TryGetValue(ach.Code, out derivatives))
                     {
-                        foreach (var refine in refines)
+                        foreach (var derivative in derivatives)
                         {
-                            refine.CheckCompleteness();
+                            derivative.CheckCompleteness();
                             if (OnAchievementProgressed != null)
-                                OnAchievementProgressed((IAchievement)refine);
+                                OnAchievementProgressed(derivative);
                         }
                     }
                 }
@@ -195,9 +195,9 @@ namespace Calvabex
                 loadingDefinitions = true;
                 Clear();
 
-                // h indexes the non-empty lines, so a reported row number skips any blank lines in
+                // row indexes the non-empty lines, so a reported row number skips any blank lines in
                 // the file.
-                for (int h = 1; h < lines.Length; h++) // Start at 1. Line 0 is always columns header.
+                for (int row = 1; row < lines.Length; row++) // Start at 1. Line 0 is always columns header.
                 {
                     var columns = new List<string>();
 
@@ -208,7 +208,7 @@ namespace Calvabex
                         // built inside the per-row try, so an ArgumentException skips only this
                         // row.
                         CSVParser = new Regex(@"
-                                # Parse CVS line. Capture next value in named group: 'val'
+                                # Parse CSV line. Capture next value in named group: 'val'
                                 \s*                      # Ignore leading whitespace.
                                 (?:                      # Group of value alternatives.
                                   ""                     # Either a double quoted string,
@@ -220,7 +220,7 @@ namespace Calvabex
                                 )                        # End value alternatives group.
                                 (?:,|$)                  # Match end is comma or EOS",
                                 RegexOptions.Multiline | RegexOptions.IgnorePatternWhitespace);
-                        for (Match CSVRow = CSVParser.Match(lines[h]); CSVRow.Success; CSVRow = CSVRow.NextMatch())
+                        for (Match CSVRow = CSVParser.Match(lines[row]); CSVRow.Success; CSVRow = CSVRow.NextMatch())
                         {
                             // "" becomes " and '' becomes ' in every value, whether it was quoted
                             // or not.
@@ -230,7 +230,7 @@ namespace Calvabex
                     catch (ArgumentException e)
                     {
                         sb.Append("Row ");
-                        sb.Append(h);
+                        sb.Append(row);
                         sb.Append(" CSV error: ");
                         sb.Append(e.Message);
                         sb.Append("\n");
@@ -242,14 +242,14 @@ namespace Calvabex
                     if (code == string.Empty)
                     {
                         sb.Append("Skipped empty code on line ");
-                        sb.Append(h);
+                        sb.Append(row);
                         sb.Append("\n");
                         continue;
                     }
                     if (code == "nil")
                     {
                         sb.Append("Skipped 'nil' code on line ");
-                        sb.Append(h);
+                        sb.Append(row);
                         sb.Append("\n");
                         continue;
                     }
@@ -345,10 +345,8 @@ namespace Calvabex
                             case "collection":
                                 var set = new List<string>();
                                 // Each code is trimmed and kept in the order given.
-                                var setCodes = special.Split(';');
-                                for (int i = 0; i < setCodes.Length; i++)
+                                foreach (var setCode in special.Split(';'))
                                 {
-                                    string setCode = setCodes[i];
                                     set.Add(setCode.Trim());
                                 }
                                 ach = new AchCollection(code, req, set, achOpts);
@@ -360,7 +358,7 @@ namespace Calvabex
                                 if (tieredAch == null)
                                 {
                                     sb.Append("Row ");
-                                    sb.Append(h);
+                                    sb.Append(row);
                                     sb.Append(" has invalid base code: ");
                                     sb.Append(special);
                                     sb.Append(" (note base must be listed before tiers in data file)\n");
@@ -370,7 +368,7 @@ namespace Calvabex
                                     if (tieredAch.Tiers == null)
                                     {
                                         sb.Append("Row ");
-                                        sb.Append(h);
+                                        sb.Append(row);
                                         sb.Append(" base code cannot accept tiers: ");
                                         sb.Append(special);
                                         sb.Append("\n");
@@ -388,7 +386,7 @@ namespace Calvabex
 
                             default:
                                 sb.Append("Row ");
-                                sb.Append(h);
+                                sb.Append(row);
                                 sb.Append(" uses unrecognized achievement type: ");
                                 sb.Append(type);
                                 sb.Append("\n");
@@ -402,23 +400,23 @@ namespace Calvabex
                             // Subscribed only when the code was actually added, so a rejected
                             // duplicate never raises completion.
                             ach.OnCompleted += UponCompletion;
-                            var refine = ach as IDerivativeAchievement;
-                            if (refine != null)
+                            var derivative = ach as IDerivativeAchievement;
+                            if (derivative != null)
                             {
                                 // Indexes each sub code to the derivatives that depend on it, so
                                 // DoNoteProgress can recheck them.
-                                foreach (var subCode in refine.SubCodes)
+                                foreach (var subCode in derivative.SubCodes)
                                 {
-                                    List<IDerivativeAchievement> subCodeExists = null;
-                                    if (derivativeAchs.TryGetValue(subCode, out subCodeExists))
+                                    List<IDerivativeAchievement> dependents = null;
+                                    if (derivativeAchs.TryGetValue(subCode, out dependents))
                                     {
                                         // Code previously seen. Add to list.
-                                        subCodeExists.Add(refine);
+                                        dependents.Add(derivative);
                                     }
                                     else
                                     {
                                         // New code not previously seen. Start a new list.
-                                        derivativeAchs.Add(subCode, new List<IDerivativeAchievement>(refine.Yield()));
+                                        derivativeAchs.Add(subCode, new List<IDerivativeAchievement>(derivative.Yield()));
                                     }
                                 }
                             }
@@ -426,7 +424,7 @@ namespace Calvabex
                         else
                         {
                             sb.Append("Row ");
-                            sb.Append(h);
+                            sb.Append(row);
                             sb.Append(" uses a code that was already used: ");
                             sb.Append(code);
                             sb.Append("\n");

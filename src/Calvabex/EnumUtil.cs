@@ -9,8 +9,8 @@ public static class EnumUtil
 {
 	public static IEnumerable<T> GetValues<T> ()
 	{
-		// Throws InvalidCastException at run time when T is not an enum.
-		return ((T[])Enum.GetValues (typeof(T))).Cast<T>(); 
+		// Throws ArgumentException at run time when T is not an enum.
+		return (T[])Enum.GetValues (typeof(T));
 	}
 
 	public static int CountValues<T> ()

@@ -15,8 +15,7 @@ public static class RandomExtension {
 		var buf = new byte[8];
 		rand.NextBytes(buf);
 		//use the long/Int64 part
-		var randlong = BitConverter.ToInt64(buf, 0);
-		return randlong;
+		return BitConverter.ToInt64(buf, 0);
 	}
 }
 
@@ -249,18 +248,18 @@ public static class IEnumerableExt
             // A value holding more than half of what remains after this pick must be taken now, or
             // it would later have to repeat.
             int maxSafe = (numLeft - 1) / 2;
-            foreach (var newCount in counts) {
-                if (lastPickIsValid && newCount.Key.Equals(lastPick)) { 
+            foreach (var entry in counts) {
+                if (lastPickIsValid && entry.Key.Equals(lastPick)) { 
                     continue; 
                 }
-                if (newCount.Value > maxSafe) { // if it's that many, then we can kind of ignore the other options for the time being
-                    newPick = newCount.Key;
+                if (entry.Value > maxSafe) { // if it's that many, then we can kind of ignore the other options for the time being
+                    newPick = entry.Key;
                     break;
                 }
                 if (r >= 0) {
-                    r -= newCount.Value;
+                    r -= entry.Value;
                     if (r < 0) {
-                        newPick = newCount.Key;
+                        newPick = entry.Key;
                     }
                 }
             }

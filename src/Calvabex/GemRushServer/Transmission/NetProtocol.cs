@@ -588,9 +588,9 @@ public class NetGame : NetGameSettings {
 		var g = new NetGame ();
 		g.status = Status.New;
 		// Defaults.
-		g.maxPlayers = 7;
+		g.maxPlayers = GameState.maxPlayers;
 		// One day, 86400 seconds, for both the turn time and the game time.
-		g.turnTime = g.gameTime = (int)(1 * 24 * 60 * 60);
+		g.turnTime = g.gameTime = 1 * 24 * 60 * 60;
 		// Default times.
 		g.createdTime = g.turnStartTime = g.modifiedTime = DateTime.UtcNow;
 		g.CopyDatesToStrings ();
