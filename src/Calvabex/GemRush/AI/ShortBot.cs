@@ -839,7 +839,8 @@ namespace Calvabex.GemRush.AI {
 					cardMetric = Math.Max(cardMetric, 3);
 				}
 			}
-			// The first value is cards up to the max hand size and the second is cards above it. For example, 8 cards with a max of 6 give 6 and 2. The
+			// The first value is cards up to the max hand size and the second is cards above it.
+			// For example, 8 cards with a max of 6 give 6 and 2. The
 			// first six are worth 60*6+5*36=540.
 			var cardsUpToHandLimit = Math.Min( cardMetric, gs.CurrentPlayer.MaxHandSize );
 			var cardsOverHandLimit = cardMetric - cardsUpToHandLimit;
